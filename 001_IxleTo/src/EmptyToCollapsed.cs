@@ -1,0 +1,17 @@
+using System;
+using System.Windows.Data;
+using System.Windows.Controls;
+using System.Windows;
+
+namespace IxleTo
+{
+    [ValueConversion(typeof(System.String), typeof(System.Windows.Visibility))]
+    public class EmptyToCollapsed : OneWayValueConverter
+    {
+        protected override object Convert(object mode)
+        {
+            // Collapsed frees the layout space, unlike EmptyToVisible, which uses Hidden.
+            return string.IsNullOrWhiteSpace(mode as string) ? Visibility.Collapsed : Visibility.Visible;
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.ServiceModel;
+
+namespace IxleTo
+{
+    [ServiceContract]
+    public interface INamedPipeService
+    {
+        [OperationContract]
+        bool SendSeamlessArgsOnNamedPipe(string program, string args, string workingDir, string connectionName);
+    }
+
+    [ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Single, InstanceContextMode = InstanceContextMode.Single)]
+    public class NamedPipeService : INamedPipeService
+    {
+        public NamedPipeHost IPipeHost { get; internal set; }
+        public NamedPipeService(NamedPipeHost pipename)
+        {
+            IPipeHost = pipename;
+        }
+                
+        public bool SendSeamlessArgsOnNamedPipe(string program, string args, string workingDir, string connectionName)
+        {
+            IPipeHost.SendSeamless(program, args, workingDir, connectionName);
+            return true;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using AxMSTSCLib;
+using Lorsalia.Utilities.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using WinFormsControl = System.Windows.Forms.Control;
+using System.Windows.Media.Animation;
+using Lorsalia.Utilities.Generic.Threading;
+using Solutions.Utilities.Generic;
+using System.Windows.Threading;
+
+namespace IxleTo
+{
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Controls;
+
+namespace IxleTo
+{
+	[ValueConversion(typeof(UiProgramStartType), typeof(bool))]
+	public class UiDrivesToRedirectToEnabled : OneWayValueConverter
+	{
+		protected override object Convert(object mode)
+		{
+		    string driveList = mode as string;
+
+		    // An empty list or "*" means all drives, so the control is enabled; any explicit list
+		    // disables it.
+		    return (string.IsNullOrEmpty(driveList) || driveList == "*");
+		}
+	}
+}

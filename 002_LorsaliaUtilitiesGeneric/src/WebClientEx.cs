@@ -1,0 +1,51 @@
+using System;
+using System.Net;
+
+namespace Lorsalia.Utilities.Generic
+{
+    public class WebClientEx : WebClient
+    {
+        public CookieContainer CookieContainer { get; set; }
+
+        public WebClientEx(CookieContainer cookieContainer = null)
+            : base()
+        {
+            CookieContainer = cookieContainer ?? new CookieContainer();
+        }
+
+        protected override WebRequest GetWebRequest(Uri address)
+        {
+            WebRequest request = base.GetWebRequest(address);
+            HttpWebRequest httprequest = request as HttpWebRequest;
+            if (httprequest != null)
+            {
+                httprequest.CookieContainer = CookieContainer;
+            }
+            return request;
+        }
+
+        protected override WebResponse GetWebResponse(WebRequest request, IAsyncResult result)
+        {
+            WebResponse response = base.GetWebResponse(request, result);
+            ReadCookies(response);
+            return response;
+        }
+
+        protected override WebResponse GetWebResponse(WebRequest request)
+        {
+            WebResponse response = base.GetWebResponse(request);
+            ReadCookies(response);
+            return response;
+        }
+
+        private void ReadCookies(WebResponse r)
+        {
+            var response = r as HttpWebResponse;
+            if (response != null)
+            {
+                var cookies = response.Cookies;
+                CookieContainer.Add(cookies);
+            }
+        }
+    }
+}

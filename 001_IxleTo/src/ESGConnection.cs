@@ -1,4 +1,3 @@
-using Lorsalia.CloudConnect.Visitor;
 using Lorsalia.Utilities.Generic;
 using System;
 using System.Diagnostics;
@@ -204,20 +203,6 @@ namespace IxleTo
                     base(
                         message)
             {
-            }
-        }
-
-        public class VisitorHandshakeFailureExceptionEx : Exception
-        {
-            public Terminator TerminatedBy { get; set; }
-
-            public VisitorHandshakeFailureExceptionEx(
-                string message,
-                Terminator terminator) :
-                    base(
-                        message)
-            {
-                TerminatedBy = terminator;
             }
         }
         #endregion

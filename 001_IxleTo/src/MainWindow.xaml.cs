@@ -1,8 +1,6 @@
 using AxMSTSCLib;
 using IxleTo.Properties;
 using Lorsalia.Utilities.Generic;
-using Solutions.Utilities.Generic;
-using GenericUtilities2;
 using System;
 using System.Linq.Expressions;
 using System.Runtime.InteropServices;
@@ -19,6 +17,7 @@ using Microsoft.Win32;
 using System.Drawing;
 using System.Windows.Forms;
 using WinFormsControl = System.Windows.Forms.Control;
+using SystemInformation = System.Windows.Forms.SystemInformation;
 
 namespace IxleTo
 {

@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using WinFormsControl = System.Windows.Forms.Control;
 using System.Windows.Media.Animation;
-using Lorsalia.Utilities.Generic.Threading;
-using Solutions.Utilities.Generic;
 using System.Windows.Threading;
 
 namespace IxleTo

@@ -1219,8 +1219,9 @@ namespace IxleTo
 		}
 
 		SupportedApis m_ServerSide;
-		SupportedApis m_ClientSide = new SupportedApis();
+		SupportedApis m_ClientSide = new SupportedApis(OsVersion);
 
+		internal AxMsRdpClient9NotSafeForScripting m_MsClient9;
 		internal AxMsRdpClient8NotSafeForScripting m_MsClient8;
 		internal AxMsRdpClient7NotSafeForScripting m_MsClient7;
 		object m_Ocx;

@@ -1,4 +1,3 @@
-using Lorsalia.Logging;
 using System;
 
 namespace Lorsalia.Utilities.Generic

@@ -1,0 +1,38 @@
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.Schema;
+
+namespace Lorsalia.Utilities.Generic
+{
+    public static class XDocumentUtilities
+    {
+        /// <summary>
+        /// Loads an XML file with line information, throwing an XmlSchemaValidationException on the
+        /// first place it breaks the schema.
+        /// </summary>
+        public static XDocument LoadWithValidation(string file, string schemaFile)
+        {
+            var settings = new XmlReaderSettings { ValidationType = ValidationType.Schema };
+            settings.Schemas.Add(null, schemaFile);
+            settings.ValidationEventHandler += (sender, e) => throw e.Exception;
+            using (var reader = XmlReader.Create(file, settings))
+            {
+                return XDocument.Load(reader, LoadOptions.SetLineInfo);
+            }
+        }
+
+        public static string AttributeValue(this XElement element, string name, string defaultValue)
+        {
+            XAttribute attribute = element.Attribute(name);
+            return attribute == null ? defaultValue : attribute.Value;
+        }
+
+        /// <summary>
+        /// XML Schema booleans: "true", "false", "1" or "0".
+        /// </summary>
+        public static bool ParseXmlBool(string value)
+        {
+            return XmlConvert.ToBoolean(value.Trim().ToLowerInvariant());
+        }
+    }
+}

@@ -22,6 +22,11 @@ namespace Lorsalia.Utilities.Generic
             }
         }
 
+        public static void VerboseDebugMessage(string format, params object[] args)
+        {
+            VerboseDebugMessage(string.Format(format, args));
+        }
+
         public static void DebugMessage(string message)
         {
             DebuggingNoTranslate.OutputDebugString(message);

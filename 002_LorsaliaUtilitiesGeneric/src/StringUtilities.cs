@@ -18,6 +18,19 @@ namespace Lorsalia.Utilities.Generic
             return string.IsNullOrEmpty(s) ? null : s;
         }
 
+        public static bool IsNullOrEmpty(this string s)
+        {
+            return string.IsNullOrEmpty(s);
+        }
+
+        /// <summary>
+        /// The text without the line breaks at its end.
+        /// </summary>
+        public static string Chomp(this string s)
+        {
+            return s?.TrimEnd('\r', '\n');
+        }
+
         public static bool EqualsInvariantIgnoreCase(this string a, string b)
         {
             return string.Equals(a, b, StringComparison.InvariantCultureIgnoreCase);

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
@@ -28,9 +29,20 @@ namespace Lorsalia.Utilities.Generic
         }
 
         /// <summary>
+        /// Saves the document indented as UTF-8 without a byte order mark.
+        /// </summary>
+        public static void SaveUtf8(this XDocument document, string file)
+        {
+            using (var writer = XmlWriter.Create(file, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true }))
+            {
+                document.Save(writer);
+            }
+        }
+
+        /// <summary>
         /// XML Schema booleans: "true", "false", "1" or "0".
         /// </summary>
-        public static bool ParseXmlBool(string value)
+        public static bool ParseXmlBool(this string value)
         {
             return XmlConvert.ToBoolean(value.Trim().ToLowerInvariant());
         }

@@ -1,0 +1,149 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Windows;
+using Xunit;
+
+namespace IxleTo.Tests
+{
+    public class IxleToTests
+    {
+        static BlazeSettings LoadBlaze(params string[] lines)
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllLines(file, lines);
+            var settings = new BlazeSettings();
+            settings.LoadBlazeFile(file);
+            File.Delete(file);
+            return settings;
+        }
+
+        [Fact]
+        public void J2_BlazeFileIsHandedToTheController()
+        {
+            var settings = LoadBlaze("Full Address:s:host.example", "server port:i:3390", "use multimon:i:1", "screen mode id:i:1",
+                "desktopwidth:i:1366", "desktopheight:i:1023", "username:s:User", "drivestoredirect:s:C:", "no such setting:s:x");
+            using (var controller = new RdpController(new Rect(0, 0, 3840, 1080)))
+            {
+                controller.SetBlazeFileContent(settings);
+                Assert.Equal("host.example:3390", controller.FullAddress);
+                Assert.Equal(MsRdpScreenModeId.FullScreen, controller.InitialScreenMode);
+                Assert.Equal(1364, controller.InitialSessionWidth);
+                Assert.Equal(1020, controller.InitialSessionHeight);
+                Assert.Equal("host.example:3390 - IxleTo", controller.WindowTitle);
+                Assert.Equal(Process.GetCurrentProcess().SessionId + "host.example:3390userC:", controller.m_PipeName);
+
+                controller.SetBlazeFileContent(LoadBlaze("full address:s:apps.example", "remoteapplicationmode:i:1", "ConnectionBarText:s:Mail"));
+                Assert.Equal(MonitorForRemoteSession.UseAll, controller.UseMultiMon);
+                Assert.Equal(MsRdpScreenModeId.FullScreen, controller.InitialScreenMode);
+                Assert.Equal("Mail", controller.WindowTitle);
+
+                var refused = Record.Exception(() => controller.SetBlazeFileContent(LoadBlaze("username:s:User")));
+                Assert.Contains("'full address' must be present in the blaze file", refused.Message);
+            }
+        }
+
+        [Fact]
+        public void BlazeFileNamesAndValues()
+        {
+            var settings = LoadBlaze("FULL ADDRESS:s:h", "FullAddress:s:ignored", "devicestoredirect:s:*", "GatewayMode:s:UseLogonSettings",
+                "ESGFullAddress:s:gw.example", "use multimon:i:-2", "WcClient:i:1", "TeamId:i:7", "redirectclipboard:i:0", "line without type");
+            Assert.Equal("h", settings.FullAddress);
+            Assert.True(settings.RedirectDevices && settings.WcClient && settings.UseESG);
+            Assert.False(settings.RedirectClipboard);
+            Assert.Equal((MonitorForRemoteSession)(-2), settings.UseMultiMon);
+            Assert.Equal(7, settings.TeamId);
+
+            var error = Record.Exception(() => LoadBlaze("full address:s:h", "desktopwidth:i:wide"));
+            Assert.Contains("line 2", error.Message);
+        }
+
+        [Fact]
+        public void GatewayIsUsedWithAnAddressAndAModeOrToken()
+        {
+            Assert.False(new BlazeSettings { ESGFullAddress = "gw" }.UseESG);
+            Assert.False(new BlazeSettings { GatewayMode = UiGatewayMode.UseLogonSettings }.UseESG);
+            Assert.True(new BlazeSettings { ESGFullAddress = "gw", ConnectToken = "t" }.UseESG);
+        }
+
+        static SavedSettings NewSavedSettings(string file)
+        {
+            var saved = new SavedSettings();
+            typeof(SavedSettings).GetField("m_SettingsFile", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(saved, file);
+            return saved;
+        }
+
+        [Fact]
+        public void J4_SavedSettingsRoundTrip()
+        {
+            var file = Path.GetTempFileName();
+            var saved = NewSavedSettings(file);
+            for (int i = 0; i < 22; i++)
+            {
+                saved.Current = new BlazeSettings
+                {
+                    FullAddress = "host" + i, Username = "user", BlazePassword = "secret" + i, ScreenMode = MsRdpScreenModeId.WindowedMode,
+                    UseMultiMon = MonitorForRemoteSession.SpanAll, DesktopWidth = 1000 + i, GatewayUser = "gw", GatewayPassword = "gwsecret"
+                };
+            }
+            saved.Current = saved.FindSetting("host5");
+            saved.Save();
+            Assert.DoesNotContain("secret", File.ReadAllText(file));
+
+            var loaded = NewSavedSettings(file);
+            loaded.Load();
+            Assert.Equal(20, loaded.Settings.Count);
+            Assert.Same(loaded.Settings[0], loaded.Current);
+            Assert.Equal("host5", loaded.Current.FullAddress);
+            Assert.Equal("secret5", loaded.Current.BlazePassword);
+            Assert.Equal("gwsecret", loaded.Current.GatewayPassword);
+            Assert.Equal(MonitorForRemoteSession.SpanAll, loaded.Current.UseMultiMon);
+            Assert.Equal(1005, loaded.Current.DesktopWidth);
+            Assert.Null(loaded.FindSetting("host1"));
+
+            // Another user name makes another key: the password no longer decrypts.
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<Username>user</Username>", "<Username>other</Username>"));
+            loaded = NewSavedSettings(file);
+            loaded.Load();
+            Assert.Null(loaded.Current.BlazePassword);
+            Assert.Equal("gwsecret", loaded.Current.GatewayPassword);
+            File.Delete(file);
+        }
+
+        [Theory]
+        [InlineData("6.0", false, false, false, false)]
+        [InlineData("6.1", true, false, false, false)]
+        [InlineData("6.2", true, true, false, false)]
+        [InlineData("6.3.9600", true, true, true, false)]
+        [InlineData("10.0.19045", true, true, true, true)]
+        public void J9_SupportedApisByOsVersion(string version, bool client7, bool client8, bool client9, bool client10)
+        {
+            var apis = new SupportedApis(new Version(version));
+            Assert.Equal(client7, apis.SupportsClient7);
+            Assert.Equal(client8, apis.SupportsClient8 && apis.ClientSupportsReconnect && apis.ServerSupportsReconnect);
+            Assert.Equal(client9, apis.SupportsClient9 && apis.ClientSupportsUpdateSessionDisplaySettings && apis.ServerSupportsUpdateSessionDisplaySettings);
+            Assert.Equal(client10, apis.SupportsClient10);
+        }
+
+        [Fact]
+        public void GatewayValuesAreLengthPrefixedInUtf8Bytes()
+        {
+            var message = MsgParser.SerializeParam("é;x") + MsgParser.SerializeParam("") + "14ab";
+            Assert.Equal("14é;x10", message.Substring(0, 7));
+            int position = 0;
+            Assert.Equal("é;x", MsgParser.ReadParam(message, ref position));
+            Assert.Equal("", MsgParser.ReadParam(message, ref position));
+            Assert.Throws<FormatException>(() => MsgParser.ReadParam(message, ref position));
+        }
+
+        [Fact]
+        public void AgentTextIsQuotedAndUnpacked()
+        {
+            Assert.Equal("a b", "a b".QuoteForTsagent());
+            Assert.Equal("\"x;\"\"y\"\"\"", "x;\"y\"".QuoteForTsagent());
+            Assert.Equal("", ((string)null).QuoteForTsagent());
+            Assert.Equal("g;h;", System.Text.Encoding.Unicode.GetString(System.Text.Encoding.ASCII.GetBytes("g;h;")).UnicodeToAscii());
+        }
+    }
+}

@@ -1,4 +1,3 @@
-using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
@@ -33,7 +32,7 @@ namespace Lorsalia.Utilities.Generic
         /// </summary>
         public static void SaveUtf8(this XDocument document, string file)
         {
-            using (var writer = XmlWriter.Create(file, new XmlWriterSettings { Encoding = new UTF8Encoding(false), Indent = true }))
+            using (var writer = XmlWriter.Create(file, new XmlWriterSettings { Encoding = new System.Text.UTF8Encoding(false), Indent = true }))
             {
                 document.Save(writer);
             }

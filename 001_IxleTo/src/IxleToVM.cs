@@ -25,7 +25,11 @@ namespace IxleTo
             Controller = new RdpController(virtualScreenPixels);
             Controller.SetBlazeFileContent(settings);
 
-            Controller.OnConnected += (s, e) => Connected = true;
+            Controller.OnConnected += (s, e) =>
+            {
+                Connected = true;
+                ConnectingState = "Logging on ...";
+            };
             Controller.OnLoggedIn += (s, e) =>
             {
                 LoggedIn = true;

@@ -7,9 +7,12 @@ namespace Lorsalia.Utilities.Generic
 {
     public static class FileUtilities
     {
+        /// <summary>
+        /// The folder this assembly was loaded from (its code base, not a shadow copy).
+        /// </summary>
         public static string CurrentAssemblyDirectory()
         {
-            return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            return Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace Lorsalia.Utilities.Generic
         public static LogMessageDescriptor<String> DoesNotImplementIpropertysetvalidator = new LogMessageDescriptor<String>("UtilityError.DoesNotImplementIpropertysetvalidator");
         public static LogMessageDescriptor<String> IsNotAValidBuiltInValidationtype = new LogMessageDescriptor<String>("UtilityError.IsNotAValidBuiltInValidationtype");
         public static LogMessageDescriptorNoArgs UnexpectedDataType = new LogMessageDescriptorNoArgs("UtilityError.UnexpectedDataType");
-        public static LogMessageDescriptor<Object> UnsupportedValidationType = new LogMessageDescriptor<Object>("UtilityError.UnsupportedValidationType");
+        public static LogMessageDescriptor<BuiltInValidationType> UnsupportedValidationType = new LogMessageDescriptor<BuiltInValidationType>("UtilityError.UnsupportedValidationType");
         public static LogMessageDescriptorNoArgs ValidationHandlerIsNullPossibleSerializationIssue = new LogMessageDescriptorNoArgs("UtilityError.ValidationHandlerIsNullPossibleSerializationIssue");
         public static LogMessageDescriptorNoArgs ValidatorShouldBeSpecifiedIfAndOnlyIfValidationCustom = new LogMessageDescriptorNoArgs("UtilityError.ValidatorShouldBeSpecifiedIfAndOnlyIfValidationCustom");
 

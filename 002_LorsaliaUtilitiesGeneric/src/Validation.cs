@@ -3,12 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Lorsalia.Utilities.Xml;
-using Lorsalia.Utilities.Xml.Linq;
-using Lorsalia.Utilities.Strings;
-using Lorsalia; // because of Debugging
-using Lorsalia.Utilities.Text.RegularExpressions;
-using Lorsalia.Utilities.Collections;
 
 namespace Lorsalia.Utilities.Generic
 {

@@ -39,7 +39,7 @@ namespace Lorsalia.Utilities.Generic
 		}
 		public override string ToString()
 		{
-			return string.Format("<ValidationResult Count={0}, {1}>", this.Messages.Count, StringUtilities.ConcatenateToString(this.Messages, "\n"));
+			return string.Format("<ValidationResult Count={0}, {1}>", this.Messages.Count, ListUtilities.ConcatenateToString(this.Messages, "\n"));
 		}
 		/// <summary>
 		/// Changes every message in place, which alters their equality and hash codes.

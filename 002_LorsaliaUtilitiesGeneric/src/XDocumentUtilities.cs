@@ -34,5 +34,14 @@ namespace Lorsalia.Utilities.Generic
         {
             return XmlConvert.ToBoolean(value.Trim().ToLowerInvariant());
         }
+
+        /// <summary>
+        /// The attribute read as an XML Schema integer, or the default when it is absent.
+        /// </summary>
+        public static int AttributeValue(this XElement element, string name, int defaultValue)
+        {
+            XAttribute attribute = element.Attribute(name);
+            return attribute == null ? defaultValue : XmlConvert.ToInt32(attribute.Value);
+        }
     }
 }

@@ -80,5 +80,13 @@ namespace Lorsalia.Utilities.Generic
             string hex = BitConverter.ToString(bytes.Take(maxBytes).ToArray()).Replace("-", " ");
             return bytes.Length > maxBytes ? hex + "..." : hex;
         }
+
+        /// <summary>
+        /// The string's bytes in UTF-8.
+        /// </summary>
+        public static byte[] GetBytes(this string s)
+        {
+            return Encoding.UTF8.GetBytes(s);
+        }
     }
 }

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
@@ -33,6 +35,29 @@ namespace Lorsalia.Utilities.Generic
         public static bool ParseXmlBool(string value)
         {
             return XmlConvert.ToBoolean(value.Trim().ToLowerInvariant());
+        }
+
+        /// <summary>
+        /// Writes the element, with an XML declaration, to the stream in the given encoding; the
+        /// stream is left open.
+        /// </summary>
+        public static void SerializeXElement(Stream stream, XElement element, Encoding encoding)
+        {
+            using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = encoding }))
+            {
+                element.Save(writer);
+            }
+        }
+
+        /// <summary>
+        /// Reads an element from bytes in the given encoding; a byte order mark is skipped.
+        /// </summary>
+        public static XElement DeserializeXElement(byte[] bytes, Encoding encoding)
+        {
+            using (var reader = new StreamReader(new MemoryStream(bytes), encoding))
+            {
+                return XElement.Load(reader);
+            }
         }
     }
 }

@@ -1,16 +1,12 @@
-using Lorsalia.Utilities.Generic.RdpUtils;
 using System;
 using System.Linq;
 using System.Management;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
-using GenericDataExchanger2;
-using Lorsalia.Utilities.Generic.WebRequestUtils;
 using Newtonsoft.Json;
 using Timer = System.Timers.Timer;
 using Lorsalia.Utilities.Generic;
-using Lorsalia.Utilities.Generic.AdminUtilities;
 
 namespace Lorsalia.Utilities.Generic
 {

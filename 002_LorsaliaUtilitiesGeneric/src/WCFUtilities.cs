@@ -130,7 +130,7 @@ namespace Lorsalia.Utilities.Generic
                     outErrorStream = SetResponse(HttpStatusCode.Forbidden, "Forbidden", "Forbidden");
                     return null;
                 }
-                webPageDirectory = System.IO.Path.GetFullPath(webPageDirectory);
+                webPageDirectory = System.IO.Path.GetFullPath(webPageDirectory).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
                 string safePath = System.IO.Path.GetFullPath(System.IO.Path.Combine(webPageDirectory, pathFromUrl));
                 if (!safePath.StartsWith(webPageDirectory, StringComparison.InvariantCultureIgnoreCase))
                 {

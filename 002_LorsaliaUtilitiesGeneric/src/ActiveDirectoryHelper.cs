@@ -311,6 +311,17 @@ namespace Lorsalia.Utilities.Generic
             }
         }
 
+        /// <summary>
+        /// For the helpers of ActiveDirectorySet: works on a context that the caller owns.
+        /// </summary>
+        protected ActiveDirectoryHelper(PrincipalContext context)
+        {
+            m_HelperNumber = Interlocked.Increment(ref s_HelperCount);
+            Container = context.Container;
+            Name = context.Name;
+            m_PrincipalContext = context;
+        }
+
         private static int s_HelperCount;
         private int m_HelperNumber;
         #endregion

@@ -17,5 +17,13 @@ namespace Lorsalia.Utilities.Generic
         {
             return ConcatenateToString(items, ", ");
         }
+
+        /// <summary>
+        /// The items run together with no separator.
+        /// </summary>
+        public static string ConcatenateToString<T>(this IEnumerable<T> items)
+        {
+            return ConcatenateToString(items, "");
+        }
     }
 }

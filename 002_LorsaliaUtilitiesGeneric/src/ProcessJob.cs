@@ -51,7 +51,7 @@ namespace Lorsalia.Utilities.Generic
             }
             if (maxMemMB != 0)
             {
-                info.basicInfo.LimitFlags |= LimitFlags.JOB_OBJECT_LIMIT_PROCESS_MEMORY;
+                info.basicInfo.LimitFlags |= LimitFlags.JOB_OBJECT_LIMIT_JOB_MEMORY;
                 // The cast to long comes before the multiply, so 4096 MB gives 4,294,967,296
                 // instead of wrapping around.
                 info.jobMemoryLimit = (long)maxMemMB * BYTES_PER_MEGABYTE;

@@ -80,5 +80,10 @@ namespace Lorsalia.Utilities.Generic
             string hex = BitConverter.ToString(bytes.Take(maxBytes).ToArray()).Replace("-", " ");
             return bytes.Length > maxBytes ? hex + "..." : hex;
         }
+
+        public static bool IsNullOrWhiteSpace(this string s)
+        {
+            return string.IsNullOrWhiteSpace(s);
+        }
     }
 }

@@ -88,5 +88,10 @@ namespace Lorsalia.Utilities.Generic
         {
             return Encoding.UTF8.GetBytes(s);
         }
+
+        public static bool IsNullOrWhiteSpace(this string s)
+        {
+            return string.IsNullOrWhiteSpace(s);
+        }
     }
 }

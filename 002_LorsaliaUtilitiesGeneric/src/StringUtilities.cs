@@ -93,5 +93,18 @@ namespace Lorsalia.Utilities.Generic
             string hex = BitConverter.ToString(bytes.Take(maxBytes).ToArray()).Replace("-", " ");
             return bytes.Length > maxBytes ? hex + "..." : hex;
         }
+
+        /// <summary>
+        /// The string's bytes in UTF-8.
+        /// </summary>
+        public static byte[] GetBytes(this string s)
+        {
+            return Encoding.UTF8.GetBytes(s);
+        }
+
+        public static bool IsNullOrWhiteSpace(this string s)
+        {
+            return string.IsNullOrWhiteSpace(s);
+        }
     }
 }

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
@@ -44,6 +46,38 @@ namespace Lorsalia.Utilities.Generic
         public static bool ParseXmlBool(this string value)
         {
             return XmlConvert.ToBoolean(value.Trim().ToLowerInvariant());
+        }
+
+        /// <summary>
+        /// The attribute read as an XML Schema integer, or the default when it is absent.
+        /// </summary>
+        public static int AttributeValue(this XElement element, string name, int defaultValue)
+        {
+            XAttribute attribute = element.Attribute(name);
+            return attribute == null ? defaultValue : XmlConvert.ToInt32(attribute.Value);
+        }
+
+        /// <summary>
+        /// Writes the element, with an XML declaration, to the stream in the given encoding; the
+        /// stream is left open.
+        /// </summary>
+        public static void SerializeXElement(Stream stream, XElement element, Encoding encoding)
+        {
+            using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = encoding }))
+            {
+                element.Save(writer);
+            }
+        }
+
+        /// <summary>
+        /// Reads an element from bytes in the given encoding; a byte order mark is skipped.
+        /// </summary>
+        public static XElement DeserializeXElement(byte[] bytes, Encoding encoding)
+        {
+            using (var reader = new StreamReader(new MemoryStream(bytes), encoding))
+            {
+                return XElement.Load(reader);
+            }
         }
     }
 }

@@ -24,6 +24,9 @@ namespace IxleTo.Tests
         {
             var settings = LoadBlaze("Full Address:s:host.example", "server port:i:3390", "use multimon:i:1", "screen mode id:i:1",
                 "desktopwidth:i:1366", "desktopheight:i:1023", "username:s:User", "drivestoredirect:s:C:", "no such setting:s:x");
+            // The control's interface is chosen by the Windows version; under Mono that would be
+            // the kernel's, so the test runs as on Windows 10.
+            RdpController.OsVersion = new Version(10, 0);
             using (var controller = new RdpController(new Rect(0, 0, 3840, 1080)))
             {
                 controller.SetBlazeFileContent(settings);

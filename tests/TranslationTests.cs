@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Xml.Schema;
 using Lorsalia.Utilities.Generic;
 using Xunit;
@@ -66,7 +67,9 @@ namespace IxleTo.Tests
         public void EveryLibraryDescriptorHasEnglishText()
         {
             var db = new TranslationDatabase(FileUtilities.CurrentAssemblyDirectory());
-            foreach (var type in new[] { typeof(UtilityError), typeof(UtilityException), typeof(ValidationErrors) })
+            var types = typeof(UtilityError).Assembly.GetTypes().Where(t => t.IsDefined(typeof(LogMessageDescriptorsAttribute), false)).ToList();
+            Assert.NotEmpty(types);
+            foreach (var type in types)
             {
                 foreach (var field in type.GetFields())
                 {

@@ -660,7 +660,7 @@ namespace IxleTo
                     Height -= (height - actualRdpHeight);
                     UpdateLayout();
                     ViewModel.Controller.ResizeRdpSession(rdpWidth, rdpHeight);
-                    SetAxContainerSize(rdpWidth, rdpHeight);
+                    SetAxContainerSize(actualRdpWidth, actualRdpHeight);
                 }
                 else if (resizeOption == ResizeOption.NoResize) {
                     SetAxContainerSize(width, height);

@@ -121,7 +121,6 @@ namespace Lorsalia.Utilities.Generic
                 info.dwMajorVersion = version.Major;
                 info.dwMinorVersion = version.Minor;
                 info.dwBuildNumber = version.Build;
-                info.szCSDVersion = Environment.OSVersion.ServicePack;
             }
             return info;
         }
@@ -140,8 +139,7 @@ namespace Lorsalia.Utilities.Generic
 
         public static string OsVersionString()
         {
-            var info = GetVersionInfo();
-            return $"{info.dwMajorVersion}.{info.dwMinorVersion}.{info.dwBuildNumber} {info.szCSDVersion}".Trim();
+            return OsVersion(true).ToString();
         }
     }
 }

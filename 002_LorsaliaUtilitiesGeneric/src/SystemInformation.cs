@@ -30,14 +30,7 @@ namespace Lorsalia.Utilities.Generic
         /// </summary>
         public static SystemInformation GetSystemInformation(string host, string user, string password, bool includeAdapters)
         {
-            var options = new ConnectionOptions();
-            if (!string.IsNullOrEmpty(user))
-            {
-                options.Username = user;
-                options.Password = password;
-            }
-            var scope = new ManagementScope($@"\\{host ?? "."}\root\cimv2", options);
-            scope.Connect();
+            var scope = SystemStatus.GetManagementScope(host, user, password);
 
             var info = new SystemInformation { Adapters = new NetworkAdapter[0] };
             using (var searcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT Name, DNSHostName, Domain FROM Win32_ComputerSystem")))

@@ -38,7 +38,7 @@ namespace Lorsalia.Utilities.Generic
         /// <summary>
         /// Same path and credential rules as GetManagementSearcher, returning only the scope.
         /// </summary>
-        private static ManagementScope GetManagementScope(string host = null, string user = null, string password = null)
+        internal static ManagementScope GetManagementScope(string host = null, string user = null, string password = null)
         {
             ManagementPath path;
             if (!string.IsNullOrEmpty(host) && !NetworkUtilities2.IsLocalHost(host, true))

@@ -170,7 +170,7 @@ namespace Lorsalia.Utilities.Generic
                 TotalMs = g.Sum(ts => ts.TotalMs),
                 MaxInParallel = g.Max(ts => ts.MaxInParallel),
                 MaxInParallelMax = g.Max(ts => ts.MaxInParallel),
-                MaxInParallelSum = g.Sum(ts => ts.MaxInParallel),
+                MaxInParallelSum = g.Sum(ts => ts.MaxInParallelSum),
             }).ToList();
         }
 

@@ -241,7 +241,7 @@ namespace Lorsalia.Utilities.Generic
                     if (address.AddressFamily == AddressFamily.InterNetwork)
                     {
                         var bytes = address.GetAddressBytes();
-                        if ((bytes[0] == 192 && bytes[1] == 168) || (bytes[0] == 172 && bytes[1] == 16) || (bytes[0] == 10 && bytes[1] == 0))
+                        if ((bytes[0] == 192 && bytes[1] == 168) || (bytes[0] == 172 && bytes[1] >= 16 && bytes[1] <= 31) || bytes[0] == 10)
                         {
                             // Within each category the first address in input order wins; later
                             // ones never replace it.

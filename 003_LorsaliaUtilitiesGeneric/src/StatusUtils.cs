@@ -96,10 +96,10 @@ namespace Lorsalia.Utilities.Generic
 
         public static int NumberRemoteSessions(string host, string user = null, string password = null)
         {
-            // LogonType 10 is a remote interactive logon. The count comes from the collection
-            // without disposing its instances.
+            // LogonType 10 is a remote interactive logon. The collection and its instances are
+            // disposed once counted.
             using (var searcher = GetManagementSearcher("select * from Win32_LogonSession where LogonType = 10", host, user, password))
-                return searcher.Get().Count;
+                return WmiUtils.WithManagementCollection(searcher, m => { }, 0);
         }
     }
 

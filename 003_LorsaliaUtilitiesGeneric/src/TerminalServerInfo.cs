@@ -308,7 +308,7 @@ namespace Lorsalia.Utilities.Generic
 					try
 					{
 						WTSINFO sInfo = WTSQuerySessionInformationWtsInfo(sid, WTS_INFO_CLASS.WTSSessionInfo);
-						int protocolType = WTSQuerySessionInformationInt(sid, WTS_INFO_CLASS.WTSClientProtocolType);
+						int protocolType = WTSQuerySessionInformationUshort(sid, WTS_INFO_CLASS.WTSClientProtocolType);
 
 						// Protocol type 0 is the console; a session is counted only when it has a
 						// user name, so listeners and idle stations are skipped.
@@ -501,7 +501,7 @@ namespace Lorsalia.Utilities.Generic
 			if (m_ServerName != null)
 				cmdLine += string.Format(" /server:\"{0}\"", m_ServerName.Replace("\"", string.Empty));
 
-			var process = new Process();
+			using (var process = new Process())
 			try
 			{
 				process.StartInfo.FileName = RESET_EXE_PATH;

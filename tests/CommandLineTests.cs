@@ -11,6 +11,7 @@ namespace IxleTo.Tests
         bool m_Verbose = true;
         int m_Count = 1;
         string m_Name;
+        Guid m_Id;
 
         CommandDescription Description(CommandOptionFlag nameFlags = CommandOptionFlag.None)
         {
@@ -19,7 +20,8 @@ namespace IxleTo.Tests
                 Options = CommandLineParser.Options(
                     CommandLineOption.Create(this, () => m_Verbose, "verbose output"),
                     CommandLineOption.Create(this, () => m_Count, "how many"),
-                    CommandLineOption.Create(this, () => m_Name, "a name", "name", nameFlags)),
+                    CommandLineOption.Create(this, () => m_Name, "a name", "name", nameFlags),
+                    CommandLineOption.Create(this, () => m_Id, "an id")),
                 MaxArgs = 1
             };
         }
@@ -57,6 +59,7 @@ namespace IxleTo.Tests
         [InlineData("Cannot parse 'two' as an integer", "/count", "two")]
         [InlineData("'/count' requires an argument", "/count")]
         [InlineData("Unrecognized option: '/bogus'", "/bogus")]
+        [InlineData("Cannot parse 'nope' as a Guid", "/id", "nope")]
         public void ParserErrorsAreReported(string message, params string[] args)
         {
             Assert.StartsWith(message, Run(Description(CommandOptionFlag.Required), args));
@@ -77,6 +80,22 @@ namespace IxleTo.Tests
         }
 
         [Fact]
+        public void NegationIsTakenOnlyWhenTheNameItselfMatchesNothing()
+        {
+            var desc = new CommandDescription
+            {
+                Options = CommandLineParser.Options(
+                    CommandLineOption.Create("noLogo", false, "one"),
+                    CommandLineOption.Create("shout", true, "two"),
+                    CommandLineOption.Create("shoutLoud", true, "three"))
+            };
+            Assert.Null(Run(desc, "/nologo", "/noshout"));
+            Assert.True(desc.Options.GetOptionValue<bool>("noLogo"));
+            Assert.False(desc.Options.GetOptionValue<bool>("shout"));
+            Assert.True(desc.Options.GetOptionValue<bool>("shoutLoud"));
+        }
+
+        [Fact]
         public void HiddenOptionsStayOutOfUsage()
         {
             var desc = Description(CommandOptionFlag.Hidden);
@@ -94,6 +113,7 @@ namespace IxleTo.Tests
             Assert.Equal(new List<string> { "a b", "c" }, CommandLineParser.ParseCommandLine("\"a b\" c"));
             Assert.Throws<ApplicationExceptionNoStack>(() => CommandLineParser.ParseCommandLine("\"a b"));
             Assert.Equal("x \"a b\" \"\" \"c&d\"", CommandLineParser.MakeCommandLine("x", "a b", "", "c&d"));
+            Assert.Equal("/Verbose /Count 1 /name \"\" /Id " + Guid.Empty, CommandLineParser.MakeCommandLine(Description().Options));
         }
     }
 }

@@ -109,7 +109,6 @@ namespace Lorsalia.Utilities.Generic {
         String boolCmd = null;
         if (cmd.StartsWith("no", true, System.Globalization.CultureInfo.InvariantCulture)) {
           boolCmd = cmd.Substring(2);
-          TurnOn = false;
         }
         // Every typed option except a Boolean consumes the following argument as its value, even
         // when that argument looks like a switch.
@@ -122,11 +121,13 @@ namespace Lorsalia.Utilities.Generic {
         // own name begins with "no" still wins over negation.
         if (!matches.Any() && boolCmd != null) { // If they mean no<option> and we found the positive option we turn that off
           matches = desc.Options.Where(op => op.OptionType == typeof(Boolean) && op.OptionName.ToLowerInvariant().StartsWith(boolCmd.ToLowerInvariant(), false, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+          TurnOn = false;
         }
-        // Several prefix matches are resolved only by an exact, case-insensitive name, so /out
-        // beats /output when both exist; otherwise the abbreviation is rejected as ambiguous.
+        // Several prefix matches are resolved only by an exact, case-insensitive name (without the
+        // "no" of a negation), so /out beats /output when both exist; otherwise the abbreviation is
+        // rejected as ambiguous.
         if (matches.Count() > 1) { // You are allowed to use unique abbreviations but you cant abbreviate and so it matches multiple things
-          matches = desc.Options.Where(op => op.OptionName != null && StringUtilities.EqualsInvariantIgnoreCase(op.OptionName, cmd)).ToList();
+          matches = matches.Where(op => StringUtilities.EqualsInvariantIgnoreCase(op.OptionName, TurnOn ? cmd : boolCmd)).ToList();
           if (!matches.Any()) { 
             errorHander($"Ambiguous option: '{args[n]}'");
             return null;
@@ -194,8 +195,12 @@ namespace Lorsalia.Utilities.Generic {
             n++;
           }
           else if (opt.OptionType == typeof(Guid)) {
-            opt.Value = new Guid(nxt);
+            if (!Guid.TryParse(nxt, out Guid r)) {
+              errorHander($"Cannot parse '{nxt}' as a Guid");
+              return null;
+            }
             n++;
+            opt.Value = r;
           }
           else if ((opt.OptionType).BaseType == typeof(System.Enum)) {
             try {
@@ -319,7 +324,7 @@ namespace Lorsalia.Utilities.Generic {
           mess = mess.Replace("\n", "\n" + StringUtilities.Spaces(4));
           Output.WriteLine(mess);
         }
-        if (c.Options.Any() && includeOptions) {
+        if (c.Options.Any(o => !o.Flags.HasFlag(CommandOptionFlag.HideInUsage)) && includeOptions) {
           // Column width per option: Boolean adds 4 for "[no]", a list adds 15 for "
           // <string[,...]>", others add 3 for " <>" plus the type name; for an Int32 named "count"
           // that is 5 + 3 + 5 = 13.
@@ -509,7 +514,7 @@ namespace Lorsalia.Utilities.Generic {
           if (thisOption != null) {
             args.Add("/" + opt.OptionName);
             var lst = (List<string>)opt.Value;
-            if (lst.Any()) {
+            if (lst != null && lst.Any()) {
               args.Add(ListUtilities.ConcatenateToString(lst, ","));
             }
             else {
@@ -518,7 +523,7 @@ namespace Lorsalia.Utilities.Generic {
             continue;
           }
           args.Add("/" + opt.OptionName);
-          String val = opt.Value.ToString();
+          String val = opt.Value?.ToString() ?? "";
           args.Add(val);
         }
       }

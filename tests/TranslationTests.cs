@@ -55,6 +55,17 @@ namespace IxleTo.Tests
         }
 
         [Fact]
+        public void EnumValuesWithoutTranslationFallBackToEnglish()
+        {
+            var db = Load(Translatable.Replace("</TranslatableMessageGroups>", @"  <TranslatableMessages purpose='Message' groupName='System.DayOfWeek'>
+    <TranslatableMessage id='Monday'>Monday</TranslatableMessage>
+  </TranslatableMessages>
+</TranslatableMessageGroups>"), Translated);
+            db.CurrentLanguage = "fr";
+            Assert.Equal("Monday", db.TranslateEnumValue(DayOfWeek.Monday));
+        }
+
+        [Fact]
         public void FilesAreCheckedAgainstTheSchema()
         {
             Assert.Throws<XmlSchemaValidationException>(() => Load(Translatable.Replace("groupName='Test'", ""), Translated));

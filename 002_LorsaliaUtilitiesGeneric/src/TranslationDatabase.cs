@@ -228,8 +228,8 @@ namespace Lorsalia.Utilities.Generic
             }
             set
             {
-                Debugging.AlwaysAssert(UtilityError.IsNotASupportedLanguageLanguagesAre, LanguageIds.Contains(value), value, LanguageIds.CslString());
-                m_CurrentLanguage = value;
+                Debugging.AlwaysAssert(UtilityError.IsNotASupportedLanguageLanguagesAre, ContainsLanguage(value), value, LanguageIds.CslString());
+                m_CurrentLanguage = CanonicalizeLangId(value);
             }
         }
         public string this[string key] => TranslateWithoutRender(CurrentLanguage, key);
@@ -320,7 +320,7 @@ namespace Lorsalia.Utilities.Generic
         public string TranslateEnumValue(object enumValue)
         {
             string enumId = TranslateEnumId(enumValue);
-            return m_Translations[CurrentLanguage][enumId];
+            return TranslateWithoutRender(CurrentLanguage, enumId);
         }
         public static string TranslateEnumId(object enumValue)
         {

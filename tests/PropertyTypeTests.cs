@@ -72,7 +72,7 @@ namespace IxleTo.Tests
             var type = new ListTypeInfo<string>("names", "List<string>", new PropertyValueString(), ";");
             Assert.Equal(new[] { "a", "", "b" }, (List<string>)type.Parse("a;;b"));
             Assert.Equal("", type.Render(new List<string>()));
-            Assert.Equal(new[] { "" }, (List<string>)type.Parse(""));
+            Assert.Empty((List<string>)type.Parse(""));
             Assert.Equal(new[] { "a", null }, (List<string>)type.DeepCopy(new List<string> { "a", null }));
         }
 

@@ -193,9 +193,9 @@ namespace Lorsalia.Utilities.Generic
         public override object Parse(string value)
         {
             IList list = (IList)this.ConstructDefaultValue();
-            // StringSplitOptions.None keeps empty pieces, so an empty string gives one item parsed
-            // from "" and "a,,b" gives three; items containing the separator do not round-trip.
-            foreach (string item in value.Split(new string[] { m_ItemSeparator }, StringSplitOptions.None))
+            // An empty string is an empty list; otherwise StringSplitOptions.None keeps empty pieces,
+            // so "a,,b" gives three; items containing the separator do not round-trip.
+            foreach (string item in value.Length == 0 ? new string[0] : value.Split(new string[] { m_ItemSeparator }, StringSplitOptions.None))
             {
                 list.Add(this.InnerType.Parse(item));
             }
@@ -206,8 +206,8 @@ namespace Lorsalia.Utilities.Generic
         {
             bool first = true;
             StringBuilder sb = new StringBuilder();
-            // An empty list renders as "", which Parse reads back as a one-item list, not an empty
-            // one.
+            // An empty list renders as "", which Parse reads back as an empty list; a list of one
+            // empty item renders as "" too, so it comes back empty.
             foreach (var item in (IList)value)
             {
                 if (!first)

@@ -176,7 +176,7 @@ namespace Lorsalia.Utilities.Generic
 						foreach(string s2 in strings) {
 							if(!blankAllowed && string.IsNullOrWhiteSpace(s2))
 								validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, TranslatableMessage.Create(ValidationErrors.BlankNotAllowed), sourceType, sourceId);
-							else
+							else if(!string.IsNullOrWhiteSpace(s2))
 								m_Handler.Validate(validationResult, propertySet, propertyDefinition, s2, sourceType, sourceId);
 						}
 					}

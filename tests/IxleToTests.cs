@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Windows;
 using Xunit;
 
@@ -112,6 +114,70 @@ namespace IxleTo.Tests
             Assert.Null(loaded.Current.BlazePassword);
             Assert.Equal("gwsecret", loaded.Current.GatewayPassword);
             File.Delete(file);
+        }
+
+        /// <summary>
+        /// The control's client: keeps what is sent on the virtual channels.
+        /// </summary>
+        class ChannelClient : RealProxy
+        {
+            internal string Sent = "";
+
+            internal ChannelClient() : base(typeof(MSTSCLib.IMsRdpClient7))
+            {
+            }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                Sent += call.MethodName == "SendOnVirtualChannel" ? (string)call.Args[1] : "";
+                return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        static RdpController NewController(BlazeSettings settings, ChannelClient client = null)
+        {
+            RdpController.OsVersion = new Version(10, 0);
+            var controller = new RdpController(new Rect(0, 0, 1920, 1080));
+            controller.SetBlazeFileContent(settings);
+            typeof(RdpController).GetField("m_Ocx", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(controller, client?.GetTransparentProxy());
+            return controller;
+        }
+
+        [Fact]
+        public void J8_SsoAnswersWithTheFirstListedTicketHeld()
+        {
+            var client = new ChannelClient();
+            using (var controller = NewController(new BlazeSettings { FullAddress = "h", SsoOAuthT1 = "oauth", SsoSamlT1 = "saml" }, client))
+            {
+                new SsoAuthenticationController(controller).Receive("<Request><SupportedLoginTypes>Kerberos,OAuth,SAML</SupportedLoginTypes></Request>");
+                Assert.Equal("<AuthenticationResponse>\n  <OAuth>\n    <Ticket>oauth</Ticket>\n  </OAuth>\n</AuthenticationResponse>",
+                    client.Sent.Replace("\r\n", "\n"));
+            }
+        }
+
+        [Fact]
+        public void J7_SessionSharingPipeFollowsTheLogin()
+        {
+            var serviceHost = typeof(NamedPipeHost).GetField("m_ServiceHost", BindingFlags.Instance | BindingFlags.NonPublic);
+            var controller = NewController(new BlazeSettings { FullAddress = Guid.NewGuid().ToString("N"), RemoteApplicationMode = true });
+            var loginComplete = typeof(RdpController).GetMethod("HandleOnLoginComplete", BindingFlags.Instance | BindingFlags.NonPublic);
+            loginComplete.Invoke(controller, new object[] { null, EventArgs.Empty });
+            var first = controller.m_serviceHost;
+            Assert.NotNull(serviceHost.GetValue(first));
+
+            // An automatic reconnect logs in again: the first pipe is closed for the second.
+            loginComplete.Invoke(controller, new object[] { null, EventArgs.Empty });
+            Assert.Null(serviceHost.GetValue(first));
+            Assert.NotNull(serviceHost.GetValue(controller.m_serviceHost));
+
+            // The finalizer's Dispose(false) leaves the control and the pipe to the UI thread.
+            typeof(RdpController).GetMethod("Dispose", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(bool) }, null)
+                .Invoke(controller, new object[] { false });
+            Assert.NotNull(typeof(RdpController).GetProperty("RdpAxControl").GetValue(controller));
+            Assert.NotNull(serviceHost.GetValue(controller.m_serviceHost));
+            controller.Dispose();
+            Assert.Null(serviceHost.GetValue(controller.m_serviceHost));
         }
 
         [Theory]

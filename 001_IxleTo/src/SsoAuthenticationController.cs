@@ -39,6 +39,9 @@ namespace IxleTo
                 var respond = new XDocument();
                 foreach (var type in loginTypes)
                 {
+                    // The response holds one ticket: that of the first listed type the client has.
+                    if (respond.Root != null)
+                        break;
                     switch (type)
                     {
                         case "Kerberos":

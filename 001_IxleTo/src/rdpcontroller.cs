@@ -489,6 +489,12 @@ namespace IxleTo
 					Client8.AdvancedSettings9.BandwidthDetection = true;
 				}
 
+				// A gateway retry runs Init again on the same control, whose handlers are attached
+				// already.
+				if (m_ControlWithHandlers == RdpAxControl)
+					return;
+				m_ControlWithHandlers = RdpAxControl;
+
 				if (m_MsClient9 != null)
 				{
 					SetEventHandlers(m_MsClient9);
@@ -1225,6 +1231,8 @@ namespace IxleTo
 		internal AxMsRdpClient8NotSafeForScripting m_MsClient8;
 		internal AxMsRdpClient7NotSafeForScripting m_MsClient7;
 		object m_Ocx;
+		object m_ControlWithHandlers;
+		bool m_RetryingESG;
 
         bool m_CurrentSessionSupportsUpdateDisplaySettings = true;
 		/// <summary>
@@ -1354,8 +1362,13 @@ namespace IxleTo
 				catch (Exception ee)
 				{
 					Debugging.DebugMessage(String.Format("ESG connection has been terminated top level {0}", ee));
-					// DisConnectionESG rebuilds the control and runs this method again.
+					// DisConnectionESG sets the control up again and runs this method once more; a
+					// failure on that second try is raised.
+					if (m_RetryingESG)
+						throw;
+					m_RetryingESG = true;
 					DisConnectionESG();
+					m_RetryingESG = false;
 				}
 
 				// Listening on the local socket continues on a thread-pool thread.
@@ -1852,6 +1865,9 @@ namespace IxleTo
 			// exists.
 			if (RemoteApplicationMode && !string.IsNullOrEmpty(m_PipeName))
 			{
+				// An automatic reconnect logs in again without a disconnect: the old host is
+				// shut down before the new one takes the pipe.
+				StopSessionSharingListener();
 				m_serviceHost = new NamedPipeHost(m_PipeName, this);
 				if (m_serviceHost.ConnectToPipe())
 				{
@@ -1871,6 +1887,10 @@ namespace IxleTo
 
         void Dispose(bool disposing)
         {
+			// The control and the pipe host are managed objects of the UI thread, so the
+			// finalizer leaves them alone.
+			if (!disposing)
+				return;
 			// The pipe listener is stopped before the control it serves is disposed.
 			StopSessionSharingListener();
 

@@ -96,8 +96,8 @@ namespace IxleTo
             vm.CloseApp += (s, e) => Close();
             DataContext = vm;
             this.Title = vm.Controller.WindowTitle;
-            // A static system event, so the handler keeps this window reachable until it is
-            // removed.
+            // A static system event, so the handler keeps this window reachable until
+            // Window_Closed removes it.
             SystemEvents.DisplaySettingsChanged += DisplaySettingsChanged;
             vm.PropertyChanged += (s, e) =>
             {
@@ -124,6 +124,7 @@ namespace IxleTo
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {
+            SystemEvents.DisplaySettingsChanged -= DisplaySettingsChanged;
             ViewModel?.Dispose();
             DataContext = null;
         }

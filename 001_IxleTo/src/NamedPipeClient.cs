@@ -9,13 +9,14 @@ namespace IxleTo
     {
         public INamedPipeService proxy;
         private string address;
+        private ChannelFactory<INamedPipeService> factory;
 
         public NamedPipeClient(string pipeName)
         {
             address = "net.pipe://localhost/" + pipeName + "/Seamless";
             try
             {
-                ChannelFactory<INamedPipeService> factory = new ChannelFactory<INamedPipeService>(new NetNamedPipeBinding(), new EndpointAddress(address));
+                factory = new ChannelFactory<INamedPipeService>(new NetNamedPipeBinding(), new EndpointAddress(address));
                 proxy = factory.CreateChannel();
             }
             catch (Exception ex)
@@ -39,6 +40,11 @@ namespace IxleTo
             {
                 Debugging.DebugMessage($"Error in SendSeamlessDataOnNamedPipe: {ex}");
                 return false;
+            }
+            finally
+            {
+                // The client sends once; aborting the factory releases its channel and the pipe.
+                factory?.Abort();
             }
         }
     }

@@ -171,7 +171,7 @@ namespace Lorsalia.Utilities.Generic
             dnsDomainName = null;
             ContextType ct;
             int slen;
-            if ( (slen = userName.IndexOf('\\')) > 0 )
+            if ( (slen = userName.IndexOf('\\')) >= 0 )
             {
                 netBiosDomainOrMachineName = userName.Substring(0, slen).ToLower();
                 // The SAM part keeps its original case, while the prefix is lower-cased for
@@ -331,11 +331,12 @@ namespace Lorsalia.Utilities.Generic
         //      Methods that accept a SamAccountName explictly or implicitly
         //      in the name/ID are case sensitive, meaning they must exactly match
         //       the case that exists on the domain.
-        public List<UserPrincipal> FindAllUsers()//leaks
+        public List<UserPrincipal> FindAllUsers()
         {
             using ( var up = new UserPrincipal(m_PrincipalContext) )
             using ( var pps = new PrincipalSearcher(up) )
-                return pps.FindAll().Cast<UserPrincipal>().ToList();
+            using ( var results = pps.FindAll() )
+                return results.Cast<UserPrincipal>().ToList();
         }
 
         //System.DirectoryServices.AccountManagement.PrincipalOperationException: Operations across forest boundaries are not allowed.
@@ -436,7 +437,9 @@ namespace Lorsalia.Utilities.Generic
             // Only the direct members of Administrators are enumerated. A user who gets admin
             // rights only through a nested group is not found here. A match needs equal Guid,
             // SamAccountName and ContextType, and then the same server or domain.
-            foreach ( Principal p in this.LookupGroup(c_LocalAdministratorsGroupName).Members )
+            using ( GroupPrincipal administrators = this.LookupGroup(c_LocalAdministratorsGroupName) )
+            foreach ( Principal p in administrators.Members )
+            using ( p )
             {
                 if ( p.Guid == up.Guid && p.SamAccountName == up.SamAccountName && p.Context.ContextType == up.Context.ContextType )
                 {
@@ -630,22 +633,23 @@ namespace Lorsalia.Utilities.Generic
 
         public bool DeleteGroup(string groupName, bool throwIfNotFound = true)
         {
-            GroupPrincipal group = LookupGroup(groupName);
-            if ( group == null )
-            {
-                Debugging.AlwaysAssert(UtilityError.GroupNotFound, !throwIfNotFound, groupName);
-                return false;
-            }
-            else group.Delete();
+            using ( GroupPrincipal group = LookupGroup(groupName) )
+                if ( group == null )
+                {
+                    Debugging.AlwaysAssert(UtilityError.GroupNotFound, !throwIfNotFound, groupName);
+                    return false;
+                }
+                else group.Delete();
             return true;
         }
 
         public void AddGroupsToUser(string user, string[] groups)
         {
-            UserPrincipal acct = LookupUser(user);
             // Each group is saved on its own. A failure partway through leaves the earlier groups
             // already changed.
+            using ( UserPrincipal acct = LookupUser(user) )
             foreach ( GroupPrincipal g in groups.Select(g => LookupGroup(g)) )
+            using ( g )
             {
                 g.Members.Add(acct);
                 g.Save();
@@ -654,8 +658,9 @@ namespace Lorsalia.Utilities.Generic
 
         public void RemoveGroupsFromUser(string user, string[] groups)
         {
-            UserPrincipal acct = LookupUser(user);
+            using ( UserPrincipal acct = LookupUser(user) )
             foreach ( GroupPrincipal g in groups.Select(g => LookupGroup(g)) )
+            using ( g )
             {
                 g.Members.Remove(acct);
                 g.Save();
@@ -689,7 +694,8 @@ namespace Lorsalia.Utilities.Generic
             // resolved to a principal to build the login name. That lookup happens outside the
             // try, so its failures are not logged here.
             if ( !effectiveUser.Contains("@") )
-                effectiveUser = ActiveDirectoryEx.GetStdLoginName(GetUserPrincipal(user, allowImplicitPrincipalName), allowImplicitPrincipalName);
+                using ( UserPrincipal up = GetUserPrincipal(user, allowImplicitPrincipalName) )
+                    effectiveUser = ActiveDirectoryEx.GetStdLoginName(up, allowImplicitPrincipalName);
 
             try
             {
@@ -982,7 +988,8 @@ namespace Lorsalia.Utilities.Generic
                 // any depth. Each result's ADsPath is returned.
                 searcher.SearchScope = SearchScope.Subtree;
                 searcher.Filter = "(ou=*)";
-                return searcher.FindAll().Cast<SearchResult>().Select(r => r.GetDirectoryEntry().Path).ToList();
+                using ( SearchResultCollection results = searcher.FindAll() )
+                    return results.Cast<SearchResult>().Select(r => r.Path).ToList();
             }
         }
         #endregion

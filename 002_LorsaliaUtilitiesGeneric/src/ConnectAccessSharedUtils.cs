@@ -32,7 +32,7 @@ namespace Lorsalia.Utilities.Generic
 
             data += key;
 
-            MD5 md5 = MD5.Create();
+            using MD5 md5 = MD5.Create();
             var bytes = UTF8Encoding.UTF8.GetBytes(data);
             var hash = md5.ComputeHash(bytes);
             StringBuilder sBuilder = new StringBuilder();

@@ -127,7 +127,9 @@ namespace Lorsalia.Utilities.Generic
         public bool WaitForAllProcessesToExit(TimeSpan? timeToWait = null)
         {
             // The completion port is created and tied to the job on the first wait only, then
-            // reused by later waits.
+            // reused by later waits. The lock keeps a second thread that waits at the same time
+            // from making and tying a port of its own.
+            lock (m_PortLock)
             if (m_JobCompletionPortHandle == null)
             {
 
@@ -365,5 +367,6 @@ namespace Lorsalia.Utilities.Generic
         Handle? m_JobHandle;
         Handle? m_JobCompletionPortHandle;
         List<Process> m_Processes = new List<Process>();
+        readonly object m_PortLock = new object();
     }
 }

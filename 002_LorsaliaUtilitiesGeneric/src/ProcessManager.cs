@@ -125,6 +125,10 @@ namespace Lorsalia.Utilities.Generic
             }
             catch
             {
+                if (job == null)
+                {
+                    Job.Dispose();
+                }
                 Job = null;
                 if (!process.HasExited)
                 {
@@ -233,13 +237,14 @@ namespace Lorsalia.Utilities.Generic
                 //Process can exit before we attempt to call this on the process.
                 try
                 {
-                    // A process that exits very fast can make these calls throw. The process is
-                    // then killed, the exception is rethrown, and the outer catch disposes the
-                    // Process object.
+                    // If these calls throw, the process is killed, the exception is rethrown, and
+                    // the outer catch disposes the Process object.
                     if (process.StartInfo.RedirectStandardOutput) { process.BeginOutputReadLine(); }
                     if (process.StartInfo.RedirectStandardError) { process.BeginErrorReadLine(); }
-                    //In some cases a very quick exit happens so the following will throw exceptions
-                    if (!process.HasExited) { process.PriorityClass = priority; }
+                    //In some cases a very quick exit happens so the following will throw exceptions:
+                    //a process that has exited needs no priority, so that failure is ignored
+                    try { if (!process.HasExited) { process.PriorityClass = priority; } }
+                    catch (Exception) when (process.HasExited) { }
                 }
                 catch (Exception)
                 {
@@ -358,6 +363,10 @@ namespace Lorsalia.Utilities.Generic
             {
                 m_Disposed = true;
                 EnsureExited();
+                if (disposing)
+                {
+                    Process.Dispose();
+                }
             }
         }
 

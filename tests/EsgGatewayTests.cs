@@ -3,8 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -29,7 +32,9 @@ namespace IxleTo.Tests
         public EsgGatewayTests()
         {
             Directory.CreateDirectory(m_dir);
-            Openssl("req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -addext subjectAltName=DNS:localhost -days 1 -keyout key.pem -out cert.pem");
+            // A subject of its own gives the trusted file a name of its own, so runs at the same
+            // time do not replace each other's.
+            Openssl($"req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost/O={Path.GetFileName(m_dir)} -addext subjectAltName=DNS:localhost -days 1 -keyout key.pem -out cert.pem");
             Openssl("pkcs12 -export -in cert.pem -inkey key.pem -out gateway.pfx -passout pass:pfx -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             m_certificate = new X509Certificate2(Path.Combine(m_dir, "gateway.pfx"), "pfx");
             string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
@@ -67,7 +72,7 @@ namespace IxleTo.Tests
             gateway.Start(0);
             var echo = new TcpListener(IPAddress.Loopback, 0);
             echo.Start();
-            Task.Run(async () =>
+            Task echoed = Task.Run(async () =>
             {
                 using (TcpClient host = await echo.AcceptTcpClientAsync())
                 {
@@ -111,12 +116,63 @@ namespace IxleTo.Tests
                         Assert.Equal(sent, received);
                     }
                 }
+                // The control hanging up closes the session through the gateway to the host.
+                Assert.True(echoed.Wait(10000), "the host's connection stayed open");
                 Assert.Contains($"login {seen} host=127.0.0.1 port={hostPort}", log.ToString());
             }
             finally
             {
                 gateway.Stop();
                 echo.Stop();
+            }
+        }
+
+        /// <summary>
+        /// A gateway that refuses the WebSocket upgrade, or closes the connection without an
+        /// answer: the upgrade fails, and a read afterwards gives the end of the stream.
+        /// </summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void UpgradeNotAnsweredFailsAndReadsTheEnd(bool refuse)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task server = Task.Run(async () =>
+            {
+                using (TcpClient client = await listener.AcceptTcpClientAsync())
+                using (var tls = new SslStream(client.GetStream()))
+                {
+                    await tls.AuthenticateAsServerAsync(m_certificate, false, SslProtocols.Tls12, false);
+                    var request = new StringBuilder();
+                    var buffer = new byte[4096];
+                    while (!request.ToString().Contains(Environment.NewLine + Environment.NewLine))
+                    {
+                        request.Append(Encoding.UTF8.GetString(buffer, 0, await tls.ReadAsync(buffer, 0, buffer.Length)));
+                    }
+                    if (refuse)
+                    {
+                        byte[] refusal = Encoding.UTF8.GetBytes(string.Join(Environment.NewLine, "HTTP/1.1 403 Forbidden", "Content-Length: 0", "", ""));
+                        await tls.WriteAsync(refusal, 0, refusal.Length);
+                    }
+                }
+            });
+            try
+            {
+                var websocket = new WebSocket("localhost", ((IPEndPoint)listener.LocalEndpoint).Port);
+                websocket.ESGInitConnection();
+                Task upgrade = Task.Run(() => websocket.UpgradeToWebSocketProtocol());
+                Assert.True(Task.WaitAny(new[] { upgrade }, 10000) == 0, "the upgrade hung");
+                Assert.True(upgrade.IsFaulted, "the upgrade did not fail");
+                Task<Tuple<byte[], int>> read = websocket.ReadAsync();
+                Assert.True(read.Wait(10000), "the read hung");
+                Assert.Equal(0, read.Result.Item2);
+                websocket.Dispose();
+                server.Wait();
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }

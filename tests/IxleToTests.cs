@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Windows;
 using Xunit;
 
@@ -138,6 +139,25 @@ namespace IxleTo.Tests
             Assert.Equal("é;x", MsgParser.ReadParam(message, ref position));
             Assert.Equal("", MsgParser.ReadParam(message, ref position));
             Assert.Throws<FormatException>(() => MsgParser.ReadParam(message, ref position));
+        }
+
+        [Theory]
+        [InlineData("hello world", 0, 11, "world", 0, 5, 6)]
+        [InlineData("xxabc", 0, 5, "zab", 1, 2, 2)]
+        [InlineData("xxab", 0, 2, "ab", 0, 2, -1)]
+        public void IndexOfSearchesOnlyTheGivenRanges(string me, int start, int count, string pattern, int patternStart, int patternCount, int expected)
+        {
+            Assert.Equal(expected, Indexing.IndexOf(Encoding.ASCII.GetBytes(me), Encoding.ASCII.GetBytes(pattern), start, count, patternStart, patternCount));
+        }
+
+        [Fact]
+        public void RequestLineIsWrittenWithTheEscapedPath()
+        {
+            var request = new HttpRequest("1.1", "GET", "/", null);
+            byte[] raw = HTTP.Charset.GetBytes(string.Join(Environment.NewLine, "GET /a%20b%3Fc?q=1 HTTP/1.1", "Host: gw.example", "", ""));
+            Assert.Equal(HTTP.ParseStatus.Succeeded, request.Parse(raw, raw.Length, true, out string error));
+            Assert.Equal("/a b?c", request.Path);
+            Assert.StartsWith("GET /a%20b%3Fc?q=1 HTTP/1.1" + Environment.NewLine, request.ToString());
         }
 
         [Fact]

@@ -119,7 +119,8 @@ namespace IxleTo
 
                         Task taskESGStreamRead = Task.Run(() => ReceiveDataOnRDPClient());
                         // This blocks until one direction ends. When the local-client reader
-                        // finishes first, the loop goes back to accepting.
+                        // finishes first, the gateway side is closed and the loop goes back to
+                        // accepting.
                         int res = Task.WaitAny(taskLocalRdpStreamRead, taskESGStreamRead);
                         if (res == 0)
                         {
@@ -128,6 +129,7 @@ namespace IxleTo
                             // finally block then runs Terminate.
                             throw new Exception(" ESG is down "); // If ESG is down we do not need that ESGdatatransfer should await !
                         }
+                        Terminate("LocalClient");
                     }
                     catch (Exception e)
                     {

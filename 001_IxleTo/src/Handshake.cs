@@ -355,9 +355,8 @@ namespace IxleTo
 
         #endregion
         /// <summary>
-        /// Returns true only if status parameter 7 arrived with value 0. Any parse error or login
-        /// error is caught below: it shows a message box and returns the current result, which is
-        /// false unless 7 was already 0.
+        /// Returns true only if status parameter 7 arrived with value 0 and the whole reply parsed.
+        /// Any parse error or login error is caught below: it shows a message box and returns false.
         /// </summary>
         public bool ParseHandshakeMessage(byte []handshake_message, int offset, int count)
         {
@@ -522,7 +521,7 @@ namespace IxleTo
             {
                 Lorsalia.Utilities.Generic.Debugging.VerboseDebugMessage("Cannot connect to Remote Host" + ESGConnection.FullMessage(ex));
                 MessageBox.Show(" Cannot connect to Remote Host" + '\n' + ESGConnection.FullMessage(ex), "IxleTo", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return handshakeOk;
+                return false;
 
             }
             return handshakeOk;
@@ -617,12 +616,11 @@ namespace IxleTo
             public override string Serialize(HandshakeErrorCode code)
             {
                 string val_str = string.Empty;
-                // With these character-code values, only Server passes this test. 'B' & 'S' is 66
-                // and 'C' & 'S' is 67, and neither equals 83. Any other parameter serializes as an
-                // empty value.
+                // The role values are character codes, not flags, so Both is tested by name.
+                // A Client parameter serializes as an empty value.
                 if (Got &&
-                    ((Role & HandshakeParamRole.Server) ==
-                        HandshakeParamRole.Server))
+                    (Role == HandshakeParamRole.Server ||
+                        Role == HandshakeParamRole.Both))
                 {
                     val_str = Val.ToString();
                 }

@@ -237,7 +237,8 @@ namespace IxleTo
         public override string ToString()
         {
             // Header order follows Hashtable enumeration, which is not the received order.
-            string line = Method + " " + Path + (string.IsNullOrEmpty(Query) ? string.Empty : "?" + Query) + " HTTP/" + ProtocolVersion.ToString();
+            // The path was unescaped by Parse, so it is escaped again for the request line.
+            string line = Method + " " + Uri.EscapeUriString(Path).Replace("?", "%3F").Replace("#", "%23") + (string.IsNullOrEmpty(Query) ? string.Empty : "?" + Query) + " HTTP/" + ProtocolVersion.ToString();
             foreach (DictionaryEntry di in Headers)
             {
                 line += Environment.NewLine + di.Key + ": " + di.Value;

@@ -43,9 +43,7 @@ namespace IxleTo
             // Same array and same start means an immediate match at that start.
             if (me == to_be_found && my_start_index == to_be_found_start_index && my_count >= to_be_found_count)
                 return my_start_index;
-            // This takes to_be_found[0], not the element at to_be_found_start_index, and the
-            // compare pointer below is likewise based at index 1.
-            byte to_be_found_1st_byte = to_be_found[0];
+            byte to_be_found_1st_byte = to_be_found[to_be_found_start_index];
             // it's 1 above others since we've already found it, at least at position to_be_found_start_index
             to_be_found_start_index++;
             to_be_found_count--;
@@ -53,9 +51,9 @@ namespace IxleTo
             fixed (byte* pme = me, p_to_be_found = to_be_found)
             {
                 byte* p = pme;
-                byte* p_to_be_found_reconstructed = p_to_be_found + 1; // we already know there's a match at position 0
+                byte* p_to_be_found_reconstructed = p_to_be_found + to_be_found_start_index; // we already know there's a match at the first position
                 int i, j;
-                int me_length = me.Length;
+                int me_length = my_start_index + my_count;
                 do
                 {
                     // use loops to find the first byte match
@@ -74,9 +72,7 @@ namespace IxleTo
                     }
 
                     my_start_index = i + 1;
-                    // After each candidate the remaining count is measured from the whole array
-                    // length, not the caller's count.
-                    my_count = me.Length - my_start_index;
+                    my_count = me_length - my_start_index;
                     if (my_count < to_be_found_count)
                         return NOT_FOUND;
                     p = pme + i + 1;

@@ -278,6 +278,9 @@ namespace IxleTo
                     {
                         int readCount = await sslStream.ReadAsync(m_WebSocketbuffer, offset, m_WebSocketbuffer.Length - offset);
                         Debugging.VerboseDebugMessage(string.Format("ReceiveDataOnWebsocket after m_clientWebSocket ReceiveAsync from {0}", readCount));
+                        // A zero-byte read means the gateway closed the connection.
+                        if (readCount == 0)
+                            return new Tuple<byte[], int>(null, 0);
                         count += readCount; 
                         offset += readCount;
                     } catch (System.IO.IOException) {
@@ -389,7 +392,7 @@ namespace IxleTo
             try
             {
                 await sslStream.WriteAsync(buffer.m_buffer, offset, tosend);
-            } catch (Exception ex) { Console.WriteLine(ex.Message.ToString() + " in writing handshake message to ESG server"); }
+            } catch (Exception ex) { Console.WriteLine(ex.Message.ToString() + " in writing handshake message to ESG server"); throw; }
 
 
             try
@@ -455,6 +458,7 @@ namespace IxleTo
                     } catch (Exception e)
                     {
                         Console.WriteLine("Exception: {0}", e.Message);
+                        throw;
                     }
 
                     try
@@ -494,7 +498,7 @@ namespace IxleTo
                     } catch (Exception e)
                     {
                         Console.WriteLine("exception inner " + e.Message.ToString() );
-                        return;
+                        throw;
                     }
                 }
 
@@ -502,6 +506,7 @@ namespace IxleTo
 
             }  catch (Exception ex){
                 Console.WriteLine("exception outer " + ex.Message.ToString());
+                throw;
             }
 
             }
@@ -526,6 +531,12 @@ namespace IxleTo
 
                 m_disposed = true;
             }
+
+            try
+            {
+                sslStream.Dispose();
+            }
+            catch { }
 
             try
             {

@@ -95,6 +95,9 @@ namespace IxleTo
             bool secured,
             out string error)
         {
+            // The headers this object was built with are dropped, so that only what the server
+            // sent is checked below.
+            clear();
             // Base parse errors are returned unchanged, with the base error text.
             HTTP.ParseStatus retcode = base.Parse(handshake_request, handshake_request_len, secured, out error);
             if (retcode != HTTP.ParseStatus.Succeeded)

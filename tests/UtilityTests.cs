@@ -6,6 +6,10 @@ using System.Threading;
 using Lorsalia.Utilities.Generic;
 using Xunit;
 
+// The trace test listens to the process-wide Trace, which the gateway tests also write to, so the
+// test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IxleTo.Tests
 {
     public class UtilityTests

@@ -1,5 +1,5 @@
 // A small stand-in for the gateway server (ESG), written from what IxleTo sends and expects
-// (001_IxleTo/src/WebSocket.cs, ESGConnection.cs, Handshake.cs): the real gateway can't be had here.
+// (IxleTo/src/WebSocket.cs, ESGConnection.cs, Handshake.cs): the real gateway can't be had here.
 // TLS, the WebSocket upgrade, the login frame and its reply, then a relay to the host the login names.
 using System;
 using System.Collections.Generic;

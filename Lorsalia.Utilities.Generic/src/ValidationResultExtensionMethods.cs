@@ -18,7 +18,7 @@ namespace Lorsalia.Utilities.Generic
         {
             if (info == null)
             {
-                Add(validationResult, problemMessageErrorType, propertySetKey, translatableMessage, (string)null, (string)null);
+                Add(validationResult, problemMessageErrorType, propertySetKey, translatableMessage, null, null);
             }
             else
             {

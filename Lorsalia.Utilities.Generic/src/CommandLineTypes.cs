@@ -60,9 +60,7 @@ namespace Lorsalia.Utilities.Generic
         /// </summary>
         public T GetOptionValue<T>(string name)
         {
-            var opt = Lookup(name);
-
-            return (T)opt.Value;
+            return (T)Lookup(name).Value;
         }
 
         /// <summary>
@@ -300,9 +298,9 @@ namespace Lorsalia.Utilities.Generic
             set { base.Value = value; }
         }
 
-        public static implicit operator T(CommandLineOption<T> obj)
+        public static implicit operator T(CommandLineOption<T> option)
         {
-            return obj.Value;
+            return option.Value;
         }
 
         internal CommandLineOption(string name, T defaultValue, string description, CommandOptionFlag flags = CommandOptionFlag.None)

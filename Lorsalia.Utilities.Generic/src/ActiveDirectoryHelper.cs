@@ -492,11 +492,11 @@ namespace Lorsalia.Utilities.Generic
                 UserPrincipal up;
                 // A UPN is used as given. Otherwise the lower-cased prefix and the SAM name are
                 // rejoined as "prefix\sam".
-                string un = principalName ?? netBiosDomainOrMachineName + "\\" + samAccountName;
+                string loginName = principalName ?? netBiosDomainOrMachineName + "\\" + samAccountName;
                 var ad = ActiveDirectorySet.GetHelper(helper.m_PrincipalContext);
                 try
                 { 
-                    ad.Authenticate(un, password, returnGroups: false, up: out up,
+                    ad.Authenticate(loginName, password, returnGroups: false, up: out up,
                                             allowImplicitPrincipalName: allowImplicitPrincipalName);
                 }
                 finally
@@ -610,18 +610,18 @@ namespace Lorsalia.Utilities.Generic
         {
             // The group is named at construction. As with CreateAccount, the caller owns the
             // returned principal.
-            var acct = new GroupPrincipal(m_PrincipalContext, groupName);
+            var group = new GroupPrincipal(m_PrincipalContext, groupName);
             try
             {
-                acct.Description = description;
-                acct.GroupScope = groupScope;
-                acct.IsSecurityGroup = securityGroup;
-                acct.Save();
-                return acct;
+                group.Description = description;
+                group.GroupScope = groupScope;
+                group.IsSecurityGroup = securityGroup;
+                group.Save();
+                return group;
             }
             catch
             {
-                acct.Dispose();
+                group.Dispose();
                 throw;
             }
         }
@@ -891,18 +891,18 @@ namespace Lorsalia.Utilities.Generic
             if ( propertiesToLoad != null )
                 foreach ( string p in propertiesToLoad )
                     props.Add(p);
-            using ( var r = new DirectorySearcher("", props.ToArray()) )
+            using ( var searcher = new DirectorySearcher("", props.ToArray()) )
             {
                 switch ( searchFor )
                 {
                     case ActiveDirectoryHelper.SearchFor.Users:
-                        r.AddToFilter(c_objectClassPropertyName, "user", "=");
+                        searcher.AddToFilter(c_objectClassPropertyName, "user", "=");
                         break;
                     case ActiveDirectoryHelper.SearchFor.Groups:
-                        r.AddToFilter(c_objectClassPropertyName, "group", "=");
+                        searcher.AddToFilter(c_objectClassPropertyName, "group", "=");
                         break;
                     case ActiveDirectoryHelper.SearchFor.UsersAndGroups:
-                        r.AddToFilter(new ActiveDirectoryHelper.OR_FilterItem()
+                        searcher.AddToFilter(new ActiveDirectoryHelper.OR_FilterItem()
                         {
                             FilterItems = new ActiveDirectoryHelper.FilterItem[]{new ActiveDirectoryHelper.FilterItem(){
                             PropertyName = ActiveDirectoryHelper.c_objectClassPropertyName, PropertyValue = "user"},
@@ -912,18 +912,17 @@ namespace Lorsalia.Utilities.Generic
                         break;
                 }
                 //No computer accounts
-                string newFilter = "(&(!(" + c_objectClassPropertyName + "=computer))" + r.Filter + ")";
                 // Computer accounts also carry objectClass=user in Active Directory, so without
                 // this NOT term a Users search would also return machines. It wraps the class
                 // filter built so far in an outer AND. The like-value and additional filters are
                 // added only after this point.
-                r.Filter = newFilter;
+                searcher.Filter = "(&(!(" + c_objectClassPropertyName + "=computer))" + searcher.Filter + ")";
 
                 if ( likeValue != null )
                 {
                     // The converted pattern is matched against either sAMAccountName or cn.
                     likeValue = SearchExpresionUtilities.ToActiveDirectoryLike(likeValue);
-                    r.AddToFilter(new ActiveDirectoryHelper.OR_FilterItem()
+                    searcher.AddToFilter(new ActiveDirectoryHelper.OR_FilterItem()
                     {
                         FilterItems = new ActiveDirectoryHelper.FilterItem[]{new ActiveDirectoryHelper.FilterItem(){
                             PropertyName = c_sAMAccountNamePropertyName, PropertyValue = likeValue},
@@ -934,31 +933,31 @@ namespace Lorsalia.Utilities.Generic
 
                 if ( additionalFilters != null )
                     foreach ( var additionalFilter in additionalFilters )
-                        r.AddToFilter(additionalFilter);
+                        searcher.AddToFilter(additionalFilter);
 
                 if ( maxReturnValues > 1000 )
                     maxReturnValues = -1;
                 switch ( maxReturnValues )
                 {
                     case (int)HowMany.One:
-                        r.SizeLimit = 1;
+                        searcher.SizeLimit = 1;
                         break;
                     case (int)HowMany.All:
                         // PageSize turns on paged retrieval, so All is not cut off at the server's
                         // per-query result limit. SizeLimit stays at its default, which is no
                         // client limit.
-                        r.PageSize = 1000;
+                        searcher.PageSize = 1000;
                         break;
                     case (int)HowMany.Default:
                         // A SizeLimit of 0 leaves the cap to the server's own limit.
-                        r.SizeLimit = 0;
+                        searcher.SizeLimit = 0;
                         break;
                     default:
                         // The values 2 to 1000 become an explicit client-side cap.
-                        r.SizeLimit = maxReturnValues;
+                        searcher.SizeLimit = maxReturnValues;
                         break;
                 }
-                return Search(r);
+                return Search(searcher);
             }
         }
 

@@ -84,7 +84,7 @@ namespace Lorsalia.Utilities.Generic {
       return (arg.StartsWith("/") || arg.StartsWith("-")) && !arg.StartsWith("//");
     }
 
-    IList<string> ParseOptions(IList<string> args, CommandDescription desc, Action<string> errorHander) {
+    IList<string> ParseOptions(IList<string> args, CommandDescription desc, Action<string> errorHandler) {
       // Values and Specified flags are reset first so a reused CommandDescription does not keep
       // results from an earlier parse.
       foreach (var opt in desc.Options) {
@@ -129,13 +129,13 @@ namespace Lorsalia.Utilities.Generic {
         if (matches.Count() > 1) { // You are allowed to use unique abbreviations but you cant abbreviate and so it matches multiple things
           matches = matches.Where(op => StringUtilities.EqualsInvariantIgnoreCase(op.OptionName, TurnOn ? cmd : boolCmd)).ToList();
           if (!matches.Any()) { 
-            errorHander($"Ambiguous option: '{args[n]}'");
+            errorHandler($"Ambiguous option: '{args[n]}'");
             return null;
           }
         }
         if (!matches.Any()) {
           var opts = ListUtilities.ConcatenateToString(desc.Options.Where(o1 => o1.OptionName != null).Select(o1 => "/" + o1.OptionName).OrderBy(a => a), ", ");
-          errorHander($"Unrecognized option: '{args[n]}'.  Valid options for '{desc.Name}':\r\n{StringUtilities.WordWrap(opts, 0, 4)}");
+          errorHandler($"Unrecognized option: '{args[n]}'.  Valid options for '{desc.Name}':\r\n{StringUtilities.WordWrap(opts, 0, 4)}");
           return null;
         }
         var opt = matches.First();
@@ -143,12 +143,12 @@ namespace Lorsalia.Utilities.Generic {
           opt.Value = TurnOn;
         } else {
           if (!hasValueToRead) {
-            errorHander($"'{args[n]}' requires an argument");
+            errorHandler($"'{args[n]}' requires an argument");
             return null;
           }
           if (opt.OptionType == typeof(Int32)) {
             if (!Int32.TryParse(nxt, out Int32 r)) {
-              errorHander($"Cannot parse '{nxt}' as an integer");
+              errorHandler($"Cannot parse '{nxt}' as an integer");
               return null;
             }
             n++;
@@ -156,7 +156,7 @@ namespace Lorsalia.Utilities.Generic {
           }
           else if (opt.OptionType == typeof(Int64)) {
             if (!Int64.TryParse(nxt, out Int64 r)) {
-              errorHander($"Cannot parse '{nxt}' as a long");
+              errorHandler($"Cannot parse '{nxt}' as a long");
               return null;
             }
             n++;
@@ -164,7 +164,7 @@ namespace Lorsalia.Utilities.Generic {
           }
           else if (opt.OptionType == typeof(Double)) {
             if (!Double.TryParse(nxt, out Double r)) {
-              errorHander($"Cannot parse '{nxt}' as a double");
+              errorHandler($"Cannot parse '{nxt}' as a double");
               return null;
             }
             n++;
@@ -172,7 +172,7 @@ namespace Lorsalia.Utilities.Generic {
           }
           else if (opt.OptionType == typeof(TimeSpan)) {
             if (!TimeSpan.TryParse(nxt, out TimeSpan r)) {
-              errorHander($"Cannot parse '{nxt}' as a TimeSpan");
+              errorHandler($"Cannot parse '{nxt}' as a TimeSpan");
               return null;
             }
             n++;
@@ -180,7 +180,7 @@ namespace Lorsalia.Utilities.Generic {
           }
           else if (opt.OptionType == typeof(DateTime)) {
             if (!DateTime.TryParse(nxt, out DateTime r)) {
-              errorHander($"Cannot parse '{nxt}' as a DateTime");
+              errorHandler($"Cannot parse '{nxt}' as a DateTime");
               return null;
             }
             n++;
@@ -196,7 +196,7 @@ namespace Lorsalia.Utilities.Generic {
           }
           else if (opt.OptionType == typeof(Guid)) {
             if (!Guid.TryParse(nxt, out Guid r)) {
-              errorHander($"Cannot parse '{nxt}' as a Guid");
+              errorHandler($"Cannot parse '{nxt}' as a Guid");
               return null;
             }
             n++;
@@ -206,7 +206,7 @@ namespace Lorsalia.Utilities.Generic {
             try {
               opt.Value = Enum.Parse(opt.OptionType, nxt, true);
             } catch {
-              errorHander($"'{nxt}' is not a valid {opt.OptionType.Name}.  Members are {string.Join(", ", System.Enum.GetNames(opt.OptionType))}");
+              errorHandler($"'{nxt}' is not a valid {opt.OptionType.Name}.  Members are {string.Join(", ", System.Enum.GetNames(opt.OptionType))}");
               return null;
             }
             n++;
@@ -225,11 +225,11 @@ namespace Lorsalia.Utilities.Generic {
       // Missing required options or blank values report through the handler but do not return
       // null, so the argument count check still runs and can add more messages.
       if (missingRequired.Any()) {
-        errorHander(String.Format("Missing required option(s): /{0}", String.Join(", /", missingRequired.Select(c => c.OptionName).ToArray())));
+        errorHandler(String.Format("Missing required option(s): /{0}", String.Join(", /", missingRequired.Select(c => c.OptionName).ToArray())));
       }
       var missingValue = desc.Options.Where(o => o.Flags.HasFlag(CommandOptionFlag.CannotBeBlank) && MissingValue(o));
       if (missingValue.Any()) {
-        errorHander(String.Format("Missing values(s): /{0}", String.Join(", /", missingValue.Select(c => c.OptionName).ToArray())));
+        errorHandler(String.Format("Missing values(s): /{0}", String.Join(", /", missingValue.Select(c => c.OptionName).ToArray())));
       }
       // n now points past the last switch and its value, so Skip(n) leaves only the positional
       // arguments.
@@ -239,7 +239,7 @@ namespace Lorsalia.Utilities.Generic {
       }
       if (desc.SubCommands?.Any() ?? false) {
         if (!unexpandedRemaining.Any() || !desc.SubCommands.Any(sc => StringUtilities.EqualsInvariantIgnoreCase(sc, unexpandedRemaining.First()))) {
-          errorHander($"'{desc.Name}' expects one of the following subcommands: {ListUtilities.CslString(desc.SubCommands)}");
+          errorHandler($"'{desc.Name}' expects one of the following subcommands: {ListUtilities.CslString(desc.SubCommands)}");
           return null;
         }
       } 
@@ -255,7 +255,7 @@ namespace Lorsalia.Utilities.Generic {
           }
           String[] matches = Directory.GetFiles(path, fileType, SearchOption.TopDirectoryOnly);
           if (matches.Length == 0) {
-            errorHander(String.Format("{0} does not match any files", arg));
+            errorHandler(String.Format("{0} does not match any files", arg));
           }
           remaining.AddRange(matches);
         }
@@ -267,15 +267,15 @@ namespace Lorsalia.Utilities.Generic {
       // exact count; the message wording follows those cases.
       if (desc.MinArgs > remaining.Count || remaining.Count > desc.MaxArgs) {
         if (desc.MaxArgs == 0) {
-          errorHander(String.Format("No additional arguments allowed but have {0}.", remaining.Count));
+          errorHandler(String.Format("No additional arguments allowed but have {0}.", remaining.Count));
         }
         else if (desc.MaxArgs == Int32.MaxValue) {
-          errorHander(String.Format("Expect at least {0} arguments but only have {1}.", desc.MinArgs, remaining.Count));
+          errorHandler(String.Format("Expect at least {0} arguments but only have {1}.", desc.MinArgs, remaining.Count));
         }
         else if (desc.MaxArgs == desc.MinArgs) {
-          errorHander(String.Format("Expect to have {0} arguments but have {1}.", desc.MinArgs, remaining.Count));
+          errorHandler(String.Format("Expect to have {0} arguments but have {1}.", desc.MinArgs, remaining.Count));
         } else {
-          errorHander(String.Format("Expect from {0} to {1} arguments but have {2}.", desc.MinArgs, desc.MaxArgs, remaining.Count));
+          errorHandler(String.Format("Expect from {0} to {1} arguments but have {2}.", desc.MinArgs, desc.MaxArgs, remaining.Count));
         }
       }
       return remaining;
@@ -369,9 +369,9 @@ namespace Lorsalia.Utilities.Generic {
     /// group and opens a new one, all inside one group named after the executable.
     /// </summary>
     void CommandXML(IEnumerable<CommandDescription> Commands) {
-      string space = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location);
+      string executableName = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location);
       bool groupStarted = false;
-      Output.WriteLine("<CommandGroup title=\"{0}\">", space);
+      Output.WriteLine("<CommandGroup title=\"{0}\">", executableName);
       foreach (CommandDescription c in Commands) {
         if (c.IsLabel) {
           if (groupStarted) {
@@ -381,7 +381,7 @@ namespace Lorsalia.Utilities.Generic {
           groupStarted = true;
         }
         else {
-          Output.WriteLine("<Command title=\"{0}\" command=\"{1} {0}\" enter=\"false\" />", c.Name, space);
+          Output.WriteLine("<Command title=\"{0}\" command=\"{1} {0}\" enter=\"false\" />", c.Name, executableName);
         }
       }
       if (groupStarted) {
@@ -510,8 +510,8 @@ namespace Lorsalia.Utilities.Generic {
             }
             continue;
           }
-          var thisOption = opt as CommandLineOption<List<string>>;
-          if (thisOption != null) {
+          var listOption = opt as CommandLineOption<List<string>>;
+          if (listOption != null) {
             args.Add("/" + opt.OptionName);
             var lst = (List<string>)opt.Value;
             if (lst != null && lst.Any()) {
@@ -523,8 +523,7 @@ namespace Lorsalia.Utilities.Generic {
             continue;
           }
           args.Add("/" + opt.OptionName);
-          String val = opt.Value?.ToString() ?? "";
-          args.Add(val);
+          args.Add(opt.Value?.ToString() ?? "");
         }
       }
       return args;
@@ -679,23 +678,23 @@ namespace Lorsalia.Utilities.Generic {
           n = m + 1;
         }
         else {
-          int i = cmdLine.IndexOf(' ', n + 1);
-          int j = cmdLine.IndexOf('\t', n + 1);
+          int spaceIndex = cmdLine.IndexOf(' ', n + 1);
+          int tabIndex = cmdLine.IndexOf('\t', n + 1);
           // A quoted argument is taken up to the next quote with no escape handling, so "a""b"
           // gives two arguments, a and b; an unquoted one ends at the first space or tab after its
           // start.
-          int err;
+          int argumentEnd;
           // When only one of space or tab was found, the other index is -1, so Math.Max picks the
           // one that was found; with both found the nearer wins, and with neither the argument
           // runs to the end.
-          if (j == -1 && i == -1)
-            err = cmdLine.Length;
-          else if (j == -1 || i == -1)
-            err = Math.Max(j, i);
+          if (tabIndex == -1 && spaceIndex == -1)
+            argumentEnd = cmdLine.Length;
+          else if (tabIndex == -1 || spaceIndex == -1)
+            argumentEnd = Math.Max(tabIndex, spaceIndex);
           else
-            err = Math.Min(i, j);
-          args.Add(cmdLine.Substring(n, err - n));
-          n = err;
+            argumentEnd = Math.Min(spaceIndex, tabIndex);
+          args.Add(cmdLine.Substring(n, argumentEnd - n));
+          n = argumentEnd;
         }
       }
       return args;

@@ -235,9 +235,8 @@ namespace Lorsalia.Utilities.Generic
             }
             else
             {
-                foreach (var _item in list)
+                foreach (var item in list)
                 {
-                    var item = _item;
                     if (item != null)
                     {
                         newList.Add(InnerType.DeepCopy(item));
@@ -246,7 +245,7 @@ namespace Lorsalia.Utilities.Generic
                     {
                         // Null items are kept in place so the copy has the same length and order
                         // as the source.
-                        newList.Add((object)null);
+                        newList.Add(null);
                     }
                 }
             }

@@ -47,7 +47,7 @@ namespace Lorsalia.Utilities.Generic
                 defaultlangtable = new Dictionary<string, string>();
                 m_Translations[DEFAULT_LANGUAGE] = defaultlangtable;
             }
-            Dictionary<string, LogMessageInfo> newvalue = new Dictionary<string, LogMessageInfo>();
+            Dictionary<string, LogMessageInfo> messageInfos = new Dictionary<string, LogMessageInfo>();
             foreach (string file in files)
             {
                 XElement descriptors = XDocumentUtilities.LoadWithValidation(file, SchemaFile).Element("TranslatableMessageGroups");
@@ -77,12 +77,12 @@ namespace Lorsalia.Utilities.Generic
                             Parameters = XDocumentUtilities.AttributeValue(translatableMessage, "parameters", "")
                         };
                         int lineNumber = ((System.Xml.IXmlLineInfo)translatableMessage).HasLineInfo() ? ((System.Xml.IXmlLineInfo)translatableMessage).LineNumber : -1;
-                        Debugging.AlwaysAssertNoStack(UtilityError.DuplicateEntriesForAt, !newvalue.ContainsKey(msginfo.DescriptorName), msginfo.DescriptorName, file + ":" + lineNumber);
-                        newvalue.Add(msginfo.DescriptorName, msginfo);
+                        Debugging.AlwaysAssertNoStack(UtilityError.DuplicateEntriesForAt, !messageInfos.ContainsKey(msginfo.DescriptorName), msginfo.DescriptorName, file + ":" + lineNumber);
+                        messageInfos.Add(msginfo.DescriptorName, msginfo);
                     }
                 }
             }
-            m_Info = newvalue;
+            m_Info = messageInfos;
         }
 
         public void LoadTranslatedFiles(IEnumerable<string> files)
@@ -135,15 +135,15 @@ namespace Lorsalia.Utilities.Generic
 
         public bool ReturnLabels { get; set; }
         public bool MarkText { get; set; }
-        public string TranslateWithoutRender(string langId, string stringId, bool returnStringIdIfNotFound = false, bool throwIfLanguageIfNotFound = true, bool preserveNonTranlatable = false)
+        public string TranslateWithoutRender(string langId, string stringId, bool returnStringIdIfNotFound = false, bool throwIfLanguageNotFound = true, bool preserveNonTranslatable = false)
         {
-            Dictionary<string, string> translationtable = GetTranslationTable(langId, throwIfLanguageIfNotFound);
+            Dictionary<string, string> translationtable = GetTranslationTable(langId, throwIfLanguageNotFound);
             string text;
             if (!translationtable.TryGetValue(stringId, out text))
             {
                 if (!m_Translations[DEFAULT_LANGUAGE].TryGetValue(stringId, out text))
                 {
-                    if (preserveNonTranlatable)
+                    if (preserveNonTranslatable)
                     {
                         text = stringId;
                     }
@@ -216,8 +216,8 @@ namespace Lorsalia.Utilities.Generic
 
         public bool DeepCompare(object compareTo)
         {
-            var c = compareTo as TranslationDatabase;
-            return DeepCompareUtils.Result(c != null && (c == this || DeepCompareUtils.DeepCompare(m_Translations, c.m_Translations)));
+            var other = compareTo as TranslationDatabase;
+            return DeepCompareUtils.Result(other != null && (other == this || DeepCompareUtils.DeepCompare(m_Translations, other.m_Translations)));
         }
 
         public string CurrentLanguage
@@ -236,7 +236,7 @@ namespace Lorsalia.Utilities.Generic
         public string this[LogMessageDescriptor desc] => this[desc.Name];
 
         public string Render(string languageId, TranslatableMessage translatableMessage) => Render(languageId, translatableMessage.LogMessageDescriptorName, translatableMessage.M1, translatableMessage.M2, translatableMessage.M3);
-        public string RenderEx(bool preserverNonTranslatable, string languageId, TranslatableMessage translatableMessage) => RenderEx(preserverNonTranslatable, languageId, translatableMessage.LogMessageDescriptorName, translatableMessage.M1, translatableMessage.M2, translatableMessage.M3);
+        public string RenderEx(bool preserveNonTranslatable, string languageId, TranslatableMessage translatableMessage) => RenderEx(preserveNonTranslatable, languageId, translatableMessage.LogMessageDescriptorName, translatableMessage.M1, translatableMessage.M2, translatableMessage.M3);
         public string Render(string languageId, ISupportsTranslatableMessage message)
         {
             DebuggingNoTranslate.AlwaysAssertArgNotNull(message, "Message is null");
@@ -255,27 +255,27 @@ namespace Lorsalia.Utilities.Generic
 
         public string Render(string languageId, string messageId, object p1 = null, object p2 = null, object p3 = null) => RenderEx(false, languageId, messageId, p1, p2, p3);
 
-        public string RenderEx(bool preserverNonTranslatable, string languageId, string messageId, object p1 = null, object p2 = null, object p3 = null)
+        public string RenderEx(bool preserveNonTranslatable, string languageId, string messageId, object p1 = null, object p2 = null, object p3 = null)
         {
             string format = null;
             try
             {
-                string result = TranslateWithoutRender(languageId, messageId, returnStringIdIfNotFound: true, throwIfLanguageIfNotFound: false, preserveNonTranlatable: preserverNonTranslatable);
+                string result = TranslateWithoutRender(languageId, messageId, returnStringIdIfNotFound: true, throwIfLanguageNotFound: false, preserveNonTranslatable: preserveNonTranslatable);
                 format = result;
                 if (result.Contains("{0:T}"))
                 {
                     result = result.Replace("{0:T}", "{0}");
-                    p1 = p1 is string && !string.IsNullOrWhiteSpace((string)p1) ? TranslateWithoutRender(languageId, (string)p1, returnStringIdIfNotFound: true, throwIfLanguageIfNotFound: false, preserveNonTranlatable: preserverNonTranslatable) : "";
+                    p1 = p1 is string && !string.IsNullOrWhiteSpace((string)p1) ? TranslateWithoutRender(languageId, (string)p1, returnStringIdIfNotFound: true, throwIfLanguageNotFound: false, preserveNonTranslatable: preserveNonTranslatable) : "";
                 }
                 if (result.Contains("{1:T}"))
                 {
                     result = result.Replace("{1:T}", "{1}");
-                    p2 = p2 is string && !string.IsNullOrWhiteSpace((string)p2) ? TranslateWithoutRender(languageId, (string)p2, returnStringIdIfNotFound: true, throwIfLanguageIfNotFound: false, preserveNonTranlatable: preserverNonTranslatable) : "";
+                    p2 = p2 is string && !string.IsNullOrWhiteSpace((string)p2) ? TranslateWithoutRender(languageId, (string)p2, returnStringIdIfNotFound: true, throwIfLanguageNotFound: false, preserveNonTranslatable: preserveNonTranslatable) : "";
                 }
                 if (result.Contains("{2:T}"))
                 {
                     result = result.Replace("{2:T}", "{2}");
-                    p3 = p3 is string && !string.IsNullOrWhiteSpace((string)p3) ? TranslateWithoutRender(languageId, (string)p3, returnStringIdIfNotFound: true, throwIfLanguageIfNotFound: false, preserveNonTranlatable: preserverNonTranslatable) : "";
+                    p3 = p3 is string && !string.IsNullOrWhiteSpace((string)p3) ? TranslateWithoutRender(languageId, (string)p3, returnStringIdIfNotFound: true, throwIfLanguageNotFound: false, preserveNonTranslatable: preserveNonTranslatable) : "";
                 }
 
                 return string.Format(result, p1, p2, p3);
@@ -300,10 +300,10 @@ namespace Lorsalia.Utilities.Generic
         public static string Render(Exception exception, TranslationDatabase translationDatabase = null, string languageId = DEFAULT_LANGUAGE, bool includeStackTrace = true)
         {
             {
-                ISupportsTranslatableMessage tex = exception as ISupportsTranslatableMessage;
-                if (tex != null && tex.TranslatableMessage != null && FindTranslationDatabase(ref translationDatabase))
+                ISupportsTranslatableMessage translatable = exception as ISupportsTranslatableMessage;
+                if (translatable != null && translatable.TranslatableMessage != null && FindTranslationDatabase(ref translationDatabase))
                 {
-                    string res = translationDatabase.Render(languageId, tex.TranslatableMessage);
+                    string res = translationDatabase.Render(languageId, translatable.TranslatableMessage);
                     if (includeStackTrace && !(exception is ApplicationExceptionNoStack))
                     {
                         res += Environment.NewLine + exception.StackTrace;

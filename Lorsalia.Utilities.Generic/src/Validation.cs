@@ -46,15 +46,15 @@ namespace Lorsalia.Utilities.Generic
 				Type type = Type.GetType(m_Validator, false);
 				Debugging.AlwaysAssert(UtilityError.CannotFindCustomValidator, type != null, m_Validator);
 
-				object temp = null;
+				object validatorInstance = null;
 				try {
 					// A custom validator needs a public parameterless constructor.
-					temp = Activator.CreateInstance(type);
+					validatorInstance = Activator.CreateInstance(type);
 				}
 				catch(Exception e) {
 					Debugging.AlwaysAssert(UtilityError.CannotDefaultConstruct, false, type.Name, e.Message);
 				}
-				m_Handler = temp as IPropertySetValidator;
+				m_Handler = validatorInstance as IPropertySetValidator;
 				Debugging.AlwaysAssert(UtilityError.DoesNotImplementIpropertysetvalidator, m_Handler != null, type.Name);
 			} else {
 				if(!s_Validators.TryGetValue(m_ValidationType, out m_Handler))
@@ -96,11 +96,11 @@ namespace Lorsalia.Utilities.Generic
 			if(variableListFn != null)
 				values = variableListFn(propertyDefinition);
 
-			PropertyValue lpv = propertySet.GetLocalPropertyValue(propertyDefinition, false);
+			PropertyValue localPropertyValue = propertySet.GetLocalPropertyValue(propertyDefinition, false);
 			// A formula or variable reference is checked first. If it is bad, checking stops,
 			// because the computed value below could not be relied on.
-			if(lpv.ComputeBy == PropertyComputation.Formula) {
-				string formula = (string)lpv.LocalValue;
+			if(localPropertyValue.ComputeBy == PropertyComputation.Formula) {
+				string formula = (string)localPropertyValue.LocalValue;
 				if(string.IsNullOrWhiteSpace(formula)) {
 					validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, TranslatableMessage.Create(ValidationErrors.BlankNotAllowed), sourceType, sourceId);
 					return;
@@ -110,9 +110,9 @@ namespace Lorsalia.Utilities.Generic
 					validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, msg, sourceType, sourceId);
 					return;
 				}
-			} else if(lpv.ComputeBy == PropertyComputation.Variable) {
-				if(!propertyDefinition.VariableNames.Contains((string)lpv.LocalValue)) {
-					validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, TranslatableMessage.Create(ValidationErrors.UndefinedVariableName, (string)lpv.LocalValue, (propertyDefinition.VariableNames).CslString()), sourceType, sourceId);
+			} else if(localPropertyValue.ComputeBy == PropertyComputation.Variable) {
+				if(!propertyDefinition.VariableNames.Contains((string)localPropertyValue.LocalValue)) {
+					validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, TranslatableMessage.Create(ValidationErrors.UndefinedVariableName, (string)localPropertyValue.LocalValue, (propertyDefinition.VariableNames).CslString()), sourceType, sourceId);
 					return;
 				}
 			}
@@ -139,12 +139,12 @@ namespace Lorsalia.Utilities.Generic
 					if(conditionInverted)
 						blankAllowed = !blankAllowed;
 				}
-				string s = (string)value;
+				string text = (string)value;
 				// A blank value that is allowed skips the handler entirely, so handlers never see
 				// blank input when blanks are permitted.
-				if(blankAllowed && string.IsNullOrWhiteSpace(s))
+				if(blankAllowed && string.IsNullOrWhiteSpace(text))
 					return;
-				if(!blankAllowed && string.IsNullOrWhiteSpace(s)) {
+				if(!blankAllowed && string.IsNullOrWhiteSpace(text)) {
 					if(conditionallyBlankAllowedProperty == null) {
 						validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, TranslatableMessage.Create(ValidationErrors.BlankNotAllowed), sourceType, sourceId);
 						return;
@@ -164,20 +164,20 @@ namespace Lorsalia.Utilities.Generic
 					// An empty string with a minimum count of zero is skipped, so zero values are
 					// accepted. With a nonzero minimum, splitting "" yields one piece, which the
 					// blank check then reports.
-					if(!string.IsNullOrEmpty(s) || m_MinNumberValues != 0) {
+					if(!string.IsNullOrEmpty(text) || m_MinNumberValues != 0) {
 						// The separator is used as a regular expression, not a literal. For
 						// example, "a, b" split on ",\s*" gives two pieces.
-						string[] strings = Regex.Split(s, m_ValueSeparator);
+						string[] pieces = Regex.Split(text, m_ValueSeparator);
 						// The count problem is added, but checking carries on, so each piece can
 						// still report its own problems.
-						if(strings.Length < m_MinNumberValues || m_MaxNumberValues < strings.Length) {
-							validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, TranslatableMessage.Create(ValidationErrors.NumberValuesOutOfRange, strings.Length, m_MinNumberValues, m_MaxNumberValues), sourceType, sourceId);
+						if(pieces.Length < m_MinNumberValues || m_MaxNumberValues < pieces.Length) {
+							validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, TranslatableMessage.Create(ValidationErrors.NumberValuesOutOfRange, pieces.Length, m_MinNumberValues, m_MaxNumberValues), sourceType, sourceId);
 						}
-						foreach(string s2 in strings) {
-							if(!blankAllowed && string.IsNullOrWhiteSpace(s2))
+						foreach(string piece in pieces) {
+							if(!blankAllowed && string.IsNullOrWhiteSpace(piece))
 								validationResult.Add(ProblemMessageErrorType.Error, propertyDefinition.QualifiedName, TranslatableMessage.Create(ValidationErrors.BlankNotAllowed), sourceType, sourceId);
-							else if(!string.IsNullOrWhiteSpace(s2))
-								m_Handler.Validate(validationResult, propertySet, propertyDefinition, s2, sourceType, sourceId);
+							else if(!string.IsNullOrWhiteSpace(piece))
+								m_Handler.Validate(validationResult, propertySet, propertyDefinition, piece, sourceType, sourceId);
 						}
 					}
 				}
@@ -200,11 +200,11 @@ namespace Lorsalia.Utilities.Generic
 		/// Run this once all definitions are loaded, so a blankAllowed reference to a property
 		/// defined later still resolves.
 		/// </summary>
-		internal void ValidateValidationInfo(List<PropertyDefinition> PropertyDefinitions) {
+		internal void ValidateValidationInfo(List<PropertyDefinition> propertyDefinitions) {
 			if(this.m_BlankAllowed != "true" && m_BlankAllowed != "false") {
 				bool conditionInverted = m_BlankAllowed.StartsWith("!");
 				string blankAllowedProperty = conditionInverted ? m_BlankAllowed.Substring(1) : m_BlankAllowed;
-				Debugging.AlwaysAssert(UtilityError.BlankAllowedDoesNotReferToADefinedProperty, PropertyDefinitions.Any(pd => pd.QualifiedName == blankAllowedProperty), blankAllowedProperty);
+				Debugging.AlwaysAssert(UtilityError.BlankAllowedDoesNotReferToADefinedProperty, propertyDefinitions.Any(pd => pd.QualifiedName == blankAllowedProperty), blankAllowedProperty);
 			}
 		}
 

@@ -8,9 +8,9 @@ namespace Lorsalia.Utilities.Generic
 {
     public static class WcfUtilities
     {
-        public static Binding CreateBinding(string psuedoUrl, string bindingName = null)
+        public static Binding CreateBinding(string pseudoUrl, string bindingName = null)
         {
-            if (psuedoUrl.StartsWith("net.pipe:"))
+            if (pseudoUrl.StartsWith("net.pipe:"))
             {
                 if (bindingName != null)
                 {
@@ -18,7 +18,7 @@ namespace Lorsalia.Utilities.Generic
                 }
                 return new NetNamedPipeBinding();
             }
-            else if (psuedoUrl.StartsWith("net.tcp:"))
+            else if (pseudoUrl.StartsWith("net.tcp:"))
             {
                 if (bindingName != null)
                 {
@@ -26,7 +26,7 @@ namespace Lorsalia.Utilities.Generic
                 }
                 return new NetTcpBinding { Security = { Mode = SecurityMode.None } };
             }
-            else if (psuedoUrl.StartsWith("ws.http:"))
+            else if (pseudoUrl.StartsWith("ws.http:"))
             {
                 if (bindingName != null)
                 {
@@ -34,7 +34,7 @@ namespace Lorsalia.Utilities.Generic
                 }
                 return new WSHttpBinding();
             }
-            else if (psuedoUrl.StartsWith("http:"))
+            else if (pseudoUrl.StartsWith("http:"))
             {
                 if (bindingName != null)
                 {
@@ -44,13 +44,13 @@ namespace Lorsalia.Utilities.Generic
             }
             else
             {
-                throw new TranslationException(TranslatableMessage.Create(UtilityException.UnrecognizedPsuedoUrl, psuedoUrl));
+                throw new TranslationException(TranslatableMessage.Create(UtilityException.UnrecognizedPsuedoUrl, pseudoUrl));
             }
         }
 
-        public static string GetBaseAddress(string psuedoUrl)
+        public static string GetBaseAddress(string pseudoUrl)
         {
-            string result = psuedoUrl.Substring(0, psuedoUrl.LastIndexOf("/"));
+            string result = pseudoUrl.Substring(0, pseudoUrl.LastIndexOf("/"));
             if (result.StartsWith("ws."))
             {
                 result = result.Substring(3);
@@ -58,48 +58,48 @@ namespace Lorsalia.Utilities.Generic
             return result;
         }
 
-        public static string GetUrl(string psuedoUrl)
+        public static string GetUrl(string pseudoUrl)
         {
-            if (psuedoUrl.StartsWith("ws."))
+            if (pseudoUrl.StartsWith("ws."))
             {
-                psuedoUrl = psuedoUrl.Substring(3);
+                pseudoUrl = pseudoUrl.Substring(3);
             }
-            return psuedoUrl;
+            return pseudoUrl;
         }
 
-        public static string GetServiceName(string psuedoUrl)
+        public static string GetServiceName(string pseudoUrl)
         {
-            return psuedoUrl.Substring(psuedoUrl.LastIndexOf("/") + 1);
+            return pseudoUrl.Substring(pseudoUrl.LastIndexOf("/") + 1);
         }
 
-        public static EndpointAddress CreateEndpointAddress(string psuedoUrl)
+        public static EndpointAddress CreateEndpointAddress(string pseudoUrl)
         {
-            return new EndpointAddress(WcfUtilities.GetBaseAddress(psuedoUrl) + "/" + WcfUtilities.GetServiceName(psuedoUrl));
+            return new EndpointAddress(WcfUtilities.GetBaseAddress(pseudoUrl) + "/" + WcfUtilities.GetServiceName(pseudoUrl));
         }
 
         public static void UsingServiceClient<TClient>(TClient client, Action<TClient> execute) where TClient : class
         {
             DebuggingNoTranslate.AlwaysAssert(client != null);
-            ICommunicationObject ccc = client as IClientChannel;
-            Debugging.AlwaysAssert(UtilityError.NotAIClientChannel, ccc != null);
+            ICommunicationObject communicationObject = client as IClientChannel;
+            Debugging.AlwaysAssert(UtilityError.NotAIClientChannel, communicationObject != null);
             try
             {
                 execute(client);
-                ccc.Close();
+                communicationObject.Close();
             }
             catch (CommunicationException)
             {
-                ccc.Abort();
+                communicationObject.Abort();
                 throw;
             }
             catch (TimeoutException)
             {
-                ccc.Abort();
+                communicationObject.Abort();
                 throw;
             }
             catch (Exception)
             {
-                ccc.Abort();
+                communicationObject.Abort();
                 throw;
             }
         }

@@ -38,13 +38,12 @@ namespace Lorsalia.Utilities.Generic
             return response;
         }
 
-        private void ReadCookies(WebResponse r)
+        private void ReadCookies(WebResponse webResponse)
         {
-            var response = r as HttpWebResponse;
-            if (response != null)
+            var httpResponse = webResponse as HttpWebResponse;
+            if (httpResponse != null)
             {
-                var cookies = response.Cookies;
-                CookieContainer.Add(cookies);
+                CookieContainer.Add(httpResponse.Cookies);
             }
         }
     }

@@ -13,29 +13,25 @@ namespace Lorsalia.Utilities.Generic
     {
         public static string ProcessJsonRequest(this WebClient client, string url, string request)
         {
-            byte[] byteArray;
-            byteArray = ClientUploadJsonData(client, url, request);
-            return System.Text.Encoding.UTF8.GetString(byteArray);
+            return System.Text.Encoding.UTF8.GetString(ClientUploadJsonData(client, url, request));
         }
 
         public static string ProcessJsonRequest(this WebClient client, string url)
         {
-            byte[] byteArray;
-            byteArray = ClientDownloadJsonData(client, url);
-            return System.Text.Encoding.UTF8.GetString(byteArray);
+            return System.Text.Encoding.UTF8.GetString(ClientDownloadJsonData(client, url));
         }
 
         public static XElement ProcessXmlRequest(this WebClient client, string url, XElement request)
         {
             byte[] byteArray = ClientUploadXmlData(client, url, request);
 
-            Encoding e = GetEncoding(client.ResponseHeaders);
-            return XDocumentUtilities.DeserializeXElement(byteArray, e);
+            Encoding encoding = GetEncoding(client.ResponseHeaders);
+            return XDocumentUtilities.DeserializeXElement(byteArray, encoding);
         }
 
-        public static Encoding GetEncoding(WebHeaderCollection c)
+        public static Encoding GetEncoding(WebHeaderCollection headers)
         {
-            return GetEncoding(c["Content-type"]);
+            return GetEncoding(headers["Content-type"]);
         }
         public static Encoding GetEncoding(string contenttype)
         {
@@ -60,8 +56,7 @@ namespace Lorsalia.Utilities.Generic
             {
                 try
                 {
-                    byte[] result = wc.UploadData(url, encoding.GetBytes(json));
-                    return result;
+                    return wc.UploadData(url, encoding.GetBytes(json));
                 }
                 catch (WebException webException)
                 {
@@ -78,8 +73,7 @@ namespace Lorsalia.Utilities.Generic
                 {
                     try
                     {
-                        byte[] result = wc.DownloadData(url);
-                        return result;
+                        return wc.DownloadData(url);
                     }
                     catch (WebException webException)
                     {
@@ -101,8 +95,7 @@ namespace Lorsalia.Utilities.Generic
 
                 try
                 {
-                    byte[] result = wc.UploadData(url, byteStream.ToArray());
-                    return result;
+                    return wc.UploadData(url, byteStream.ToArray());
                 }
                 catch (WebException webException)
                 {

@@ -13,20 +13,20 @@ namespace Lorsalia.Utilities.Generic
     {
         public static WebHttpBinding GetWebHttpBinding(string url,string configurationName=null)
         {
-            WebHttpBinding b = null;
+            WebHttpBinding binding = null;
             if (string.IsNullOrEmpty(configurationName))
             {
-                b = new WebHttpBinding();
+                binding = new WebHttpBinding();
             }
             else
             {
-                b = new WebHttpBinding(configurationName);
+                binding = new WebHttpBinding(configurationName);
             }
             if (url.StartsWith("https"))
             {
-                b.Security.Mode = WebHttpSecurityMode.Transport;
+                binding.Security.Mode = WebHttpSecurityMode.Transport;
             }
-            return b;
+            return binding;
         }
 
         private static bool CertificateValidationHandler(Object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)

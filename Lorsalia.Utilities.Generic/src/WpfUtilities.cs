@@ -8,20 +8,20 @@ namespace Lorsalia.Utilities.Generic
     {
         public static MessageBoxResult MessageBoxForSplashScreen(string messageBoxText)
         {
-            return WithSpashScreenWorkAround(() => MessageBox.Show(messageBoxText));
+            return WithSplashScreenWorkaround(() => MessageBox.Show(messageBoxText));
         }
 
         public static MessageBoxResult MessageBoxForSplashScreen(string messageBoxText, string caption)
         {
-            return WithSpashScreenWorkAround(() => MessageBox.Show(messageBoxText, caption));
+            return WithSplashScreenWorkaround(() => MessageBox.Show(messageBoxText, caption));
         }
 
         public static MessageBoxResult MessageBoxForSplashScreen(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
         {
-            return WithSpashScreenWorkAround(() => MessageBox.Show(messageBoxText, caption, button, icon));
+            return WithSplashScreenWorkaround(() => MessageBox.Show(messageBoxText, caption, button, icon));
         }
 
-        private static MessageBoxResult WithSpashScreenWorkAround(Func<MessageBoxResult> action)
+        private static MessageBoxResult WithSplashScreenWorkaround(Func<MessageBoxResult> action)
         {
             Window transparentHelperWindow = new Window()
             {

@@ -207,31 +207,29 @@ namespace Lorsalia.Utilities.Generic
             // zero.
             foreach (var tm in allTimers.Where(t=>t.Count > 0))
             {
-                dest.WriteLine(formatSpecifier, tm.Name, (int)tm.Count, (int)tm.TotalMs, ((double)tm.TotalMs) / tm.Count);
+                dest.WriteLine(formatSpecifier, tm.Name, tm.Count, (int)tm.TotalMs, ((double)tm.TotalMs) / tm.Count);
             }
         }
 
         public void WriteResults(TextWriter dest)
         {
-            var allTimers = GetTimerData();
-            WriteResults(dest, allTimers);
+            WriteResults(dest, GetTimerData());
         }
 
         private static NamedTimer CreateNewTimer(string name)
         {
             return new NamedTimer(name);
         }
-        public NamedTimer FindOrCreate(string nm)
+        public NamedTimer FindOrCreate(string name)
         {
             // GetOrAdd may call CreateNewTimer more than once under contention, but only one timer
             // is ever stored per name.
-            return m_AllTimers.GetOrAdd(nm, CreateNewTimer);
+            return m_AllTimers.GetOrAdd(name, CreateNewTimer);
         }
 
         public TimedSectionHelper TimedSection(string name)
         {
-            var timer = FindOrCreate(name);
-            return timer.TimedSection();
+            return FindOrCreate(name).TimedSection();
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Lorsalia.Utilities.Generic
 {
     public static class NetworkUtilities2
     {
-        private static string s_LocalHostFDQN = null;
+        private static string s_LocalHostFQDN = null;
 
         /// <summary>
         /// Resolved once when the class is first touched, so a DNS failure here fails type
@@ -43,22 +43,22 @@ namespace Lorsalia.Utilities.Generic
         /// </summary>
         public static string GetHostFQDN()
         {
-            if (s_LocalHostFDQN == null)
+            if (s_LocalHostFQDN == null)
             {
-                string _hostname = IPGlobalProperties.GetIPGlobalProperties().DomainName;
-                string _hostString = Dns.GetHostName();
+                string domainSuffix = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+                string hostName = Dns.GetHostName();
 
                 // Appends the DNS domain only when the name lacks it, e.g. host "srv1" and domain
                 // "corp.local" give "srv1.corp.local". With an empty domain the suffix is ".", so
                 // a host name without a trailing dot gets one.
-                _hostname = "." + _hostname;
-                if (!_hostString.EndsWith(_hostname))
+                domainSuffix = "." + domainSuffix;
+                if (!hostName.EndsWith(domainSuffix))
                 {
-                    _hostString += _hostname;
+                    hostName += domainSuffix;
                 }
-                s_LocalHostFDQN = _hostString;
+                s_LocalHostFQDN = hostName;
             }
-            return s_LocalHostFDQN;
+            return s_LocalHostFQDN;
         }
 
         public static IPAddress[] DnsGetHostAddresses(string hostname)
@@ -121,14 +121,14 @@ namespace Lorsalia.Utilities.Generic
         /// With useDns true, this may resolve both names through IsSameHost. A null argument throws
         /// from Regex.IsMatch.
         /// </summary>
-        public static bool IsLocalHost(string ipAddressOrHostname1, bool useDns = true)
+        public static bool IsLocalHost(string ipAddressOrHostname, bool useDns = true)
         {
             using (Timed.Block("IsLocalHost"))
             {
-                return Regex.IsMatch(ipAddressOrHostname1, @"^127[.]\d{1,3}[.]\d{1,3}[.]\d{1,3}$")
-                    || ipAddressOrHostname1.Equals("localhost", StringComparison.InvariantCultureIgnoreCase)
-                    || ipAddressOrHostname1.Equals(s_localHostName, StringComparison.InvariantCultureIgnoreCase)
-                    || (useDns && IsSameHost(ipAddressOrHostname1, s_localHostName));
+                return Regex.IsMatch(ipAddressOrHostname, @"^127[.]\d{1,3}[.]\d{1,3}[.]\d{1,3}$")
+                    || ipAddressOrHostname.Equals("localhost", StringComparison.InvariantCultureIgnoreCase)
+                    || ipAddressOrHostname.Equals(s_localHostName, StringComparison.InvariantCultureIgnoreCase)
+                    || (useDns && IsSameHost(ipAddressOrHostname, s_localHostName));
             }
         }
 
@@ -326,8 +326,8 @@ namespace Lorsalia.Utilities.Generic
                 try
                 {
                     IPAddress best = null;
-                    IPAddress secondary6 = null;
-                    IPAddress secondary4 = null;
+                    IPAddress bestIPv6Normal = null;
+                    IPAddress bestIPv6SiteLocal = null;
                     foreach (IPAddress address in ExternallyAccessibleIpAddresses(sysInfo))
                     {
                         if (IPAddress.IsLoopback(address))
@@ -347,15 +347,14 @@ namespace Lorsalia.Utilities.Generic
                             }
                             if (address.IsIPv6SiteLocal)
                             {
-                                // Despite its name, this variable holds the site-local IPv6
-                                // address, which is therefore tried last.
-                                secondary4 = secondary4 ?? address;
+                                // The site-local IPv6 address is tried last.
+                                bestIPv6SiteLocal = bestIPv6SiteLocal ?? address;
                                 continue;
                             }
-                            secondary6 = secondary6 ?? address;
+                            bestIPv6Normal = bestIPv6Normal ?? address;
                         }
                     }
-                    return best ?? secondary6 ?? secondary4;
+                    return best ?? bestIPv6Normal ?? bestIPv6SiteLocal;
                 }
                 catch
                 {
@@ -494,10 +493,10 @@ namespace Lorsalia.Utilities.Generic
         {
             using (Timed.Block("BestHostIpAddress"))
             {
-                string a, b;
+                string domainQualifiedHostName, computerName;
                 IPAddress best;
                 // Any failure leaves best null; the boolean result is ignored.
-                HostIdentifyingInfo(SystemInformation.GetSystemInformation(hostname, null, null, true), out a, out b, out best, ipAddressOrName);
+                HostIdentifyingInfo(SystemInformation.GetSystemInformation(hostname, null, null, true), out domainQualifiedHostName, out computerName, out best, ipAddressOrName);
                 return best;
             }
         }

@@ -312,7 +312,7 @@ namespace Lorsalia.Utilities.Generic
 
 						// Protocol type 0 is the console; a session is counted only when it has a
 						// user name, so listeners and idle stations are skipped.
-						if (countConsoleSession || protocolType != 0 /*Console*/)
+						if (countConsoleSession || protocolType != (int)WTS_PROTOCOL_TYPE.WTSConsole)
 						{
 							// A listener session may report id 0 instead of the id it was
 							// enumerated with.
@@ -349,7 +349,7 @@ namespace Lorsalia.Utilities.Generic
 				RdpSessionInfo info = new RdpSessionInfo(sessionId);
 
 				info.Host = Server ?? this.m_ServerNameConfigured;
-				info.Status = (WTS_CONNECTSTATE_CLASS)sInfo.State;
+				info.Status = sInfo.State;
 				info.StationName = sInfo.WinStationName;
 				// ConnectTime is a FILETIME and is converted to local time.
 				info.ConnectTime = DateTime.FromFileTime(sInfo.ConnectTime);
@@ -423,7 +423,7 @@ namespace Lorsalia.Utilities.Generic
 					// Host is Server here, so it stays null for the local server, unlike
 					// GetSession.
 					info.Host = Server;
-					info.Status = (WTS_CONNECTSTATE_CLASS)sInfo.State;
+					info.Status = sInfo.State;
 					info.StationName = sInfo.WinStationName;
 					info.ConnectTime = DateTime.FromFileTime(sInfo.ConnectTime);
 					info.ClientName = WTSQuerySessionInformationString(sid, WTS_INFO_CLASS.WTSClientName);

@@ -37,9 +37,7 @@ namespace Lorsalia.Utilities.Generic
                         new XElement("Version", version),
                         new XElement("OSVersion", SystemInformation.OsVersionString())));
 
-            var doc = VirtualChannelSendXmlAndGetReply(channelName, rdpSessionId, tsInfo, verbose, dataToSend);
-
-            return doc;
+            return VirtualChannelSendXmlAndGetReply(channelName, rdpSessionId, tsInfo, verbose, dataToSend);
         }
         
         public static XDocument GetDataFromAuthenticationChannel(int rdpSessionId, TerminalServerInfo tsInfo, bool verbose, string version, string supportedLoginTypes)
@@ -53,9 +51,7 @@ namespace Lorsalia.Utilities.Generic
                         new XElement("Version", version),
                         new XElement("SupportedLoginTypes", supportedLoginTypes)));
 
-            var doc = VirtualChannelSendXmlAndGetReply(channelName, rdpSessionId, tsInfo, verbose, dataToSend);
-
-            return doc;
+            return VirtualChannelSendXmlAndGetReply(channelName, rdpSessionId, tsInfo, verbose, dataToSend);
         }
 
         public static XDocument VirtualChannelSendXmlAndGetReply(string channelName, int rdpSessionId, TerminalServerInfo tsInfo, bool verbose, XDocument docToSend)

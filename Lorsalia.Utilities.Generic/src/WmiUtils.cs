@@ -26,9 +26,9 @@ namespace Lorsalia.Utilities.Generic
         /// take = 2 over five instances it returns 5.
         /// </summary>
         public static int WithManagementCollection(
-            ManagementObjectSearcher mc, Action<ManagementObject> action, int take = int.MaxValue)
+            ManagementObjectSearcher searcher, Action<ManagementObject> action, int take = int.MaxValue)
         {
-            using (var mos = mc.Get())
+            using (var mos = searcher.Get())
             {
                 // Count is read before enumeration because the collection is consumed by the loop.
                 var count = mos.Count;

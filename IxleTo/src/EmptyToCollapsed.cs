@@ -8,10 +8,10 @@ namespace IxleTo
     [ValueConversion(typeof(System.String), typeof(System.Windows.Visibility))]
     public class EmptyToCollapsed : OneWayValueConverter
     {
-        protected override object Convert(object mode)
+        protected override object Convert(object value)
         {
             // Collapsed frees the layout space, unlike EmptyToVisible, which uses Hidden.
-            return string.IsNullOrWhiteSpace(mode as string) ? Visibility.Collapsed : Visibility.Visible;
+            return string.IsNullOrWhiteSpace(value as string) ? Visibility.Collapsed : Visibility.Visible;
         }
     }
 }

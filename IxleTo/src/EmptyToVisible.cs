@@ -8,11 +8,11 @@ namespace IxleTo
     [ValueConversion(typeof(System.String), typeof(System.Windows.Visibility))]
     public class EmptyToVisible : OneWayValueConverter
     {
-        protected override object Convert(object mode)
+        protected override object Convert(object value)
         {
             // Null, empty, whitespace or a non-string value gives Visible; otherwise Hidden, which
             // keeps its layout space.
-            return string.IsNullOrWhiteSpace(mode as string) ? Visibility.Visible : Visibility.Hidden;
+            return string.IsNullOrWhiteSpace(value as string) ? Visibility.Visible : Visibility.Hidden;
         }
     }
 }

@@ -8,10 +8,10 @@ namespace IxleTo
     [ValueConversion(typeof(System.String), typeof(System.String))]
     public class ExpanderTitle : OneWayValueConverter
     {
-        protected override object Convert(object mode)
+        protected override object Convert(object value)
         {
             // A null value gives just "xxx".
-            return (string)mode + "xxx";
+            return (string)value + "xxx";
         }
     }
 }

@@ -8,7 +8,7 @@ namespace IxleTo
     {
         private RdpController m_RdpController;
         NetNamedPipeBinding m_Binding;
-        string pipeNameForURI;
+        string m_PipeUri;
         private ServiceHost m_ServiceHost;
 
         public void SendSeamless(string program, string args, string workingDir, string connectionName)
@@ -20,7 +20,7 @@ namespace IxleTo
         {
             m_RdpController = rdpController;
 
-            pipeNameForURI = "net.pipe://localhost/" + pipeName;
+            m_PipeUri = "net.pipe://localhost/" + pipeName;
             m_Binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
         }
 
@@ -28,8 +28,8 @@ namespace IxleTo
         {
             try
             {
-                var s = new NamedPipeService(this);
-                m_ServiceHost = new ServiceHost(s, new Uri(pipeNameForURI));
+                var service = new NamedPipeService(this);
+                m_ServiceHost = new ServiceHost(service, new Uri(m_PipeUri));
                 m_ServiceHost.AddServiceEndpoint(typeof(INamedPipeService), new NetNamedPipeBinding(), "Seamless");
                 m_ServiceHost.Open();
                 Debugging.DebugMessage($"Service Host started. Available for connections");

@@ -13,15 +13,15 @@ namespace IxleTo
     [ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Single, InstanceContextMode = InstanceContextMode.Single)]
     public class NamedPipeService : INamedPipeService
     {
-        public NamedPipeHost IPipeHost { get; internal set; }
-        public NamedPipeService(NamedPipeHost pipename)
+        public NamedPipeHost PipeHost { get; internal set; }
+        public NamedPipeService(NamedPipeHost pipeHost)
         {
-            IPipeHost = pipename;
+            PipeHost = pipeHost;
         }
                 
         public bool SendSeamlessArgsOnNamedPipe(string program, string args, string workingDir, string connectionName)
         {
-            IPipeHost.SendSeamless(program, args, workingDir, connectionName);
+            PipeHost.SendSeamless(program, args, workingDir, connectionName);
             return true;
         }
     }

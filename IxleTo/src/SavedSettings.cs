@@ -84,9 +84,9 @@ namespace IxleTo
 
         internal void Save()
         {
-            var sx = ToXml();
+            var document = ToXml();
             DirectoryUtils.EnsureDirectory(Path.GetDirectoryName(m_SettingsFile));
-            sx.SaveUtf8(m_SettingsFile);
+            document.SaveUtf8(m_SettingsFile);
         }
 
         private XDocument ToXml()
@@ -126,15 +126,15 @@ namespace IxleTo
 
         private string EncryptPassword(string field, string user, string password)
         {
-            string m = Environment.MachineName;
-            return new SimpleEncryptor(user + m + "IxleTo" + field,
+            string machineName = Environment.MachineName;
+            return new SimpleEncryptor(user + machineName + "IxleTo" + field,
                 new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 }).EncryptString(password);
         }
 
         private string DecryptPassword(string field, string user, string password)
         {
-            string m = Environment.MachineName;
-            var decryptor = new SimpleEncryptor(user + m + "IxleTo" + field,
+            string machineName = Environment.MachineName;
+            var decryptor = new SimpleEncryptor(user + machineName + "IxleTo" + field,
                 new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
             try
             {
@@ -150,14 +150,13 @@ namespace IxleTo
         {
             if (File.Exists(m_SettingsFile))
             {
-                XDocument settings = XDocument.Load(m_SettingsFile);
-                Load(settings);
+                Load(XDocument.Load(m_SettingsFile));
             }
         }
 
-        private void Load(XDocument settings)
+        private void Load(XDocument document)
         {
-            XElement root = settings.Root;
+            XElement root = document.Root;
             string current = root.AttributeValue("current", "");
             Settings = root.Elements("Settings").Select(
                 s => LoadSettings(s)).ToList();

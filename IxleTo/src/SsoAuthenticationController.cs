@@ -36,11 +36,11 @@ namespace IxleTo
             {
                 string supportedLoginTypes = XDocument.Parse(unicodeMessage).Descendants("SupportedLoginTypes").Single().Value;
                 var loginTypes = supportedLoginTypes.Split(',');
-                var respond = new XDocument();
+                var response = new XDocument();
                 foreach (var type in loginTypes)
                 {
                     // The response holds one ticket: that of the first listed type the client has.
-                    if (respond.Root != null)
+                    if (response.Root != null)
                         break;
                     switch (type)
                     {
@@ -48,7 +48,7 @@ namespace IxleTo
                             if ((!string.IsNullOrEmpty(RdpClient.SsoKerberosT1)) &&
                                 ((!string.IsNullOrEmpty(RdpClient.SsoKerberosT2))))
                             {
-                                respond.Add(
+                                response.Add(
                                     new XElement("AuthenticationResponse",
                                       new XElement("Kerberos",
                                         new XElement("ServiceTicket", RdpClient.SsoKerberosT1),
@@ -70,15 +70,15 @@ namespace IxleTo
                                 if (!string.IsNullOrEmpty(spn))
                                 {
                                     Traced.Message($"Using SPN {spn}");
-                                    string strTiketB64 = KerberosTicketProvider.GetTicketAsBase64(spn);
+                                    string serviceTicket = KerberosTicketProvider.GetTicketAsBase64(spn);
                                     Traced.Message($"Got service ticket");
-                                    string strTgtB64 = KerberosTicketProvider.GetTgtAsBase64();
+                                    string tgt = KerberosTicketProvider.GetTgtAsBase64();
                                     Traced.Message($"Got tgt");
-                                    respond.Add(
+                                    response.Add(
                                         new XElement("AuthenticationResponse",
                                           new XElement("Kerberos",
-                                            new XElement("ServiceTicket", strTiketB64),
-                                            new XElement("TGT", strTgtB64)
+                                            new XElement("ServiceTicket", serviceTicket),
+                                            new XElement("TGT", tgt)
                                             )
                                         )
                                     );
@@ -88,7 +88,7 @@ namespace IxleTo
                         case "OAuth":
                             if (!string.IsNullOrEmpty(RdpClient.SsoOAuthT1))
                             {
-                                respond.Add(new XElement("AuthenticationResponse", new XElement("OAuth", 
+                                response.Add(new XElement("AuthenticationResponse", new XElement("OAuth", 
                                                 new XElement("Ticket", RdpClient.SsoOAuthT1))));
                             }
                             else
@@ -97,7 +97,7 @@ namespace IxleTo
                         case "SAML":
                             if (!string.IsNullOrEmpty(RdpClient.SsoSamlT1))
                             {
-                                respond.Add(new XElement("AuthenticationResponse", new XElement("SAML", new XElement("ServiceTicket", RdpClient.SsoSamlT1))));
+                                response.Add(new XElement("AuthenticationResponse", new XElement("SAML", new XElement("ServiceTicket", RdpClient.SsoSamlT1))));
                             }
                             else
                                 Traced.Message($"Unsupported login type {type}");
@@ -114,7 +114,7 @@ namespace IxleTo
                             break;
                     }
                 }
-                RdpClient.Client7.SendOnVirtualChannel(ChannelT, respond.ToString());
+                RdpClient.Client7.SendOnVirtualChannel(ChannelT, response.ToString());
             }
             catch (Exception ex)
             {

@@ -58,23 +58,23 @@ namespace IxleTo
         /// </summary>
         private void Send(List<string> args)
         {
-            string commaSeparated = args.Select(arg => arg.QuoteForTsagent()).ConcatenateToString(";");
-            int argLenInBytes = Encoding.UTF8.GetByteCount(commaSeparated);
+            string payload = args.Select(arg => arg.QuoteForTsagent()).ConcatenateToString(";");
+            int argLenInBytes = Encoding.UTF8.GetByteCount(payload);
             // The buffer is passed on as a UTF-16 string, which needs an even byte count; an odd
             // payload gets one extra ';', e.g. 7 bytes become 8.
             if (argLenInBytes % 2 == 1) // only even size messages are allowed
             {
-                commaSeparated += ';';
+                payload += ';';
                 argLenInBytes += 1;
             }
 
-            int flag = (int)TsAgentVirtualChannelFlags.First | (int)TsAgentVirtualChannelFlags.Last;
+            int flags = (int)TsAgentVirtualChannelFlags.First | (int)TsAgentVirtualChannelFlags.Last;
             byte[] buffer = new byte[8 + argLenInBytes];
             // BitConverter writes in machine byte order, little-endian on the platforms where this
             // runs.
             BitConverter.GetBytes(argLenInBytes).CopyTo(buffer, 0);
-            BitConverter.GetBytes(flag).CopyTo(buffer, 4);
-            Encoding.UTF8.GetBytes(commaSeparated).CopyTo(buffer, 8);
+            BitConverter.GetBytes(flags).CopyTo(buffer, 4);
+            Encoding.UTF8.GetBytes(payload).CopyTo(buffer, 8);
 
             RdpClient.Client7.SendOnVirtualChannel(ChannelC, Encoding.Unicode.GetString(buffer));
         }
@@ -173,13 +173,13 @@ namespace IxleTo
                 screenCount.ToString()
             };
 
-            foreach (var s in Screen.AllScreens)
+            foreach (var screen in Screen.AllScreens)
             {
-                Rectangle r = s.Bounds;
-                args.Add(r.X.ToString());
-                args.Add(r.Y.ToString());
-                args.Add(r.Width.ToString());
-                args.Add(r.Height.ToString());
+                Rectangle bounds = screen.Bounds;
+                args.Add(bounds.X.ToString());
+                args.Add(bounds.Y.ToString());
+                args.Add(bounds.Width.ToString());
+                args.Add(bounds.Height.ToString());
             }
 
             Send(args);

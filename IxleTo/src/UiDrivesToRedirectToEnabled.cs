@@ -5,12 +5,12 @@ using System.Windows.Controls;
 
 namespace IxleTo
 {
-	[ValueConversion(typeof(UiProgramStartType), typeof(bool))]
+	[ValueConversion(typeof(string), typeof(bool))]
 	public class UiDrivesToRedirectToEnabled : OneWayValueConverter
 	{
-		protected override object Convert(object mode)
+		protected override object Convert(object value)
 		{
-		    string driveList = mode as string;
+		    string driveList = value as string;
 
 		    // An empty list or "*" means all drives, so the control is enabled; any explicit list
 		    // disables it.

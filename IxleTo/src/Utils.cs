@@ -12,17 +12,17 @@ namespace IxleTo
         /// </summary>
         public static byte[] Combine(params byte[][] arrays)
         {
-            byte[] rv = new byte[arrays.Sum(a => a == null ? 0 : a.Length)];
+            byte[] combined = new byte[arrays.Sum(a => a == null ? 0 : a.Length)];
             int offset = 0;
             foreach (byte[] array in arrays)
             {
                 if (array != null)
                 {
-                    Buffer.BlockCopy(array, 0, rv, offset, array.Length);
+                    Buffer.BlockCopy(array, 0, combined, offset, array.Length);
                     offset += array.Length;
                 }
             }
-            return rv;
+            return combined;
         }
 
         public static byte[] AllocateAndFill(byte[] sourceArray, int sourceIndex, int size)

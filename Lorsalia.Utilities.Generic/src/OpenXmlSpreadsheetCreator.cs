@@ -80,9 +80,9 @@ namespace Lorsalia.Utilities.Generic
         {
             var workbookPart = this.m_Document.AddWorkbookPart();
 
-            var shareStringParts = workbookPart.AddNewPart<DocumentFormat.OpenXml.Packaging.SharedStringTablePart>();
-            shareStringParts.SharedStringTable = new SharedStringTable();
-            this.m_StringTable = shareStringParts.SharedStringTable;
+            var sharedStringPart = workbookPart.AddNewPart<DocumentFormat.OpenXml.Packaging.SharedStringTablePart>();
+            sharedStringPart.SharedStringTable = new SharedStringTable();
+            this.m_StringTable = sharedStringPart.SharedStringTable;
 
             var stylePart = workbookPart.AddNewPart<WorkbookStylesPart>();
 
@@ -260,59 +260,55 @@ namespace Lorsalia.Utilities.Generic
 
         }
 
-        private Cell CreateCell(DateTime tm)
+        private Cell CreateCell(DateTime value)
         {
             // Dates are stored as OLE Automation serial numbers. The invariant culture keeps '.'
             // as the decimal point. For example, 31 Dec 1899 18:00 becomes "1.75".
-            var dateTime = tm.ToOADate().ToString(CultureInfo.InvariantCulture);
-            var cell = new Cell { DataType = CellValues.Number, CellValue = new CellValue(dateTime), StyleIndex = m_DateTimeStampStyleIndex };
-            return cell;
+            var serialDate = value.ToOADate().ToString(CultureInfo.InvariantCulture);
+            return new Cell { DataType = CellValues.Number, CellValue = new CellValue(serialDate), StyleIndex = m_DateTimeStampStyleIndex };
         }
 
-        private Cell CreateCell(string tm, bool doNotUse)
+        private Cell CreateCell(string value, bool doNotUse)
         {
             // No Index
-            var index = tm;
-            var cell = new Cell { DataType = CellValues.String, CellValue = new CellValue(index) };
-            return cell;
+            return new Cell { DataType = CellValues.String, CellValue = new CellValue(value) };
         }
 
-        private Cell CreateCell(bool tm)
+        private Cell CreateCell(bool value)
         {
             // No Index
-            var index = tm ? "1" : "0";
+            var text = value ? "1" : "0";
             // Boolean cells hold 1 for true and 0 for false.
-            var cell = new Cell { DataType = CellValues.Boolean, CellValue = new CellValue(index) };
-            return cell;
+            return new Cell { DataType = CellValues.Boolean, CellValue = new CellValue(text) };
         }
 
-        private Cell CreateCell(string tm)
+        private Cell CreateCell(string value)
         {
             // NUL is not a valid XML character, so it is replaced with a space before the text is
             // stored.
-            if (tm.Contains('\0'))
+            if (value.Contains('\0'))
             {
-                tm = tm.Replace('\0', ' ');
+                value = value.Replace('\0', ' ');
             }
 
             int strIndex;
             // Equal strings share one table entry. Indexes follow insertion order, so the lookup
             // count always equals the table's position for the next item.
-            if (!m_SharedStringLookup.TryGetValue(tm, out strIndex))
+            if (!m_SharedStringLookup.TryGetValue(value, out strIndex))
             {
                 strIndex = m_SharedStringLookup.Count;
-                m_SharedStringLookup.Add(tm, strIndex);
+                m_SharedStringLookup.Add(value, strIndex);
 
                 // http://stackoverflow.com/questions/1385605/inline-strings-in-xlsx-worksheet-xml
 
-                m_StringTable.AppendChild(new DocumentFormat.OpenXml.Spreadsheet.SharedStringItem(new Text(tm)));
+                m_StringTable.AppendChild(new DocumentFormat.OpenXml.Spreadsheet.SharedStringItem(new Text(value)));
                 m_StringTable.Save();
             }
 
             var str = new Cell { DataType = CellValues.SharedString, CellValue = new CellValue(strIndex.ToString()) };
 
             // Only a CRLF pair switches on wrapping. A lone '\n' leaves the default style.
-            if (tm.Contains("\r\n"))
+            if (value.Contains("\r\n"))
             {
                 str.StyleIndex = m_WrapTextStyleIndex;
             }
@@ -320,28 +316,25 @@ namespace Lorsalia.Utilities.Generic
             return str;
         }
 
-        private Cell CreateCell(int tm)
+        private Cell CreateCell(int value)
         {
             // No Index
-            var index = tm.ToString();
-            var cell = new Cell { DataType = CellValues.Number, CellValue = new CellValue(index), StyleIndex = m_IntFormatStyleIndex };
-            return cell;
+            var text = value.ToString();
+            return new Cell { DataType = CellValues.Number, CellValue = new CellValue(text), StyleIndex = m_IntFormatStyleIndex };
         }
 
-        private Cell CreateCell(double tm)
+        private Cell CreateCell(double value)
         {
             // No Index
-            var index = tm.ToString(CultureInfo.InvariantCulture);
-            var cell = new Cell { DataType = CellValues.Number, CellValue = new CellValue(index) };
-            return cell;
+            var text = value.ToString(CultureInfo.InvariantCulture);
+            return new Cell { DataType = CellValues.Number, CellValue = new CellValue(text) };
         }
 
-        private Cell CreateCell(decimal tm)
+        private Cell CreateCell(decimal value)
         {
             // No Index
-            var index = tm.ToString(CultureInfo.InvariantCulture);
-            var cell = new Cell { DataType = CellValues.Number, CellValue = new CellValue(index) };
-            return cell;
+            var text = value.ToString(CultureInfo.InvariantCulture);
+            return new Cell { DataType = CellValues.Number, CellValue = new CellValue(text) };
         }
 
         private Cell CreateCell()
@@ -412,14 +405,14 @@ namespace Lorsalia.Utilities.Generic
                 columnWidth.Add((width < minWidth) ? minWidth : ((width > maxWidth) ? maxWidth : width));
             }
 
-            using (var ss = creator(columnWidth))
+            using (var spreadsheet = creator(columnWidth))
             {
-                ss.AppendRow();
+                spreadsheet.AppendRow();
                 var customFormatLookup = new List<string>();
 
                 foreach (DataColumn col in tbl.Columns)
                 {
-                    ss.AppendCell(col.ColumnName);
+                    spreadsheet.AppendCell(col.ColumnName);
                     if (col.ExtendedProperties.ContainsKey(CUSTOM_FORMAT))
                     {
                         // The format is read once per column, indexed the same way as the columns.
@@ -444,59 +437,59 @@ namespace Lorsalia.Utilities.Generic
                             return;
                         }
                     }
-                    ss.AppendRow();
+                    spreadsheet.AppendRow();
                     int colIndex = 0;
                     // ItemArray follows the order of tbl.Columns, which keeps colIndex aligned
                     // with customFormatLookup.
-                    foreach (var cell in row.ItemArray)
+                    foreach (var value in row.ItemArray)
                     {
-                        Cell ct;
-                        if (cell == null)
+                        Cell cell;
+                        if (value == null)
                         {
-                            ct = ss.AppendCell();
+                            cell = spreadsheet.AppendCell();
                         }
-                        else if (cell == DBNull.Value)
+                        else if (value == DBNull.Value)
                         {
-                            ct = ss.AppendCell();
+                            cell = spreadsheet.AppendCell();
                         }
-                        else if (cell is string)
+                        else if (value is string)
                         {
-                            ct = ss.AppendCell((string)cell);
+                            cell = spreadsheet.AppendCell((string)value);
                         }
-                        else if (cell is int)
+                        else if (value is int)
                         {
-                            ct = ss.AppendCell((int)cell);
+                            cell = spreadsheet.AppendCell((int)value);
                         }
-                        else if (cell is double)
+                        else if (value is double)
                         {
-                            ct = ss.AppendCell((double)cell);
+                            cell = spreadsheet.AppendCell((double)value);
                         }
-                        else if (cell is decimal)
+                        else if (value is decimal)
                         {
-                            ct = ss.AppendCell((decimal)cell);
+                            cell = spreadsheet.AppendCell((decimal)value);
                         }
-                        else if (cell is bool)
+                        else if (value is bool)
                         {
-                            ct = ss.AppendCell((bool)cell);
+                            cell = spreadsheet.AppendCell((bool)value);
                         }
-                        else if (cell is DateTime)
+                        else if (value is DateTime)
                         {
-                            ct = ss.AppendCell((DateTime)cell);
+                            cell = spreadsheet.AppendCell((DateTime)value);
                         }
                         else
                         {
-                            DebuggingNoTranslate.AlwaysAssertNoStack(false, "Unsupported type: {0}", cell.GetType());
-                            ct = null;
+                            DebuggingNoTranslate.AlwaysAssertNoStack(false, "Unsupported type: {0}", value.GetType());
+                            cell = null;
                         }
 
-                        var cf = customFormatLookup[colIndex++];
-                        var styleIndex = ss.GetStyleIndex(cf);
+                        var customFormat = customFormatLookup[colIndex++];
+                        var styleIndex = spreadsheet.GetStyleIndex(customFormat);
                         if (styleIndex != null)
                         {
                             // A custom format replaces the style the value type set, including the
                             // date-time and int styles. A DateTime column with a custom format
                             // therefore needs a date format code to show as a date.
-                            ct.StyleIndex = styleIndex.Value;
+                            cell.StyleIndex = styleIndex.Value;
                         }
                     }
                 }

@@ -74,7 +74,7 @@ namespace Lorsalia.Utilities.Generic
 		/// </summary>
 		public void Allow(DayOfWeek day_of_week, uint hour)
 		{
-			allow(day_of_week, hour, true);
+			SetPermitted(day_of_week, hour, true);
 		}
 		/// <summary>
 		/// Sets the bits in the bit blob such that logons will be permitted on the dat and time of the given date/time.
@@ -83,14 +83,14 @@ namespace Lorsalia.Utilities.Generic
 		public void Allow(DateTime dt)
 		{
 			dt = dt.ToUniversalTime();
-			allow(dt.DayOfWeek, (uint)dt.Hour, true);
+			SetPermitted(dt.DayOfWeek, (uint)dt.Hour, true);
 		}
 		/// <summary>
 		/// Sets the bits in the bit blob such that logons will NOT be permitted on the given day and hour.
 		/// </summary>
 		public void Deny(DayOfWeek day_of_week, uint hour)
 		{
-			allow(day_of_week, hour, false);
+			SetPermitted(day_of_week, hour, false);
 		}
 		/// <summary>
 		/// Sets the bits in the bit blob such that logons will NOT be permitted on the dat and time of the given date/time.
@@ -99,10 +99,10 @@ namespace Lorsalia.Utilities.Generic
 		public void Deny(DateTime dt)
 		{
 			dt = dt.ToUniversalTime();
-			allow(dt.DayOfWeek, (uint)dt.Hour, false);
+			SetPermitted(dt.DayOfWeek, (uint)dt.Hour, false);
 		}
 
-		private void allow(DayOfWeek day_of_week, uint hour, bool ? on)
+		private void SetPermitted(DayOfWeek day_of_week, uint hour, bool ? on)
 		{
 			// A null blob means no restriction, so the first edit starts from all hours allowed
 			// before changing the one bit.

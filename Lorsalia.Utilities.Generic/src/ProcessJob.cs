@@ -39,7 +39,7 @@ namespace Lorsalia.Utilities.Generic
                 Marshal.SizeOf(typeof(JOBOBJECT_EXTENDED_LIMIT_INFORMATION)) == sizeOfExpectedExtendedLimitStructure,
                 Marshal.SizeOf(typeof(JOBOBJECT_EXTENDED_LIMIT_INFORMATION)), sizeOfExpectedExtendedLimitStructure);
 
-            info.basicInfo.LimitFlags = 0;
+            info.BasicLimitInformation.LimitFlags = 0;
             // With this flag, closing the last handle to the job ends every process in it,
             // including children started later.
             if (killOnJobClose)
@@ -47,11 +47,11 @@ namespace Lorsalia.Utilities.Generic
                 //
                 // If you want to wait on a dead job, then don't set this.
                 //
-                info.basicInfo.LimitFlags |= LimitFlags.JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE;
+                info.BasicLimitInformation.LimitFlags |= LimitFlags.JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE;
             }
             if (maxMemMB != 0)
             {
-                info.basicInfo.LimitFlags |= LimitFlags.JOB_OBJECT_LIMIT_JOB_MEMORY;
+                info.BasicLimitInformation.LimitFlags |= LimitFlags.JOB_OBJECT_LIMIT_JOB_MEMORY;
                 // The cast to long comes before the multiply, so 4096 MB gives 4,294,967,296
                 // instead of wrapping around.
                 info.jobMemoryLimit = (long)maxMemMB * BYTES_PER_MEGABYTE;
@@ -88,7 +88,7 @@ namespace Lorsalia.Utilities.Generic
 
 
 
-        Process? m_LastStringProcess;
+        Process? m_CachedFirstProcess;
 
 
         /// <summary>
@@ -97,25 +97,25 @@ namespace Lorsalia.Utilities.Generic
         /// </summary>
         public Process? GetFirstProcess()
         {
-            if ((m_LastStringProcess == null || m_LastStringProcess.HasExited))
+            if ((m_CachedFirstProcess == null || m_CachedFirstProcess.HasExited))
             {
-                m_LastStringProcess = null;
+                m_CachedFirstProcess = null;
                 var processIds = GetProcessIds();
                 if (processIds.Count == 0) return null;
                 try
                 {
-                    m_LastStringProcess = Process.GetProcessById(processIds.First());
+                    m_CachedFirstProcess = Process.GetProcessById(processIds.First());
                 }
                 catch { return null; }
             }
             else
             {
-                m_LastStringProcess.Refresh();
+                m_CachedFirstProcess.Refresh();
             }
 
             try
             {
-                return m_LastStringProcess;
+                return m_CachedFirstProcess;
             }
             catch { return null; }
         }
@@ -148,7 +148,7 @@ namespace Lorsalia.Utilities.Generic
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
             }
-            uint numBytesThatCanBeWrittenToBuffer;
+            uint messageId;
             UIntPtr completionKey;
             IntPtr overlappedPtr;
 
@@ -159,10 +159,10 @@ namespace Lorsalia.Utilities.Generic
             // Each packet carries its message id in the bytes-transferred out parameter, so other
             // job messages just loop again. The call returns false on timeout, which ends the loop
             // with false.
-            while (NativeMethods.GetQueuedCompletionStatus(m_JobCompletionPortHandle.IntPtr, out numBytesThatCanBeWrittenToBuffer,
+            while (NativeMethods.GetQueuedCompletionStatus(m_JobCompletionPortHandle.IntPtr, out messageId,
                     out completionKey, out overlappedPtr, numRemainingMs))
             {
-                if (numBytesThatCanBeWrittenToBuffer == NativeMethods.JOB_OBJECT_MSG_ACTIVE_PROCESS_ZERO)
+                if (messageId == NativeMethods.JOB_OBJECT_MSG_ACTIVE_PROCESS_ZERO)
                 {
                     return true;
                 }
@@ -271,7 +271,7 @@ namespace Lorsalia.Utilities.Generic
 
         public JOBOBJECT_BASIC_ACCOUNTING_INFORMATION GetAccountingInfo()
         {
-            return GetJobBasicAcountingInfo(m_JobHandle);
+            return GetJobBasicAccountingInfo(m_JobHandle);
         }
 
 
@@ -286,7 +286,7 @@ namespace Lorsalia.Utilities.Generic
             JOBOBJECT_EXTENDED_LIMIT_INFORMATION info = new JOBOBJECT_EXTENDED_LIMIT_INFORMATION();
             int length = 0;
             // Query ontop the struct to get the length we need.
-            info.basicInfo.LimitFlags = 0;
+            info.BasicLimitInformation.LimitFlags = 0;
 
             if (!NativeMethods.QueryInformationJobObject(jobHandle.IntPtr,
                 JobObjectInfoClass.JobObjectExtendedLimitInformation,
@@ -303,7 +303,7 @@ namespace Lorsalia.Utilities.Generic
             return info;
         }
 
-        public static JOBOBJECT_BASIC_ACCOUNTING_INFORMATION GetJobBasicAcountingInfo(Handle? jobHandle = null)
+        public static JOBOBJECT_BASIC_ACCOUNTING_INFORMATION GetJobBasicAccountingInfo(Handle? jobHandle = null)
         {
             jobHandle = jobHandle ?? new Handle(IntPtr.Zero);
 
@@ -348,7 +348,7 @@ namespace Lorsalia.Utilities.Generic
 
             // Only the first NumberOfProcessIdsInList entries are filled. Entries are
             // pointer-sized, so each one is turned into an int through IntPtr.
-            return jobProcessIds.ProcessIdList.Take((int)jobProcessIds.NumberOfProcessIdsInList).Select(x => ((IntPtr)x).ToInt32()).ToList();
+            return jobProcessIds.ProcessIdList.Take((int)jobProcessIds.NumberOfProcessIdsInList).Select(x => x.ToInt32()).ToList();
         }
 
 

@@ -71,20 +71,20 @@ namespace Lorsalia.Utilities.Generic
 
             // Disposing the manager kills the process if it is still running, so a process that
             // times out is killed and PROCESS_TIMEOUT is returned.
-            using (var p = Start(executable, cmdline, stdout, stderr, workingDirectory, priority: priority, createConsoleWindow: createConsoleWindow, job: job, useShellExecute: useShellExecute, setEnvironmentVariables: setEnvironmentVariables, windowStyle: windowStyle))
+            using (var manager = Start(executable, cmdline, stdout, stderr, workingDirectory, priority: priority, createConsoleWindow: createConsoleWindow, job: job, useShellExecute: useShellExecute, setEnvironmentVariables: setEnvironmentVariables, windowStyle: windowStyle))
             {
                 if (timeoutMilliseconds <= 0)
                 {
                     // The wait without a timeout also waits until redirected output has been fully
                     // read. The timed overload below does not wait for that.
-                    p.Process.WaitForExit();
-                    result = p.Process.ExitCode;
+                    manager.Process.WaitForExit();
+                    result = manager.Process.ExitCode;
                 }
                 else
                 {
-                    if (p.Process.WaitForExit(timeoutMilliseconds))
+                    if (manager.Process.WaitForExit(timeoutMilliseconds))
                     {
-                        result = p.Process.ExitCode;
+                        result = manager.Process.ExitCode;
                     }
                 }
             }
@@ -266,9 +266,9 @@ namespace Lorsalia.Utilities.Generic
         /// Null Data marks the end of a stream and is skipped. A filter that returns null drops the
         /// line.
         /// </summary>
-        private static void HandleDataReceived(TextWriter stream, Func<string, string>? ioFilter, DataReceivedEventArgs args)
+        private static void HandleDataReceived(TextWriter writer, Func<string, string>? ioFilter, DataReceivedEventArgs args)
         {
-            if (args.Data != null && stream != null)
+            if (args.Data != null && writer != null)
             {
                 try
                 {
@@ -281,9 +281,9 @@ namespace Lorsalia.Utilities.Generic
                     {
                         // The lock serializes stdout and stderr callbacks when the same writer is
                         // passed for both.
-                        lock (stream)
+                        lock (writer)
                         {
-                            stream.WriteLine(newMsg);
+                            writer.WriteLine(newMsg);
                         }
                     }
                 }

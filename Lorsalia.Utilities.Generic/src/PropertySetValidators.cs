@@ -86,7 +86,7 @@ namespace Lorsalia.Utilities.Generic
         }
     }
 
-    class PropertySetValidatorIpv4Address : IPropertySetValidator
+    class PropertySetValidatorIpv4AddressRange : IPropertySetValidator
     {
         /// <summary>
         /// Shared by the IPv4, IPv6 and any-IP range checks; the message passed in selects which
@@ -137,11 +137,11 @@ namespace Lorsalia.Utilities.Generic
         }
     }
 
-    class PropertySetValidatorIpv6Address : IPropertySetValidator
+    class PropertySetValidatorIpv6AddressRange : IPropertySetValidator
     {
         public void Validate(ValidationResult validationResult, IPropertySet propertySet, PropertyDefinition propertyDefinition, object value, string sourceType, string sourceId)
         {
-            PropertySetValidatorIpv4Address.ValidateIpAddressRange(validationResult, propertySet, propertyDefinition, value, ValidationErrors.InvalidIPv6AddressRange, sourceType, sourceId);
+            PropertySetValidatorIpv4AddressRange.ValidateIpAddressRange(validationResult, propertySet, propertyDefinition, value, ValidationErrors.InvalidIPv6AddressRange, sourceType, sourceId);
         }
     }
 
@@ -165,7 +165,7 @@ namespace Lorsalia.Utilities.Generic
     {
         public void Validate(ValidationResult validationResult, IPropertySet propertySet, PropertyDefinition propertyDefinition, object value, string sourceType, string sourceId)
         {
-            PropertySetValidatorIpv4Address.ValidateIpAddressRange(validationResult, propertySet, propertyDefinition, value, ValidationErrors.InvalidIPAddressRange, sourceType, sourceId);
+            PropertySetValidatorIpv4AddressRange.ValidateIpAddressRange(validationResult, propertySet, propertyDefinition, value, ValidationErrors.InvalidIPAddressRange, sourceType, sourceId);
         }
     }
 
@@ -174,7 +174,6 @@ namespace Lorsalia.Utilities.Generic
         public void Validate(ValidationResult validationResult, IPropertySet propertySet, PropertyDefinition propertyDefinition, object value, string sourceType, string sourceId)
         {
             Debugging.AlwaysAssert(UtilityError.UnexpectedDataType, value.GetType() == typeof(int));
-            var validationInfo = propertyDefinition.ValidationInfo;
             var numValue = (int)value;
             // Zero is rejected as well as anything above 65535, the largest 16-bit port.
             if (numValue < 1 || 65535 < numValue)
@@ -268,9 +267,9 @@ namespace Lorsalia.Utilities.Generic
             {
                 // The value must be Base64 text that decodes to an image System.Drawing can load;
                 // bad Base64 and bad image data both end in the one catch.
-                using (var InputStream = new MemoryStream(Convert.FromBase64String(stringValue)))
+                using (var stream = new MemoryStream(Convert.FromBase64String(stringValue)))
                 {
-                    using (var image = Image.FromStream(InputStream))
+                    using (var image = Image.FromStream(stream))
                     {
                     }
                 }

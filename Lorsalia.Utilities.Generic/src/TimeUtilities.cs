@@ -56,21 +56,21 @@ namespace Lorsalia.Utilities.Generic
             return Math.Abs((t1.Value - t2.Value).TotalMilliseconds) <= ms;
         }
         /// <summary>
-        /// Rounds to the nearest multiple of d counted from tick zero, with exact halves going up;
+        /// Rounds to the nearest multiple of interval counted from tick zero, with exact halves going up;
         /// for 10:07:30 and 15 minutes the remainder is exactly half, so the result is 10:15:00.
         /// </summary>
-        public static DateTime Round(this DateTime dt, TimeSpan d)
+        public static DateTime Round(this DateTime dt, TimeSpan interval)
         {
-            // A zero-length d throws DivideByZeroException here.
-            var delta = dt.Ticks % d.Ticks;
+            // A zero-length interval throws DivideByZeroException here.
+            var delta = dt.Ticks % interval.Ticks;
             long roundUp = 0;
             // The cast keeps the ratio fractional; integer division would always give 0 and never
             // round up.
-            if ((double)delta / d.Ticks >= 0.5)
+            if ((double)delta / interval.Ticks >= 0.5)
                 roundUp = 1;
             // The result is built from ticks alone, so the Kind of dt is not carried over and
             // comes back Unspecified.
-            return new DateTime((dt.Ticks / d.Ticks + roundUp) * d.Ticks);
+            return new DateTime((dt.Ticks / interval.Ticks + roundUp) * interval.Ticks);
         }
         /// <summary>
         /// Returns midnight of the latest day on or before dt that falls on startOfWeek; for a
@@ -217,7 +217,7 @@ namespace Lorsalia.Utilities.Generic
         /// </summary>
         static Dictionary<string, string> InitIanaToWindows()
         {
-            var d = new Dictionary<string, string>();
+            var ianaToWindows = new Dictionary<string, string>();
             foreach (var kv in s_WindowsToIana)
             {
                 foreach (var iana in kv.Value.Split(' '))
@@ -225,10 +225,10 @@ namespace Lorsalia.Utilities.Generic
                     DebuggingNoTranslate.AlwaysAssert(!string.IsNullOrWhiteSpace(iana) && iana == iana.Trim(), "Cannot parse {0}", kv.Value);
                     // Add throws on a repeated IANA name, so each name may appear under one
                     // Windows key only.
-                    d.Add(iana, kv.Key);
+                    ianaToWindows.Add(iana, kv.Key);
                 }
             }
-            return d;
+            return ianaToWindows;
         }
         /// <summary>
         /// Returns null when the IANA name is not in the table or when this machine does not have

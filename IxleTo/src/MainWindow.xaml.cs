@@ -27,7 +27,7 @@ namespace IxleTo
     public partial class MainWindow : Window
     {
         const int GWL_STYLE = -16;
-        const int WS_THIN_BORDER = 1024 * 256;
+        const int WS_THICKFRAME = 0x40000;
         const int WS_SYSMENU = 0x80000;
         const int WS_MAXIMIZEBOX = 0x10000;
 
@@ -40,10 +40,10 @@ namespace IxleTo
 
         enum ResizeOption { NoResize, ResizeWindowToFitRdp, ResizeRdpToFitWindow };
 
-        internal static Rect VirtualScreenPixels { get; } = new Rect((int)SystemInformation.VirtualScreen.Left,
-    (int)SystemInformation.VirtualScreen.Top,
-    (int)SystemInformation.VirtualScreen.Width,
-    (int)SystemInformation.VirtualScreen.Height);
+        internal static Rect VirtualScreenPixels { get; } = new Rect(SystemInformation.VirtualScreen.Left,
+    SystemInformation.VirtualScreen.Top,
+    SystemInformation.VirtualScreen.Width,
+    SystemInformation.VirtualScreen.Height);
 
         /// <summary>
         /// Virtual-screen bounds converted to WPF units once at type initialisation, using the
@@ -191,7 +191,7 @@ namespace IxleTo
             ViewModel.Controller.OnConnectionBarPullDown += RdpConnectionBarPullDown;
             ViewModel.Controller.OnRequestMinimize += (s, ev) => { WindowState = WindowState.Minimized; };
             ViewModel.Controller.OnAuthenticationWarningDisplayed += RdpAuthenticationWindowDisplayed;
-            ViewModel.Controller.OnAuthenticationWarningDismissed += RdpAuthenticationWindowDismissd;
+            ViewModel.Controller.OnAuthenticationWarningDismissed += RdpAuthenticationWindowDismissed;
 
             this.SizeChanged += (s, ee) => { MainWindowSizeChanged(); };
 
@@ -282,13 +282,12 @@ namespace IxleTo
         /// pixels.
         /// </summary>
         private System.Windows.Forms.Screen FindCurrentScreen() {
-            return System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(WpfToPixel((int)((Int32)Left + (Int32)Width / 2)), WpfToPixel(Top)));
+            return System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(WpfToPixel((Int32)Left + (Int32)Width / 2), WpfToPixel(Top)));
         }
 
         public System.Drawing.Rectangle CurrentScreenBoundsPixels()
         {
-            Screen curScreen = FindCurrentScreen();
-            return curScreen.Bounds;
+            return FindCurrentScreen().Bounds;
         }
 
         /// <summary>
@@ -303,10 +302,10 @@ namespace IxleTo
             Screen initialScreen = null;
             if (monitorToUse < 0)
             {
-                int monToUse = -(int)monitorToUse - 1;
-                initialScreen = monToUse < Screen.AllScreens.Length ? Screen.AllScreens[monToUse] : null;
+                int screenIndex = -(int)monitorToUse - 1;
+                initialScreen = screenIndex < Screen.AllScreens.Length ? Screen.AllScreens[screenIndex] : null;
             }
-            else if (monitorToUse == 0)
+            else if (monitorToUse == MonitorForRemoteSession.Current)
             {
                 initialScreen = Screen.FromPoint(System.Windows.Forms.Control.MousePosition);
             }
@@ -367,7 +366,6 @@ namespace IxleTo
         /// </summary>
         private void HandleConnectingVisibilityChanged()
         {
-            var sessionVisibility = ViewModel.SessionVisibility;
             if (ViewModel.ConnectingVisibility == Visibility.Visible)
             {
                 DoExitFullScreen(ExitFullScreenType.ExitFullScreen);
@@ -386,7 +384,7 @@ namespace IxleTo
         private void RdpAuthenticationWindowDisplayed(object sender, EventArgs e) {
         }
 
-        private void RdpAuthenticationWindowDismissd(object sender, EventArgs e) {
+        private void RdpAuthenticationWindowDismissed(object sender, EventArgs e) {
         }
 
 
@@ -538,7 +536,7 @@ namespace IxleTo
                 using (WithMainWindowSizeChangedDisabled()) {
                     WindowStyle = WindowStyle.SingleBorderWindow;
                     WindowState = WindowState.Normal;
-                    SetWindowLong(WS_THIN_BORDER);
+                    SetWindowLong(WS_THICKFRAME);
                     SizeToContent = SizeToContent.Manual;
                     if (m_RestoreToRect.IsEmpty)  //this shoudln't happen
                     {
@@ -590,14 +588,12 @@ namespace IxleTo
         private void SetToFullScreen(bool isInitialConnect) {
             Rect screen = new Rect();
             if (!ViewModel.UseAllMonitors) {
-                Rect dummy = Rect.Empty;
                 if (isInitialConnect) {
-                    dummy = InitialScreenBoundsWpf();
+                    screen = InitialScreenBoundsWpf();
                 }
                 else {
-                    dummy = CurrentScreenBoundsWpf();
+                    screen = CurrentScreenBoundsWpf();
                 }
-                screen = dummy;
             }
             else {
                 screen = VirtualScreenWpf;
@@ -609,7 +605,7 @@ namespace IxleTo
                     WpfToPixel(screen.Height));
                 SetAxContainerSize(screen.Width, screen.Height);
                 WindowStyle = WindowStyle.None;
-                DisableWindowLong(WS_THIN_BORDER);
+                DisableWindowLong(WS_THICKFRAME);
                 Left = screen.Left;
                 Top = screen.Top;
                 Width = screen.Width;

@@ -150,7 +150,7 @@ namespace IxleTo
 			return sslPolicyErrors == SslPolicyErrors.None;
 		}
 
-		internal static bool TrustAllCertificatesCallback(Object sender, X509Certificate cert, X509Chain
+		internal static bool TrustValidCertificatesCallback(Object sender, X509Certificate cert, X509Chain
 			chain, SslPolicyErrors errors)
 		{
 			return errors == SslPolicyErrors.None;
@@ -194,13 +194,13 @@ namespace IxleTo
 				// keywords: "*" for all addins
 				string[] addinsFromServer = AddinsFromServer.Split(',').Select(x => x.Trim().ToLowerInvariant()).ToArray();
 
-				foreach (var keyName in rk.GetSubKeyNames().Where(kk => addinsFromServer.Contains("*") || addinsFromServer.Contains(kk.ToLowerInvariant())))
+				foreach (var keyName in rk.GetSubKeyNames().Where(subKeyName => addinsFromServer.Contains("*") || addinsFromServer.Contains(subKeyName.ToLowerInvariant())))
 				{
-					using (var rk2 = rk.OpenSubKey(keyName))
+					using (var addinKey = rk.OpenSubKey(keyName))
 					{
-						if (rk2 != null)
+						if (addinKey != null)
 						{
-							var name = (string)rk2.GetValue("Name");
+							var name = (string)addinKey.GetValue("Name");
 							// Only entries whose Name value points to an existing file are used.
 							// Paths are lowercased so that duplicates collapse.
 							if (!string.IsNullOrEmpty(name) && File.Exists(name))
@@ -239,9 +239,9 @@ namespace IxleTo
 		{
 			get
 			{
-				string ws = m_BlazeSettings.ConnectionBarText;
-				if (!String.IsNullOrWhiteSpace(ws))
-					return ws;
+				string connectionBarText = m_BlazeSettings.ConnectionBarText;
+				if (!String.IsNullOrWhiteSpace(connectionBarText))
+					return connectionBarText;
 
 				// Connection bar text from the settings wins. Otherwise a leading "+" marks a
 				// gateway connection, as in "+host:3390 - IxleTo".
@@ -395,7 +395,7 @@ namespace IxleTo
 
 				Client7.AdvancedSettings2.RedirectSmartCards = RedirectSmartCards;
 				// Any non-zero printer mode just switches printer redirection on.
-				Client7.AdvancedSettings2.RedirectPrinters = (int)RedirectPrinters != 0 ? true : false;
+				Client7.AdvancedSettings2.RedirectPrinters = RedirectPrinters != RdpRedirectPrinters.None;
 				Client7.AdvancedSettings2.RedirectPorts = RedirectPorts;
 				Client7.AdvancedSettings2.SmartSizing = false;
 				Client7.AdvancedSettings6.RedirectClipboard = RedirectClipboard;
@@ -427,7 +427,7 @@ namespace IxleTo
 				}
 
 				ClientNs5.ConnectionBarText = WindowTitle;
-				Client7.AdvancedSettings6.DisplayConnectionBar = (int)DisplayConnectionBar != 0 ? true : false;
+				Client7.AdvancedSettings6.DisplayConnectionBar = DisplayConnectionBar != MsRdpDisplayConnectionBar.Hidden;
 				Client7.AdvancedSettings6.PinConnectionBar = DisplayConnectionBar == MsRdpDisplayConnectionBar.Pinned;
 				(Client7 as IMsRdpClientNonScriptable5).UseMultimon = UseMultiMon == MonitorForRemoteSession.UseAll;
 
@@ -458,7 +458,7 @@ namespace IxleTo
 				if (UseESG)
 				{
 					// Level 0 lets the connection proceed even if server authentication fails.
-					Client7.AdvancedSettings7.AuthenticationLevel = 0;
+					Client7.AdvancedSettings7.AuthenticationLevel = (uint)MsRdpAuthenticationLevel.ConnectWithoutWarning;
 				}
 				else
 				{
@@ -1194,7 +1194,6 @@ namespace IxleTo
 
 		internal void SetParentWin(MainWindow win)
 		{
-			var client = Client7;
 			var helper = new WindowInteropHelper(Window.GetWindow(win));
 			helper.EnsureHandle();
 		}
@@ -1220,7 +1219,7 @@ namespace IxleTo
 					RdpAxControl = m_MsClient9;
 				}
 				Init(null);
-				DisConnectionESG();
+				ReconnectESG();
 			}
 		}
 
@@ -1250,14 +1249,14 @@ namespace IxleTo
 						(m_ServerSide == null && m_CurrentSessionSupportsUpdateDisplaySettings)));
 			}
 		}
-        bool m_CurentSessionSupportsReconnect = true;
+        bool m_CurrentSessionSupportsReconnect = true;
 		bool ReconnectCanBeUsed
 		{
 			get
 			{
 				// As with display settings, an unknown server counts as supporting reconnect. The
 				// first failed Reconnect turns this off for the rest of the controller's life.
-				return ((m_ClientSide.ClientSupportsReconnect && m_CurentSessionSupportsReconnect) &&
+				return ((m_ClientSide.ClientSupportsReconnect && m_CurrentSessionSupportsReconnect) &&
 					((m_ServerSide != null && m_ServerSide.ServerSupportsReconnect) ||
 					(m_ServerSide == null)));
 			}
@@ -1362,12 +1361,12 @@ namespace IxleTo
 				catch (Exception ee)
 				{
 					Debugging.DebugMessage(String.Format("ESG connection has been terminated top level {0}", ee));
-					// DisConnectionESG sets the control up again and runs this method once more; a
+					// ReconnectESG sets the control up again and runs this method once more; a
 					// failure on that second try is raised.
 					if (m_RetryingESG)
 						throw;
 					m_RetryingESG = true;
-					DisConnectionESG();
+					ReconnectESG();
 					m_RetryingESG = false;
 				}
 
@@ -1390,7 +1389,7 @@ namespace IxleTo
 		/// </summary>
 		public bool ResizeRdpSession(int width, int height)
 		{
-			using (Traced.Block($"UpdateSessionDisplaySettings (request) New={width}/{height} Current={Client7.DesktopWidth}/{Client7.DesktopHeight} {UpdateDisplaySettingsCanBeUsed} {ReconnectCanBeUsed} {m_CurrentSessionSupportsUpdateDisplaySettings} {m_CurentSessionSupportsReconnect}"))
+			using (Traced.Block($"UpdateSessionDisplaySettings (request) New={width}/{height} Current={Client7.DesktopWidth}/{Client7.DesktopHeight} {UpdateDisplaySettingsCanBeUsed} {ReconnectCanBeUsed} {m_CurrentSessionSupportsUpdateDisplaySettings} {m_CurrentSessionSupportsReconnect}"))
 			{
 				if (!m_LoggedIn || this.Reconnecting)
 				{
@@ -1443,7 +1442,7 @@ namespace IxleTo
 						}
 						catch (Exception ee)
 						{
-							m_CurentSessionSupportsReconnect = false;
+							m_CurrentSessionSupportsReconnect = false;
 							Traced.Message($"UpdateSessionDisplaySettings error {ee.Message}");
 						}
 					}
@@ -1468,11 +1467,11 @@ namespace IxleTo
 			// The control is left at its default port when the address gives none or gives 3389.
 			if (port != 3389 && port != 0)
 			{
-				Client7.AdvancedSettings2.RDPPort = (int)port;
+				Client7.AdvancedSettings2.RDPPort = port;
 			}
 		}
 
-		public void DisConnectionESG()
+		public void ReconnectESG()
 		{
 			//removing client componnet and reseting it
 			Debugging.VerboseDebugMessage("alex implement");
@@ -1792,14 +1791,14 @@ namespace IxleTo
 				{
 					try
 					{
-						var mockResponse			= new XDocument(
+						var reply			= new XDocument(
 														new XElement("IxleTo",
 															new XElement("Version", "1.0"),
 															new XElement("ClientBuild", ClientBuild ?? -1),
 															new XElement("TeamId", TeamId ?? 0)
 														)
 													);
-						Client7.SendOnVirtualChannel(RemoteAgentChannel, mockResponse.ToString());
+						Client7.SendOnVirtualChannel(RemoteAgentChannel, reply.ToString());
 
 						var requestDoc = XDocument.Parse(e.data);
 						var osversion = requestDoc.Descendants("OSVersion").First();

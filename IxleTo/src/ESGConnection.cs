@@ -14,15 +14,15 @@ namespace IxleTo
         /// Encodes an integer as "1", then its digit count, then its digits. For example, 5 becomes
         /// "115" and 14 becomes "1214". A minus sign counts as a digit.
         /// </summary>
-        private static string BuildTripletString(int a)
+        private static string BuildTripletString(int value)
         {
-            var digitCount = a.ToString().Length;
+            var digitCount = value.ToString().Length;
             var tripletString = "";
             if (digitCount >= 1)
             {
-                tripletString = (1).ToString();
-                tripletString += (digitCount).ToString();
-                tripletString = tripletString + (a);
+                tripletString = "1";
+                tripletString += digitCount.ToString();
+                tripletString = tripletString + value;
             }
             return tripletString;
         }
@@ -31,17 +31,17 @@ namespace IxleTo
         /// text. Length is counted in UTF-8 bytes, so "SSL" becomes "13SSL" and "é" becomes "12é".
         /// An empty string becomes "10".
         /// </summary>
-        private static string BuildTripletString(string a)
+        private static string BuildTripletString(string value)
         {
-            int tripletLenth = Encoding.UTF8.GetByteCount(a);
+            int byteLength = Encoding.UTF8.GetByteCount(value);
             string tripletString = "";
-            if (tripletLenth >= 1)
+            if (byteLength >= 1)
             {
-                tripletString = System.Math.Floor(System.Math.Log10((double)tripletLenth) + 1).ToString();
-                tripletString += tripletLenth;
-                tripletString += a;
+                tripletString = System.Math.Floor(System.Math.Log10(byteLength) + 1).ToString();
+                tripletString += byteLength;
+                tripletString += value;
             }
-            else if (tripletLenth == 0)
+            else if (byteLength == 0)
                 tripletString = "10";
             return tripletString;
         }
@@ -77,7 +77,7 @@ namespace IxleTo
             // ESG Handshake 
 
             string tripletString = "BgwS"; //Version = 1
-            string connectionName = WindowsIdentity.GetCurrent().Name;
+            string windowsUserName = WindowsIdentity.GetCurrent().Name;
 
             tripletString += BuildTripletString(1); // 1 - Generic
 
@@ -89,7 +89,7 @@ namespace IxleTo
 
             tripletString += BuildTripletString(2); // User Name
             // An empty or null Username falls back to the current Windows account name.
-            tripletString += BuildTripletString(StringUtilities.EmptyAsNull(Username) ?? connectionName);
+            tripletString += BuildTripletString(StringUtilities.EmptyAsNull(Username) ?? windowsUserName);
 
             tripletString += BuildTripletString(4); // Remote Host
             tripletString += BuildTripletString(iphost);

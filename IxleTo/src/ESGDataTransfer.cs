@@ -61,10 +61,10 @@ namespace IxleTo
                 {
                     // Each field is nulled under the lock before its object is aborted. A pump
                     // that checks the field afterwards sees null instead of a disposed object.
-                    var esgStreamTemp = m_clientWebSocket;
+                    var clientWebSocket = m_clientWebSocket;
                     m_clientWebSocket = null;
-                    esgStreamTemp?.Abort();
-                    esgStreamTemp?.Dispose();
+                    clientWebSocket?.Abort();
+                    clientWebSocket?.Dispose();
                     Debugging.VerboseDebugMessage("Terminate: abort esgStream");
                 }
                 catch
@@ -73,10 +73,10 @@ namespace IxleTo
 
                 try
                 {
-                    var m_rdpControlStreamTemp = m_rdpControlStream;
+                    var rdpControlStream = m_rdpControlStream;
                     m_rdpControlStream = null;
-                    m_rdpControlStreamTemp?.Close();
-                    m_rdpControlStreamTemp?.Dispose();
+                    rdpControlStream?.Close();
+                    rdpControlStream?.Dispose();
                     Debugging.VerboseDebugMessage("Terminate: close m_rdpControlStream");
                 }
                 catch { }
@@ -113,15 +113,13 @@ namespace IxleTo
                     try
                     {
                         Debugging.VerboseDebugMessage($"*** ListenLocalSocket: After ConnectWebsocket");
-                        // Index 0 in the WaitAny below is the websocket reader, despite this
-                        // variable's name.
-                        Task taskLocalRdpStreamRead = Task.Run(() => ReceiveDataOnWebsocket());
+                        Task webSocketReadTask = Task.Run(() => ReceiveDataOnWebsocket());
 
-                        Task taskESGStreamRead = Task.Run(() => ReceiveDataOnRDPClient());
+                        Task rdpClientReadTask = Task.Run(() => ReceiveDataOnRDPClient());
                         // This blocks until one direction ends. When the local-client reader
                         // finishes first, the gateway side is closed and the loop goes back to
                         // accepting.
-                        int res = Task.WaitAny(taskLocalRdpStreamRead, taskESGStreamRead);
+                        int res = Task.WaitAny(webSocketReadTask, rdpClientReadTask);
                         if (res == 0)
                         {
                             Debugging.VerboseDebugMessage("*** taskAwait finished: " + res.ToString());

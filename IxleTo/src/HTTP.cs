@@ -225,8 +225,8 @@ namespace IxleTo
                             // text is appended with no separator.
                             if (line.StartsWith("\t") && !string.IsNullOrEmpty(last_field_name))
                             {
-                                string t = this[last_field_name];
-                                this[last_field_name] = t + line.Trim();
+                                string previousValue = this[last_field_name];
+                                this[last_field_name] = previousValue + line.Trim();
                             }
                             else
                             {

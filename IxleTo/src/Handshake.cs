@@ -101,8 +101,7 @@ namespace IxleTo
 
 
         /// <summary>
-        /// Builds every known parameter and registers each one under its ID. Some IDs are written
-        /// as sums: 11+1 = 12, 15+1 = 16, 17+1 = 18, 19+4 = 23, 19+5 = 24, 19+6 = 25 and 19+7 = 26.
+        /// Builds every known parameter and registers each one under its ID.
         /// </summary>
         void Init_handshake_params()
         {
@@ -163,7 +162,7 @@ namespace IxleTo
 
             m_client_to_gw_protocol =
                 new HandshakePrimitiveParam<string>(
-                    (11 + 1),
+                    12,
                     HandshakeParamRole.Client);
 
             m_gw_to_host_protocol =
@@ -183,7 +182,7 @@ namespace IxleTo
 
             m_connection_broker_source =
                 new HandshakePrimitiveParam<string>(
-                    (15 + 1),
+                    16,
                     HandshakeParamRole.Client);
 
             m_authentication_res =
@@ -193,7 +192,7 @@ namespace IxleTo
 
             m_using_authentication_server =
                 new HandshakePrimitiveParam<bool>(
-                    (17 + 1),
+                    18,
                     HandshakeParamRole.Server);
             m_use_data_encapsulation =
                         new HandshakePrimitiveParam<bool>(
@@ -207,149 +206,125 @@ namespace IxleTo
 
             m_gateway_version =
                 new HandshakePrimitiveParam<string>(
-                    (19 + 1 + 1 + 1 + 1),
+                    23,
                     HandshakeParamRole.Server);
 
             m_session_reconnect_key =
                 new HandshakePrimitiveParam<string>(
-                    (19 + 1 + 1 + 1 + 1 + 1),
+                    24,
                     HandshakeParamRole.Both);
 
 
             m_final_host =
                 new HandshakePrimitiveParam<string>(
-                    (19 + 1 + 1 + 1 + 1 + 1 + 1),
+                    25,
                     HandshakeParamRole.Client);
 
             m_final_port =
                 new HandshakePrimitiveParam<int>(
-                    (19 + 1 + 1 + 1 + 1 + 1 + 1 + 1),
+                    26,
                     HandshakeParamRole.Client);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_client_str_for_log.ID),
+                m_client_str_for_log.ID,
                 m_client_str_for_log);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_user_name.ID),
+                m_user_name.ID,
                 m_user_name);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_authentication_req.ID),
+                m_authentication_req.ID,
                 m_authentication_req);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_remote_host.ID),
+                m_remote_host.ID,
                 m_remote_host);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_remote_port.ID),
+                m_remote_port.ID,
                 m_remote_port);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_session_key.ID),
+                m_session_key.ID,
                 m_session_key);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_local_device_name.ID),
+                m_local_device_name.ID,
                 m_local_device_name);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_local_device_id.ID),
+                m_local_device_id.ID,
                 m_local_device_id);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_local_user_name.ID),
+                m_local_user_name.ID,
                 m_local_user_name);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_handshake_status_code.ID),
+                m_handshake_status_code.ID,
                 m_handshake_status_code);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_handshake_status_msg.ID),
+                m_handshake_status_msg.ID,
                 m_handshake_status_msg);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_client_to_gw_protocol.ID),
+                m_client_to_gw_protocol.ID,
                 m_client_to_gw_protocol);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_gw_to_host_protocol.ID),
+                m_gw_to_host_protocol.ID,
                 m_gw_to_host_protocol);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_process_id.ID),
+                m_process_id.ID,
                 m_process_id);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_channel_key.ID),
+                m_channel_key.ID,
                 m_channel_key);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_connection_broker_source.ID),
+                m_connection_broker_source.ID,
                 m_connection_broker_source);
             m_handshake_params.Add(
-                (uint)(
-                    m_authentication_res.ID),
+                m_authentication_res.ID,
                 m_authentication_res);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_using_authentication_server.ID),
+                m_using_authentication_server.ID,
                 m_using_authentication_server);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_use_data_encapsulation.ID),
+                m_use_data_encapsulation.ID,
                 m_use_data_encapsulation);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_data_encapsulation_type.ID),
+                m_data_encapsulation_type.ID,
                 m_data_encapsulation_type);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_gateway_version.ID),
+                m_gateway_version.ID,
                 m_gateway_version);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_session_reconnect_key.ID),
+                m_session_reconnect_key.ID,
                 m_session_reconnect_key);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_final_host.ID),
+                m_final_host.ID,
                 m_final_host);
 
             m_handshake_params.Add(
-                (uint)(
-                    m_final_port.ID),
+                m_final_port.ID,
                 m_final_port);
 
             // Setting Val also marks the parameter as both Supported and Got.
             m_authentication_res.Val = string.Empty;
 
-            var protocolVersion = new Version(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
-            m_gateway_version.Val = protocolVersion.ToString(2);
+            var assemblyVersion = new Version(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            m_gateway_version.Val = assemblyVersion.ToString(2);
         }
         #endregion
 
@@ -360,7 +335,7 @@ namespace IxleTo
         /// </summary>
         public bool ParseHandshakeMessage(byte []handshake_message, int offset, int count)
         {
-            string ErrCode = "";
+            string errorMessage = "";
             // The first count bytes are decoded starting at index 0. The offset is then used as a
             // character position in the decoded string, not as a byte offset.
             string message = Encoding.UTF8.GetString(handshake_message,0,count);
@@ -450,7 +425,7 @@ namespace IxleTo
                     switch (param_id)
                     {
                         // Status code 0 means the login succeeded. Any other code is added to
-                        // ErrCode, and the failure is raised when message 8 arrives.
+                        // errorMessage, and the failure is raised when message 8 arrives.
                         case 7:
                             // A status value that is not an integer throws here. That exception is
                             // caught by the outer handler, which returns false.
@@ -463,7 +438,7 @@ namespace IxleTo
                             else
                             {
                                 Lorsalia.Utilities.Generic.Debugging.VerboseDebugMessage("ESG returned with error code: " + param_val);
-                                ErrCode += "Remote Server login error. ESG returned Error Code: " + param_val;
+                                errorMessage += "Remote Server login error. ESG returned Error Code: " + param_val;
                             }
                             break;
                         case 8:
@@ -473,18 +448,18 @@ namespace IxleTo
                                 if (!handshakeOk)
                                 {
                                     Lorsalia.Utilities.Generic.Debugging.VerboseDebugMessage("error Message: " + param_val);
-                                    ErrCode += "\nError Message: " + param_val;
-                                    throw (new Exception(ErrCode));
+                                    errorMessage += "\nError Message: " + param_val;
+                                    throw (new Exception(errorMessage));
                                 }
                             }
                             break;
                     }
 
-                    HandshakeParamBase temp;
+                    HandshakeParamBase handshakeParam;
                     if (m_handshake_params.TryGetValue(
-                        param_id, out temp))
+                        param_id, out handshakeParam))
                     {
-                        temp.Supported = true;
+                        handshakeParam.Supported = true;
 
                         // An empty value still marks the parameter as Supported, but it keeps its
                         // previous or default value.
@@ -493,24 +468,24 @@ namespace IxleTo
                             // The value is converted to the parameter's declared type. A
                             // conversion failure, for example "abc" for a uint, ends the parse
                             // with false.
-                            if (temp is HandshakePrimitiveParam<string>)
+                            if (handshakeParam is HandshakePrimitiveParam<string>)
                             {
-                                (temp as HandshakePrimitiveParam<string>).Val =
+                                (handshakeParam as HandshakePrimitiveParam<string>).Val =
                                     param_val;
                             }
-                            else if (temp is HandshakePrimitiveParam<uint>)
+                            else if (handshakeParam is HandshakePrimitiveParam<uint>)
                             {
-                                (temp as HandshakePrimitiveParam<uint>).Val =
+                                (handshakeParam as HandshakePrimitiveParam<uint>).Val =
                                     uint.Parse(param_val);
                             }
-                            else if (temp is HandshakePrimitiveParam<int>)
+                            else if (handshakeParam is HandshakePrimitiveParam<int>)
                             {
-                                (temp as HandshakePrimitiveParam<int>).Val =
+                                (handshakeParam as HandshakePrimitiveParam<int>).Val =
                                     int.Parse(param_val);
                             }
-                            else if (temp is HandshakePrimitiveParam<bool>)
+                            else if (handshakeParam is HandshakePrimitiveParam<bool>)
                             {
-                                (temp as HandshakePrimitiveParam<bool>).Val =
+                                (handshakeParam as HandshakePrimitiveParam<bool>).Val =
                                     bool.Parse(param_val);
                             }
                         }
@@ -587,7 +562,7 @@ namespace IxleTo
 
             // Casting HandshakeParam to T
 
-            public static implicit operator T(HandshakeParam<T> a) { return a.Val; }
+            public static implicit operator T(HandshakeParam<T> param) { return param.Val; }
 
             #endregion
 

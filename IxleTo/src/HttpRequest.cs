@@ -107,10 +107,10 @@ namespace IxleTo
             {
                 // Setting HttpWebRequest.Host makes the framework validate the host name, and an
                 // invalid one throws. The request itself is never sent.
-                var divert = (HttpWebRequest) WebRequest.Create("http://localhost");
+                var hostValidator = (HttpWebRequest) WebRequest.Create("http://localhost");
                 try
                 {
-                    divert.Host = Host;
+                    hostValidator.Host = Host;
                 }
                 catch (Exception e)
                 {
@@ -162,8 +162,8 @@ namespace IxleTo
 
             if (this["Content-Length"] == null)
             {
-                string trans = this["Transfer-Encoding"];
-                if (!string.IsNullOrEmpty(trans) && trans.IndexOf("chunked", HTTP.HeaderFieldValueComparison) >= 0)
+                string transferEncoding = this["Transfer-Encoding"];
+                if (!string.IsNullOrEmpty(transferEncoding) && transferEncoding.IndexOf("chunked", HTTP.HeaderFieldValueComparison) >= 0)
                 {
                     error = "\"Chunked\" transfer-encoding is not supported";
                 }

@@ -20,10 +20,10 @@ namespace IxleTo
             public int m_offset;
             public int m_count;
 
-            public SendBlock(int o, int c)
+            public SendBlock(int offset, int count)
             {
-                m_offset = o;
-                m_count = c;
+                m_offset = offset;
+                m_count = count;
             }
         }
 
@@ -84,8 +84,7 @@ namespace IxleTo
                 hash = sha1.ComputeHash(arr);
             }
 
-            string hashedAndEncoded = Convert.ToBase64String(hash);
-            return hashedAndEncoded;
+            return Convert.ToBase64String(hash);
         }
 
         private class WebSocketTerminatedException : Exception
@@ -124,12 +123,12 @@ namespace IxleTo
 
 
         byte[] m_WebSocketbuffer = new byte[1024 * 1024];
-        byte[] m_http_request_buffer = new byte[HTTP.MSG_HEADER_MAX_SIZE_BYTES];
-        int m_http_request_bytes_read = 0;
+        byte[] m_http_response_buffer = new byte[HTTP.MSG_HEADER_MAX_SIZE_BYTES];
+        int m_http_response_bytes_read = 0;
         /// <summary>
         /// Payload start in outgoing buffers; frame headers are written backwards from this index.
         /// </summary>
-        readonly int m_read_offset = (int)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH;
+        readonly int m_payload_offset = (int)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH;
         private ParserNextState m_next_state = ParserNextState.ReadFirstByte;
 
         int m_parsedESGPort;
@@ -296,10 +295,10 @@ namespace IxleTo
                     if ( count > 0) 
                     {
                         Buffer buffer = new Buffer((uint)count);
-                        System.Array.Copy(m_WebSocketbuffer, 0, buffer.m_buffer, 0, (Int32)count);
+                        System.Array.Copy(m_WebSocketbuffer, 0, buffer.m_buffer, 0, count);
                         try
                         {
-                            UnencapsulateDataFromWebsocket(buffer, (Int32)count);
+                            UnencapsulateDataFromWebsocket(buffer, count);
                         }
                         catch (Exception e) {
                             Debugging.VerboseDebugMessage(string.Format("ReceiveDataOnWebsocket: Wrote to m_rdpControlStream {0}", e.Message));
@@ -313,7 +312,7 @@ namespace IxleTo
                             {
                                 Debugging.VerboseDebugMessage(string.Format("ReceiveDataOnWebsocket: Before m_rdpControlStream  WriteAsync {0}", positionintoRDPClientbuffer)) ;
                                 byte[] buf = new byte[positionintoRDPClientbuffer];
-                                System.Array.Copy(m_toRDPClientbuffer, buf, (Int32)positionintoRDPClientbuffer);
+                                System.Array.Copy(m_toRDPClientbuffer, buf, positionintoRDPClientbuffer);
 
                                 Debugging.VerboseDebugMessage(string.Format("ReceiveDataOnWebsocket: Wrote to m_rdpControlStream {0}", positionintoRDPClientbuffer));
                                 // Position and flag are reset so the next call starts a fresh
@@ -355,11 +354,11 @@ namespace IxleTo
         /// Wraps RDP bytes in one binary frame. The payload is copied to byte 14 so the header can
         /// be written in front of it without moving data.
         /// </summary>
-        public async Task WriteAsync(byte[] m_RDPbuffer, int bytesRead)
+        public async Task WriteAsync(byte[] data, int bytesRead)
         {
 
                 Buffer buffer = new Buffer((uint)bytesRead + GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH);
-                System.Array.Copy(m_RDPbuffer, 0, buffer.m_buffer, (Int64)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH, bytesRead);
+                System.Array.Copy(data, 0, buffer.m_buffer, (Int64)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH, bytesRead);
                 int offset = (int)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH;
                 int tosend = bytesRead;
                 // EncapsulateDataForWebsocket reads the payload length from this field, so it must
@@ -378,16 +377,16 @@ namespace IxleTo
             byte[] handshakeMessage = ESGConnection.ESGHandshakeMessageBuilder(rdpServerIP, rdpServerPort, Username, ConnectToken, Username, Password );
             SocketAsyncEventArgs async = new System.Net.Sockets.SocketAsyncEventArgs();
             byte[] handshakeMessageResponse = new byte[102400];
-            int guacMsgLength = handshakeMessage.Length;
+            int handshakeMessageLength = handshakeMessage.Length;
 
 
             Debugging.VerboseDebugMessage(string.Format("ESG handshake message of {0} bytes", handshakeMessage.Length));
             int offset = (int)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH; 
-            Buffer buffer = new Buffer((uint)guacMsgLength + GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH);
+            Buffer buffer = new Buffer((uint)handshakeMessageLength + GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH);
             System.Array.Copy(handshakeMessage, 0, buffer.m_buffer, (Int64)GATEWAY_C2S_DATA_ENCAPSULATION_LENGTH, handshakeMessage.Length);
             int tosend = handshakeMessage.Length;
             this.m_websocket_total_count = (UInt64)tosend;
-            this.EncapsulateDataForWebsocket(ref buffer, ref tosend, out offset, (byte)0x01);
+            this.EncapsulateDataForWebsocket(ref buffer, ref tosend, out offset, (byte)Hybi_6_AndAbove_1stByteFramingBits.OPCODE_1_TEXT);
  
             try
             {
@@ -398,23 +397,23 @@ namespace IxleTo
             try
             {
 
-                int bytesread = 0;
+                int totalBytesRead = 0;
                 while (processESGHandshakeNegotiation)
                 {
 
                     // Reads accumulate in handshakeMessageResponse, so together they cannot exceed
                     // 102400 bytes. Each new chunk is passed to the parser on its own, because the
                     // parser keeps its own position.
-                    int BytesRead = await sslStream.ReadAsync(handshakeMessageResponse, bytesread, handshakeMessageResponse.Length - bytesread, System.Threading.CancellationToken.None);
+                    int readCount = await sslStream.ReadAsync(handshakeMessageResponse, totalBytesRead, handshakeMessageResponse.Length - totalBytesRead, System.Threading.CancellationToken.None);
                     // A zero-byte read means the gateway closed the connection.
-                    if (BytesRead == 0)
+                    if (readCount == 0)
                         throw (new Exception("Socket closed during ESG Handshake"));
 
-                    Buffer buffer1 = new Buffer((uint)BytesRead);
-                    System.Array.Copy((Array)handshakeMessageResponse, bytesread, (Array)buffer1.m_buffer, 0, BytesRead);
-                    bytesread += BytesRead;
+                    Buffer chunk = new Buffer((uint)readCount);
+                    System.Array.Copy(handshakeMessageResponse, totalBytesRead, chunk.m_buffer, 0, readCount);
+                    totalBytesRead += readCount;
 
-                    UnencapsulateDataFromWebsocket(buffer1, BytesRead);
+                    UnencapsulateDataFromWebsocket(chunk, readCount);
                 }
             }  catch (Exception ex) {
                 throw new Exception(ex.Message);
@@ -439,7 +438,7 @@ namespace IxleTo
             try
             {
                 sslStream.Write(Wiredata, 0, Wiredata.Length);
-                m_http_request_bytes_read = 0; // the number of bytest we read and place into the buffer
+                m_http_response_bytes_read = 0; // the number of bytest we read and place into the buffer
                 int bytesRead = 0;
                 while (true)
                 {
@@ -447,13 +446,13 @@ namespace IxleTo
                     {
                         // The response may arrive in pieces, so bytes are appended until the
                         // parser sees a complete header.
-                        bytesRead = sslStream.Read(m_http_request_buffer, m_http_request_bytes_read, m_http_request_buffer.Length - m_http_request_bytes_read);
+                        bytesRead = sslStream.Read(m_http_response_buffer, m_http_response_bytes_read, m_http_response_buffer.Length - m_http_response_bytes_read);
                         Console.WriteLine("bytes Read " + bytesRead.ToString() );
                         if ( bytesRead == 0)
                         {
                             throw new Exception("Normal Termination.");
                         }
-                        m_http_request_bytes_read += bytesRead; // move to the next position to read data into the buffer
+                        m_http_response_bytes_read += bytesRead; // move to the next position to read data into the buffer
 
                     } catch (Exception e)
                     {
@@ -466,7 +465,7 @@ namespace IxleTo
                         string responseBody;
                         HTTP.ParseStatus s2c_status;
 
-                        s2c_status = m_websocket_respond.Parse(m_websocket_request, m_http_request_buffer, m_http_request_bytes_read, true, out responseBody);
+                        s2c_status = m_websocket_respond.Parse(m_websocket_request, m_http_response_buffer, m_http_response_bytes_read, true, out responseBody);
                         switch (s2c_status)
                         {
                             case HTTP.ParseStatus.Succeeded:
@@ -474,10 +473,10 @@ namespace IxleTo
                                 return;
 
                             case HTTP.ParseStatus.IncompleteHeader:
-                                Console.WriteLine("IncompleteHeader buffer.length mhttp_byts_red " + m_http_request_buffer.Length.ToString() + " " + m_http_request_bytes_read.ToString());
+                                Console.WriteLine("IncompleteHeader buffer.length mhttp_byts_red " + m_http_response_buffer.Length.ToString() + " " + m_http_response_bytes_read.ToString());
                                 // the mesage is greater than our buffer
-                                if (m_http_request_buffer.Length == m_http_request_bytes_read)
-                                    throw new Exception(string.Format("Server WebSocket handshake respond message exceeded the size allowed ({0} bytes).", m_http_request_buffer.Length));
+                                if (m_http_response_buffer.Length == m_http_response_bytes_read)
+                                    throw new Exception(string.Format("Server WebSocket handshake respond message exceeded the size allowed ({0} bytes).", m_http_response_buffer.Length));
                                 else
                                     break;
 
@@ -566,11 +565,11 @@ namespace IxleTo
 
         private bool parseESGHandshakeResponse()
         {
-            Handshake myHandshakeMessage = new Handshake();
+            Handshake handshake = new Handshake();
 
             // The handshake reply is parsed from the start of the payload buffer. The buffer is
             // then emptied so the reply is never forwarded as desktop data.
-            bool result = myHandshakeMessage.ParseHandshakeMessage(m_toRDPClientbuffer, 0, positionintoRDPClientbuffer);
+            bool result = handshake.ParseHandshakeMessage(m_toRDPClientbuffer, 0, positionintoRDPClientbuffer);
             positionintoRDPClientbuffer = 0;
             return result;
 
@@ -591,34 +590,34 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
         /// m_websocket_total_count must already hold the payload length. bytesRead comes in as the
         /// payload length and leaves as the full frame length.
         /// </summary>
-        public void EncapsulateDataForWebsocket(ref Buffer buffer, ref int bytesRead, out int offset, byte encapsulationType)
+        public void EncapsulateDataForWebsocket(ref Buffer buffer, ref int bytesRead, out int offset, byte opcode)
         {
-            byte[] m_databuf_length_buf;
+            byte[] lengthBytes;
 
             // With a payload length of zero no header is written, and the payload offset is
             // returned unchanged.
             if (m_websocket_total_count == 0)
             {
-                offset = m_read_offset;
+                offset = m_payload_offset;
                 return;
             }
 
             // FIN is always set, so every outgoing message goes out as a single unfragmented
             // frame.
-            byte hybyte1 = (byte)((byte)encapsulationType | (byte)Hybi_6_AndAbove_1stByteFramingBits.FIN_BIT);
+            byte firstByte = (byte)(opcode | (byte)Hybi_6_AndAbove_1stByteFramingBits.FIN_BIT);
 
             // Short form: 1 type byte, 1 length byte and 4 mask bytes make a 6-byte header that
             // ends at byte 14. Example: 100 payload bytes give a frame that starts at byte 8 and
             // is 106 bytes long.
             if (m_websocket_total_count < 126)
             {
-                buffer.m_buffer[m_read_offset - 6] = (byte)(hybyte1);
-                buffer.m_buffer[m_read_offset - 5] = (byte)(((byte)m_websocket_total_count) | (int)Hybi_6_AndAbove_2ndByteFramingBits.MASK_BIT);
+                buffer.m_buffer[m_payload_offset - 6] = firstByte;
+                buffer.m_buffer[m_payload_offset - 5] = (byte)(((byte)m_websocket_total_count) | (int)Hybi_6_AndAbove_2ndByteFramingBits.MASK_BIT);
                 // The 4 mask key bytes are cleared, and the payload is sent exactly as copied in.
-                System.Array.Clear(buffer.m_buffer, m_read_offset - 4, 4);
+                System.Array.Clear(buffer.m_buffer, m_payload_offset - 4, Hybi_6_AndAbove_MASK_KEY_LEN);
                 bytesRead = bytesRead + 6;
 
-                offset = m_read_offset - 6;
+                offset = m_payload_offset - 6;
                 return;
             }
             else if (m_websocket_total_count <= 0xffff)
@@ -628,31 +627,31 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
                 // bytes make 8. Example: 1000 bytes gives length bytes 0x03 0xE8, and the frame
                 // starts at byte 6 with 1008 bytes. The cast to short wraps values above 32767,
                 // but the two bytes produced still hold the right big-endian length.
-                m_databuf_length_buf = BitConverter.GetBytes(
+                lengthBytes = BitConverter.GetBytes(
                                                                 (ushort)IPAddress.HostToNetworkOrder(
                                                                                                      (short)m_websocket_total_count
                                                                                                      )
                                                              );
 
-                buffer.m_buffer[m_read_offset - 8] = (byte)(hybyte1);
-                buffer.m_buffer[m_read_offset - 7] = (byte)(0x7E | (int)Hybi_6_AndAbove_2ndByteFramingBits.MASK_BIT);
-                System.Buffer.BlockCopy(m_databuf_length_buf, 0, buffer.m_buffer, m_read_offset - 6, m_databuf_length_buf.Length);
-                System.Array.Clear(buffer.m_buffer, m_read_offset - 4, 4);
+                buffer.m_buffer[m_payload_offset - 8] = firstByte;
+                buffer.m_buffer[m_payload_offset - 7] = (byte)(0x7E | (int)Hybi_6_AndAbove_2ndByteFramingBits.MASK_BIT);
+                System.Buffer.BlockCopy(lengthBytes, 0, buffer.m_buffer, m_payload_offset - 6, lengthBytes.Length);
+                System.Array.Clear(buffer.m_buffer, m_payload_offset - 4, Hybi_6_AndAbove_MASK_KEY_LEN);
                 bytesRead = bytesRead + 8;
 
-                offset = m_read_offset - 8;
+                offset = m_payload_offset - 8;
                 return;
             }
 
             // Long form uses the whole 14-byte reserve: 2 header bytes, an 8-byte big-endian
             // length and 4 mask bytes. The frame therefore starts at byte 0.
-            m_databuf_length_buf = BitConverter.GetBytes((ulong)IPAddress.HostToNetworkOrder((long)m_websocket_total_count));
-            buffer.m_buffer[0] = (byte)(hybyte1);
+            lengthBytes = BitConverter.GetBytes((ulong)IPAddress.HostToNetworkOrder((long)m_websocket_total_count));
+            buffer.m_buffer[0] = firstByte;
             // 0xFF is the 127 marker with the mask bit already set.
             buffer.m_buffer[1] = 0xFF | (int)Hybi_6_AndAbove_2ndByteFramingBits.MASK_BIT;
-            System.Buffer.BlockCopy(m_databuf_length_buf, 0, buffer.m_buffer, 2, m_databuf_length_buf.Length);
-            System.Array.Clear(buffer.m_buffer, 10, 4);
-            bytesRead = bytesRead + m_read_offset;
+            System.Buffer.BlockCopy(lengthBytes, 0, buffer.m_buffer, 2, lengthBytes.Length);
+            System.Array.Clear(buffer.m_buffer, 10, Hybi_6_AndAbove_MASK_KEY_LEN);
+            bytesRead = bytesRead + m_payload_offset;
             offset = 0;
         }
 
@@ -745,12 +744,12 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
                     {
                         // The length bytes may arrive split across reads.
                         // m_extended_payload_len_buf_idx records how many are already held.
-                        UInt32 len = (UInt32)(m_extended_length_num_bytes - m_extended_payload_len_buf_idx);
-                        UInt32 l = (UInt32)Math.Min(bytesleft, len);
+                        UInt32 bytesNeeded = m_extended_length_num_bytes - m_extended_payload_len_buf_idx;
+                        UInt32 bytesToCopy = Math.Min(bytesleft, bytesNeeded);
 
-                        System.Buffer.BlockCopy(buffer.m_buffer, (Int32)data_idx, m_extended_payload_len_buf, (Int32)m_extended_payload_len_buf_idx, (Int32)l);
+                        System.Buffer.BlockCopy(buffer.m_buffer, (Int32)data_idx, m_extended_payload_len_buf, (Int32)m_extended_payload_len_buf_idx, (Int32)bytesToCopy);
 
-                        if (l == len)
+                        if (bytesToCopy == bytesNeeded)
                         {
                             if (m_extended_length_num_bytes == 2)
                                 m_payload_len = (UInt64)((UInt16)IPAddress.NetworkToHostOrder(BitConverter.ToInt16(m_extended_payload_len_buf, 0)));
@@ -764,15 +763,15 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
 
                             m_next_state = ParserNextState.ReadPayloadData;
 
-                            bytesleft = bytesleft - l;
-                            data_idx = data_idx + l;
+                            bytesleft = bytesleft - bytesToCopy;
+                            data_idx = data_idx + bytesToCopy;
 
                             if (bytesleft <= 0)
                                 goto Completed;
                         }
                         else
                         {
-                            m_extended_payload_len_buf_idx += l;
+                            m_extended_payload_len_buf_idx += bytesToCopy;
                             return; // data isn't enough. i.e. there is no more data in the tcp receive buffer and we need to await for more data.
                         }
                     }
@@ -780,17 +779,17 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
 
                 case ParserNextState.ReadMaskingKey:
                     {
-                        UInt32 len = (UInt32)(Hybi_6_AndAbove_MASK_KEY_LEN - (Int32)m_mask_key_buf_idx);
-                        UInt32 l = (UInt32)Math.Min(bytesleft, len);
+                        UInt32 bytesNeeded = (UInt32)(Hybi_6_AndAbove_MASK_KEY_LEN - (Int32)m_mask_key_buf_idx);
+                        UInt32 bytesToCopy = Math.Min(bytesleft, bytesNeeded);
 
-                        System.Buffer.BlockCopy(buffer.m_buffer, (Int32)data_idx, m_mask_key_buf, (Int32)m_mask_key_buf_idx, (Int32)l);
+                        System.Buffer.BlockCopy(buffer.m_buffer, (Int32)data_idx, m_mask_key_buf, (Int32)m_mask_key_buf_idx, (Int32)bytesToCopy);
 
-                        if (l == len)
+                        if (bytesToCopy == bytesNeeded)
                         {
                             m_next_state = ParserNextState.ReadPayloadData;
 
-                            bytesleft = bytesleft - l;
-                            data_idx = data_idx + l;
+                            bytesleft = bytesleft - bytesToCopy;
+                            data_idx = data_idx + bytesToCopy;
 
                             if (bytesleft <= 0)
                                 goto Completed;
@@ -799,7 +798,7 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
                         }
                         else
                         {
-                            m_mask_key_buf_idx += l;
+                            m_mask_key_buf_idx += bytesToCopy;
                             return; // data isn't enough. i.e. there is no more data in the tcp receive buffer and we need to await for more data.
                         }
                     }
@@ -811,21 +810,21 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
                         // m_payload_bytes_read carries over between calls, so dataLen is what
                         // remains of the current frame.
                         UInt64 dataLen = m_payload_len - m_payload_bytes_read;
-                        UInt32 l = (UInt32)Math.Min((UInt64)bytesleft, dataLen);
+                        UInt32 bytesToCopy = (UInt32)Math.Min((UInt64)bytesleft, dataLen);
 
-                        if (l > 0)
+                        if (bytesToCopy > 0)
                         {
                             // A close frame that has a body ends the connection as soon as any
                             // body bytes arrive.
                             if (m_got_close)
                                 throw (new WebSocketTerminatedException());
-                            if ((UInt64)l > (UInt64)(m_toRDPClientbuffer.Length - positionintoRDPClientbuffer))
+                            if ((UInt64)bytesToCopy > (UInt64)(m_toRDPClientbuffer.Length - positionintoRDPClientbuffer))
                                 throw new Exception(string.Format("WebSocket frame payload exceeded the size allowed ({0} bytes).\n", m_toRDPClientbuffer.Length));
-                            Array.Copy(buffer.m_buffer, data_idx, m_toRDPClientbuffer, positionintoRDPClientbuffer, l);
-                            positionintoRDPClientbuffer += (Int32)l;
+                            Array.Copy(buffer.m_buffer, data_idx, m_toRDPClientbuffer, positionintoRDPClientbuffer, bytesToCopy);
+                            positionintoRDPClientbuffer += (Int32)bytesToCopy;
                         }
 
-                        if (l == dataLen)
+                        if (bytesToCopy == dataLen)
                         {
                             // The first complete frame after login is the gateway's handshake
                             // reply. It is parsed in place and dropped from the buffer, and
@@ -851,13 +850,13 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
                             m_extended_payload_len_buf_idx = 0;
                             m_mask_key_buf_idx = 0;
 
-                            bytesleft = bytesleft - l;
+                            bytesleft = bytesleft - bytesToCopy;
                             if (bytesleft <= 0)
                                 goto Completed;
                             else
                             {
                                 // The remaining bytes of this read belong to the next frame.
-                                data_idx = data_idx + l;
+                                data_idx = data_idx + bytesToCopy;
                                 goto ReadFirstByte;
                             }
                         }
@@ -865,7 +864,7 @@ public static bool ValidateServerCertificate(object sender, System.Security.Cryp
                         {
                             // The frame is not finished yet, and its remaining bytes come with the
                             // next read.
-                            m_payload_bytes_read += l;
+                            m_payload_bytes_read += bytesToCopy;
                             goto Completed;
                         }
                     }

@@ -23,8 +23,7 @@ namespace IxleTo
             this["Sec-WebSocket-Version"] = WebSocket.GatewayDefaultWebSocketVersion;
             // A new GUID makes a fresh random key for each request. The response is checked
             // against this exact value.
-            var guid = Utils.EncodeTo64(System.Guid.NewGuid());
-            this["Sec-WebSocket-Key"] = guid;
+            this["Sec-WebSocket-Key"] = Utils.EncodeTo64(System.Guid.NewGuid());
         }
 
         public override HTTP.ParseStatus Parse(byte[] handshake_request, int handshake_request_len, bool secured, out string error)
@@ -38,7 +37,7 @@ namespace IxleTo
             if (!WebSocket.IsSupported(WSProtocolVersion))
             {
                 error = string.Format("Unsupported WebSocket protocol version ({0}).",
-                    (object)this.WSProtocolVersion);
+                    this.WSProtocolVersion);
                 return HTTP.ParseStatus.Failed;
             }
 
@@ -61,9 +60,7 @@ namespace IxleTo
             byte[] header = IxleTo.HTTP.Charset.GetBytes(base.ToString());
             // The wire form is header bytes followed by the raw body, encoded with the same
             // charset that ToString uses to decode the body.
-            byte[] msg = Utils.Combine(header, this.RawContent);
-
-            return msg;
+            return Utils.Combine(header, this.RawContent);
         }
     }
 
@@ -83,8 +80,7 @@ namespace IxleTo
             this["Lorsalia-Sec-WebSocket-Protocol"] = WebSocket.LorsaliaProtocolName;
             // The accept key is derived from the request's Sec-WebSocket-Key, so the client can
             // verify this response belongs to its request.
-            string webSocketAccept = WebSocket.Hybi_6_AndAbove_GetResponseSecurityKey(websocket_request["Sec-WebSocket-Key"]);
-            this["Sec-WebSocket-Accept"] = webSocketAccept;
+            this["Sec-WebSocket-Accept"] = WebSocket.Hybi_6_AndAbove_GetResponseSecurityKey(websocket_request["Sec-WebSocket-Key"]);
             // The requested subprotocol is echoed back unchanged.
             this["Sec-WebSocket-Protocol"] = websocket_request["Sec-WebSocket-Protocol"];
         }
